@@ -1,0 +1,17 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Guardian.Core.Models;
+
+/// <summary>
+/// How far a remote tool's identity has been established.
+/// </summary>
+public enum IdentityLevel
+{
+    /// <summary>
+    /// Unknown is zero, so a default-initialised level is Unknown, never Verified.
+    /// </summary>
+    Unknown = 0,
+    Candidate = 1,
+    Verified = 2
+}

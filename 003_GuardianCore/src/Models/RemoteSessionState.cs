@@ -1,0 +1,13 @@
+namespace Guardian.Core.Models;
+
+public enum RemoteSessionState
+{
+    /// <summary>
+    /// NotPresent is zero, so an unset state means no tool is present.
+    /// </summary>
+    NotPresent = 0,
+    Installed = 1,
+    RunningIdle = 2,
+    SessionSuspected = 3,
+    SessionConfirmed = 4
+}
