@@ -18,7 +18,7 @@ public static class Ed25519Verifier
             if (publicKeyRaw.Length != 32 || signature.Length != 64) return false;
 
             var algorithm = SignatureAlgorithm.Ed25519;
-            using var key = PublicKey.Import(algorithm, publicKeyRaw,
+            var key = PublicKey.Import(algorithm, publicKeyRaw,
                 KeyBlobFormat.RawPublicKey);
             return algorithm.Verify(key, data, signature);
         }

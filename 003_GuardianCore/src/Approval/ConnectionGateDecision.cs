@@ -16,6 +16,9 @@ namespace Guardian.Core.Approval
         Drop = 3,
 
         /// <summary>Address is listed as blocked.</summary>
-        Blocked = 4
+        Blocked = 4,
+
+        /// <summary>An approval prompt ran out without an answer; not (yet) blocked.</summary>
+        Timeout = 5
     }
 }

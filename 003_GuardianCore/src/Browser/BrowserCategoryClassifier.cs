@@ -307,6 +307,6 @@ public sealed class BrowserCategoryClassifier
             observedAt,
             "browser-nativehost",
             result.Confidence,
-            Details: details);
+            Metadata: details);
     }
 }

@@ -52,7 +52,7 @@ public sealed class BrowserGuardEvaluator
         // Title and URL are joined on a newline and passed as combined text for indicator
         // matching.
         var combined = $"{pageTitle}\n{url}";
-        var matches = AlertIndicatorMatcher.FindMatches(_indicators, host, url, phone, combined: combined);
+        var matches = AlertIndicatorMatcher.FindMatches(_indicators, host, url, phone, phraseHaystack: combined);
 
         var hostMatch = matches.Any(m => string.Equals(m.Type, "host", StringComparison.OrdinalIgnoreCase)
             || string.Equals(m.Type, "url", StringComparison.OrdinalIgnoreCase));

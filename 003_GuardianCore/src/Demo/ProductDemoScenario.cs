@@ -73,18 +73,18 @@ public static class ProductDemoScenario
                 t0,
                 t0,
                 "process-start-etw",
-                RecordConfidence: 0.94,
-                TargetPath: @"C:\Program Files\TeamViewer\TeamViewer.exe",
-                Sha256: "a1b2c3d4e5f60718293a4b5c6d7e8f9012345678abcdef0123456789abcdef01"),
+                Confidence: 0.94,
+                ExecutablePath: @"C:\Program Files\TeamViewer\TeamViewer.exe",
+                FileHash: "a1b2c3d4e5f60718293a4b5c6d7e8f9012345678abcdef0123456789abcdef01"),
             new(
                 DemoDownloadEventId,
                 "ExecutableCreated",
                 t0.AddMinutes(1),
                 t0.AddMinutes(1),
                 "process-start-etw",
-                RecordConfidence: 0.81,
-                TargetPath: @"C:\Users\Public\Downloads\update-helper.exe",
-                Sha256: "f0e1d2c3b4a5968778695a4b3c2d1e0f1234567890abcdef1234567890abcdef")
+                Confidence: 0.81,
+                ExecutablePath: @"C:\Users\Public\Downloads\update-helper.exe",
+                FileHash: "f0e1d2c3b4a5968778695a4b3c2d1e0f1234567890abcdef1234567890abcdef")
         };
 
         return IncidentStoryProjector.Project(decision, evidence, events);

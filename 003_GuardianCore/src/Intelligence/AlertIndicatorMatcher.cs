@@ -150,6 +150,8 @@ public static partial class AlertIndicatorMatcher
         return DigitsOnly(haystack).Contains(digits, StringComparison.Ordinal);
     }
 
+    private static string DigitsOnly(string value) => new(value.Where(char.IsAsciiDigit).ToArray());
+
     private static bool EmailsEqual(string? left, string? right) =>
         !string.IsNullOrWhiteSpace(left)
         && !string.IsNullOrWhiteSpace(right)

@@ -2,7 +2,9 @@ using System.Buffers;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Text.Json;
+#if GUARDIAN_TOOL_IPC_CLIENT
 using Guardian.Core.Logging;
+#endif
 
 namespace Guardian.Core.Ipc;
 
@@ -41,6 +43,9 @@ public sealed record PendingConnectionPayload(string Address, string ToolId, Dat
 /// <summary>Blocked address entry returned by GetBlockedAddresses.</summary>
 public sealed record BlockedAddressPayload(string Address, int Failures, DateTimeOffset BlockedAt);
 
+// The static helper below is left out of the build: no caller or server exists for its commands, and
+// its five pipe types (GuardianIpc, GuardianIpcMessage/Response/Commands, FallbackLogger) are in no file.
+#if GUARDIAN_TOOL_IPC_CLIENT
 /// <summary>
 /// Client-side helper for talking to the Guardian Connection Guardian Service. Keeps tool UI code
 /// from dealing with pipe plumbing. Failures are non-fatal: a tool that cannot reach the
@@ -565,6 +570,7 @@ public static class IpcClient
         return false;
     }
 }
+#endif
 
 /// <summary>One row in the per-tool token whitelist as observed by the client.</summary>
 public sealed record IpcClientTokenAllowance(string Path, string Hash, ulong SizeBytes, string ToolId);

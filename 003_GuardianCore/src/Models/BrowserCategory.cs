@@ -12,5 +12,10 @@ public enum BrowserCategory
     Payment = 4,
     GiftCard = 5,
     Financial = 6,
-    ScarewareSuspect = 7
+    ScarewareSuspect = 7,
+    FinancialNormal = 8,
+    CryptoLimited = 9,
+    BankingLimited = 10,
+    PaymentLimited = 11,
+    WalletLimited = 12
 }

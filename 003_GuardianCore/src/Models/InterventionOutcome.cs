@@ -9,5 +9,7 @@ public enum InterventionOutcome
     NotAttempted = 0,
     Succeeded = 1,
     Failed = 2,
-    PartiallySucceeded = 3
+    PartiallySucceeded = 3,
+    Attempted = 4,
+    Partial = PartiallySucceeded
 }

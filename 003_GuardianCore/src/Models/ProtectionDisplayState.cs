@@ -13,5 +13,9 @@ public enum ProtectionDisplayState
     InterventionInProgress = 2,
     InterventionFailed = 3,
     SetupRequired = 4,
-    LicenseGrace = 5
+    LicenseGrace = 5,
+    FilterError = 6,
+    ServiceOffline = 7,
+    RuntimeError = 8,
+    PipeError = 9
 }

@@ -9,5 +9,8 @@ public enum RemoteSessionState
     Installed = 1,
     RunningIdle = 2,
     SessionSuspected = 3,
-    SessionConfirmed = 4
+    SessionConfirmed = 4,
+    Active = SessionConfirmed,
+    Allowed = Installed,
+    Stopping = 5
 }

@@ -16,5 +16,9 @@ public enum SignalType
     TrustedHelperConfirmed = 8,
     UnknownHelper = 9,
     SuspiciousPageDetected = 10,
-    ScarewareDetected = 11
+    ScarewareDetected = 11,
+    SessionProcessObserved = 12,
+    FinancialWebsiteObserved = 13,
+    BankingEntityObserved = 14,
+    LoginPageObserved = 15
 }

@@ -166,11 +166,11 @@ public static class CustomerStatusMapper
             return CustomerProtectionStatus.GuardianProtecting;
         }
 
-        // Still in-progress or only "Detected": an attempted intervention,
+        // Still in-progress or only detected (Open): an attempted intervention,
         // a fresh detection, or an in-progress intervention at high risk.
         if ((outcome is InterventionOutcome.Attempted
-            || (outcome is null && status is IncidentStatus.Detected))
-            || (status is IncidentStatus.Detected && hasHighRisk)
+            || (outcome is null && status is IncidentStatus.Open))
+            || (status is IncidentStatus.Open && hasHighRisk)
             || (display == ProtectionDisplayState.InterventionInProgress && hasHighRisk
                 && outcome is not InterventionOutcome.Succeeded
                 && status is not IncidentStatus.InterventionSucceeded and not IncidentStatus.AwaitingRecovery))
@@ -326,13 +326,13 @@ public static class CustomerStatusMapper
                     title,
                     CapabilityHealthLabel.Watching,
                     "Watching",
-                    Detail: null)
+                    AttentionDetail: null)
                 : new CustomerCapabilityTile(
                     id,
                     title,
                     CapabilityHealthLabel.NeedsAttention,
                     "Needs attention",
-                    Detail: brokenDetail);
+                    AttentionDetail: brokenDetail);
     }
 
     /// <summary>
