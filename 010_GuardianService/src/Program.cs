@@ -145,7 +145,7 @@ try
     builder.Services.AddSingleton<ISecurityEventStore>(sp => sp.GetRequiredService<SqliteStore>());
     builder.Services.AddSingleton(cloudRoot);
     builder.Services.AddSingleton(_ => new QuasarexDeviceApi(
-        device: ProductVersionStamp.FromAssembly(typeof(QuasarexAccountService).Assembly)));
+        productVersion: ProductVersionStamp.FromAssembly(typeof(QuasarexAccountService).Assembly)));
     // Read once, so the license client and the account service get the same id.
     var installId = InstallIdStore.GetOrCreate();
     builder.Services.AddSingleton(sp => new FileLicenseClient(

@@ -159,7 +159,7 @@ public sealed partial class ProtectionCoordinator
 
     private bool ShouldPersistBrowserHit(BrowserSignal signal)
     {
-        if (signal.Category == BrowserCategory.ScarewarePage)
+        if (signal.Category == BrowserCategory.ScarewareSuspect)
         {
             // Only the last persisted key is remembered. A repeat of the same window and host is
             // skipped, but A, B, A persists three times.
@@ -170,11 +170,11 @@ public sealed partial class ProtectionCoordinator
             }
         }
 
-        if (signal.Category is BrowserCategory.FinancialGeneral
-            or BrowserCategory.BankingSession
-            or BrowserCategory.CryptoWallet
-            or BrowserCategory.CryptoExchange
-            or BrowserCategory.TaxOrInsurance)
+        if (signal.Category is BrowserCategory.Financial
+            or BrowserCategory.Banking
+            or BrowserCategory.Crypto
+            or BrowserCategory.Payment
+            or BrowserCategory.GiftCard)
         {
             lock (_gate)
             {
@@ -191,7 +191,7 @@ public sealed partial class ProtectionCoordinator
     {
         lock (_gate)
         {
-            if (signal.Category == BrowserCategory.ScarewarePage)
+            if (signal.Category == BrowserCategory.ScarewareSuspect)
             {
                 _persistedScarewareKey = ScarewarePersistKey(signal);
                 return;
@@ -220,7 +220,7 @@ public sealed partial class ProtectionCoordinator
     /// </summary>
     private bool HasLiveRemoteSessionUnlocked() =>
         _lastRemoteEvidence.Any(e =>
-            e.State is RemoteSessionState.Active or RemoteSessionState.Existing);
+            e.State is RemoteSessionState.Active or RemoteSessionState.SessionSuspected);
 
     private BrowserCategory? GetActiveBrowserCategory(DateTimeOffset now)
     {
@@ -240,7 +240,7 @@ public sealed partial class ProtectionCoordinator
 
         // Scareware outranks any financial window while it has not expired. A null expiry means it
         // never expires.
-        if (_browserCategory == BrowserCategory.ScarewarePage &&
+        if (_browserCategory == BrowserCategory.ScarewareSuspect &&
             (_browserCategoryExpiresAt is null ||
             now <= _browserCategoryExpiresAt))
         {
@@ -343,11 +343,11 @@ public sealed partial class ProtectionCoordinator
     }
 
     private static bool IsFinancialBrowser(BrowserCategory category) =>
-        category is BrowserCategory.FinancialGeneral
-            or BrowserCategory.BankingSession
-            or BrowserCategory.CryptoWallet
-            or BrowserCategory.CryptoExchange
-            or BrowserCategory.TaxOrInsurance;
+        category is BrowserCategory.Financial
+            or BrowserCategory.Banking
+            or BrowserCategory.Crypto
+            or BrowserCategory.Payment
+            or BrowserCategory.GiftCard;
 
     /// <summary>
     /// These ranks decide which financial window wins in GetActiveBrowserCategoryUnlocked.
@@ -355,11 +355,11 @@ public sealed partial class ProtectionCoordinator
     /// </summary>
     private static int FinancialRank(BrowserCategory category) => category switch
     {
-        BrowserCategory.TaxOrInsurance => 5,
-        BrowserCategory.CryptoWallet => 4,
-        BrowserCategory.BankingSession => 3,
-        BrowserCategory.CryptoExchange => 2,
-        BrowserCategory.FinancialGeneral => 1,
+        BrowserCategory.GiftCard => 5,
+        BrowserCategory.Crypto => 4,
+        BrowserCategory.Banking => 3,
+        BrowserCategory.Payment => 2,
+        BrowserCategory.Financial => 1,
         _ => 0
     };
 
@@ -394,11 +394,11 @@ public sealed partial class ProtectionCoordinator
         }
         else
         {
-            var grantKind = requestedGrantKind ?? TrustGrantKind.Unknown;
+            var grantKind = requestedGrantKind ?? TrustGrantKind.TrustedTool;
             // The unknown-remote-session tool always requests ObservationExempt, whatever the
             // caller asked for.
             if (string.Equals(toolId, "unknown-remote-session", StringComparison.OrdinalIgnoreCase))
-                grantKind = TrustGrantKind.ObservationExempt;
+                grantKind = TrustGrantKind.TrustedSupportSession;
 
             // The expiry is capped at now plus DefaultTrustWindow. With a 2-hour window, a request
             // for 5 hours ends 2 hours from now.
@@ -678,7 +678,7 @@ public sealed partial class ProtectionCoordinator
         {
             _lastObservations = observations.ToList();
             _lastInterventionTargets = primary?.InterventionTargets ?? Array.Empty<InterventionTarget>();
-            _lastInterventionCapability = primary?.InterventionCapability ?? InterventionCapability.Monitor;
+            _lastInterventionCapability = primary?.InterventionCapability ?? InterventionCapability.None;
         }
 
         // Evidence is derived from the same list after the snapshot is stored, so both views

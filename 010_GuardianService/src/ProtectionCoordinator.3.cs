@@ -121,7 +121,7 @@ public sealed partial class ProtectionCoordinator
             item.ObservationKey);
         // Any result other than Trusted or TrustedUnverified holds the session, including the case
         // where no grant matched.
-        return kind is not (TrustGrantKind.Trusted or TrustGrantKind.TrustedUnverified);
+        return kind is not (TrustGrantKind.TrustedSupportSession or TrustGrantKind.TrustedTool);
     }
 
     private void ReportSessionStopped(string? toolId)
@@ -249,7 +249,7 @@ public sealed partial class ProtectionCoordinator
                 item.UserSid,
                 now,
                 item.ObservationKey);
-            return kind is TrustGrantKind.Trusted or TrustGrantKind.TrustedUnverified;
+            return kind is TrustGrantKind.TrustedSupportSession or TrustGrantKind.TrustedTool;
         }
 
         return false;
@@ -508,8 +508,8 @@ public sealed partial class ProtectionCoordinator
         // distinct incidents. The highest level wins, and ties go to the most recent attempt.
         var global = _incidentsBySession.Values
             .DistinctBy(s => s.IncidentId)
-            .Where(s => s.Level >= RiskLevel.Suspicious
-                && s.Status is not IncidentStatus.ClosedSafe and not IncidentStatus.Dismissed)
+            .Where(s => s.Level >= RiskLevel.Medium
+                && s.Status is not IncidentStatus.Resolved)
             .OrderByDescending(s => s.Level)
             .ThenByDescending(s => s.LastAttemptUtc)
             .FirstOrDefault();
@@ -519,7 +519,7 @@ public sealed partial class ProtectionCoordinator
         if (global == null)
         {
             _activeIncidentId = null;
-            _activeIncidentLevel = RiskLevel.Normal;
+            _activeIncidentLevel = RiskLevel.None;
             _activeIncidentStatus = null;
             _lastInterventionOutcome = null;
             _stickyAlert = null;

@@ -119,17 +119,17 @@ public sealed partial class ProtectionCoordinator
         return stories;
     }
 
-    private static IncidentStorySnapshot? StoryFromIncident(Incident incident)
+    private static IncidentStorySnapshot? StoryFromIncident(Guardian.Core.Models.Incident incident)
     {
         // The intervention outcome decides the story. Without one, only High or higher risk is
         // told, as a confirmed session. Anything lower maps to null and yields no story.
         var (outcome, visibleAction) = incident.LastInterventionOutcome switch
         {
-            InterventionOutcome.Succeeded => ((StoryOutcome?)StoryOutcome.Stopped, "GuardianInterrupted"),
-            InterventionOutcome.Partial => ((StoryOutcome?)StoryOutcome.NeedsAction, "GuardianInterventionPartial"),
+            InterventionOutcome.Succeeded => ((StoryOutcome?)StoryOutcome.Interrupted, "GuardianInterrupted"),
+            InterventionOutcome.Partial => ((StoryOutcome?)StoryOutcome.Partial, "GuardianInterventionPartial"),
             InterventionOutcome.Failed => ((StoryOutcome?)StoryOutcome.Failed, "GuardianInterventionFailed"),
             _ => incident.RiskLevel >= RiskLevel.High
-                ? ((StoryOutcome?)StoryOutcome.Detected, "RemoteSessionConfirmed")
+                ? ((StoryOutcome?)StoryOutcome.DetectOnly, "RemoteSessionConfirmed")
                 : ((StoryOutcome?, string?))(null, null)
         };
         if (outcome is null || visibleAction is null) return null;
@@ -172,7 +172,7 @@ public sealed partial class ProtectionCoordinator
         {
             return TryHoldRdpSession(toolId, holdKey)
                 ? (InterventionOutcome.Succeeded, "wts_disconnect")
-                : (InterventionOutcome.Skipped, "wts_disconnect_unavailable");
+                : (InterventionOutcome.NotAttempted, "wts_disconnect_unavailable");
         }
         IReadOnlyList<InterventionTarget> holdTargets;
         RemoteSessionObservation? matchedForBind;
@@ -236,7 +236,7 @@ public sealed partial class ProtectionCoordinator
                 // tool, so a second session makes the hold ambiguous and nothing is stopped.
                 if (ambiguous)
                 {
-                    return (InterventionOutcome.Skipped, "ambiguous_session_hold");
+                    return (InterventionOutcome.NotAttempted, "ambiguous_session_hold");
                 }
                 if (matchedNames.Count > 0)
                 {
@@ -248,7 +248,7 @@ public sealed partial class ProtectionCoordinator
                 {
                     // No session process is known, so there is nothing to interrupt. This is
                     // Skipped, not Failed.
-                    return (InterventionOutcome.Skipped, "no_session_process");
+                    return (InterventionOutcome.NotAttempted, "no_session_process");
                 }
             }
         }
@@ -268,7 +268,7 @@ public sealed partial class ProtectionCoordinator
             }
             else if (ambiguous)
             {
-                return (InterventionOutcome.Skipped, "ambiguous_session_hold");
+                return (InterventionOutcome.NotAttempted, "ambiguous_session_hold");
             }
         }
         _logger.LogWarning("Invoking interrupt controller={Controller} tool={Tool} incident={Incident}", controller.GetType().Name, controller.ToolId, incidentId);
@@ -301,7 +301,7 @@ public sealed partial class ProtectionCoordinator
         }
         // Restore is allowed only from Stopped or Stopping. Any other status means the session was
         // never stopped, or recovery is not in reach.
-        if (incident.Status is not (IncidentStatus.Stopped or IncidentStatus.Stopping))
+        if (incident.Status is not (IncidentStatus.InterventionSucceeded or IncidentStatus.AwaitingRecovery))
         {
             _logger.LogWarning("RestoreSession refused: incident={Incident} status={Status} (unlock required first)",
                 payload.IncidentId, incident.Status);
@@ -312,7 +312,7 @@ public sealed partial class ProtectionCoordinator
         // Stopping incident proceeds without one.
         if (unlock is null || !string.Equals(unlock.Status, "granted", StringComparison.OrdinalIgnoreCase))
         {
-            if (incident.Status == IncidentStatus.Stopped)
+            if (incident.Status == IncidentStatus.InterventionSucceeded)
             {
                 _logger.LogWarning("RestoreSession refused: incident={Incident} missing granted recovery unlock", payload.IncidentId);
                 return false;
@@ -401,7 +401,7 @@ public sealed partial class ProtectionCoordinator
                     await ReportUnstoppedSessionAsync(gate, cancellationToken).ConfigureAwait(false);
                 }
             }
-            else if (gate.Decision is ConnectionGateDecision.Expired or ConnectionGateDecision.Blocked)
+            else if (gate.Decision is ConnectionGateDecision.Timeout or ConnectionGateDecision.Blocked)
             {
                 var held = false;
                 if (!IsSessionInterruptInBackoff(gate.SessionKey))
@@ -418,7 +418,7 @@ public sealed partial class ProtectionCoordinator
                     var who = string.IsNullOrWhiteSpace(gate.Address) ? "this session" : gate.Address;
                     var dropped = new RiskAssessment(
                         RiskLevel.High,
-                        [RiskAction.InterruptSession, RiskAction.NotifyUser],
+                        [RiskAction.InterruptRemoteAccess, RiskAction.ShowEmergencyWarning],
                         [],
                         blocked ? "CONNECTION_ADDRESS_BLOCKED" : "CONNECTION_APPROVAL_EXPIRED",
                         blocked
@@ -427,7 +427,7 @@ public sealed partial class ProtectionCoordinator
                     await ApplyAssessmentAsync(
                         dropped,
                         gate.ToolId,
-                        RemoteSessionState.RemoteConfirmed,
+                        RemoteSessionState.Connected,
                         null,
                         false,
                         [],
@@ -565,6 +565,6 @@ public sealed partial class ProtectionCoordinator
                 || string.Equals(o.Evidence.ToolId, toolId, StringComparison.OrdinalIgnoreCase))
             && (string.IsNullOrWhiteSpace(holdKey)
                 || !string.Equals(SessionKeyFor(o), holdKey, StringComparison.OrdinalIgnoreCase))
-            && o.Evidence.State >= RemoteSessionState.RemoteConfirmed
+            && o.Evidence.State >= RemoteSessionState.Connected
             && HasPeerOrCaller(o));
 }

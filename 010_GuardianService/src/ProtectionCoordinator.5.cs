@@ -72,7 +72,7 @@ public sealed partial class ProtectionCoordinator
             evidenceMatch.ObservationKey);
         // Only partner-level and tool-level grants count as trust here. Any other grant kind
         // returns false.
-        return grantKind is TrustGrantKind.SessionPartner or TrustGrantKind.Tool;
+        return grantKind is TrustGrantKind.TrustedSupportSession or TrustGrantKind.TrustedTool;
     }
 
     /// <summary>Session we already cut and alerted on — do not end it again or double-alert.</summary>
@@ -82,9 +82,9 @@ public sealed partial class ProtectionCoordinator
         {
             if (!_incidentsBySession.TryGetValue(sessionKey, out var prior))
                 return false;
-            // Both Eliminated and Contained count as stopped. Other statuses, such as
+            // Only InterventionSucceeded counts as stopped. Other statuses, such as
             // InterventionFailed, allow further handling.
-            return prior.Status is IncidentStatus.Eliminated or IncidentStatus.Contained;
+            return prior.Status is IncidentStatus.InterventionSucceeded;
         }
     }
 
@@ -104,9 +104,9 @@ public sealed partial class ProtectionCoordinator
             // Only statuses where a prior attempt left the session unfinished hold it in backoff.
             // Any other status, including Eliminated, lets the caller proceed at once.
             if (incident.Status != IncidentStatus.InterventionFailed
-                && incident.Status != IncidentStatus.Contained
-                && incident.Status != IncidentStatus.RiskDetected
-                && incident.Status != IncidentStatus.Locked)
+                && incident.Status != IncidentStatus.InterventionSucceeded
+                && incident.Status != IncidentStatus.InterventionPartial
+                && incident.Status != IncidentStatus.AwaitingRecovery)
                 return false;
             // Attempts is floored at 1 so a session with no recorded attempt still gets the first
             // backoff step, not a zero-length window.
@@ -145,19 +145,19 @@ public sealed partial class ProtectionCoordinator
         var incident = new Incident(
             Guid.NewGuid(),
             _utcNow(),
-            RiskLevel.TransferReady,
+            RiskLevel.Critical,
             IncidentStatus.InterventionFailed,
             "intervention_failed",
             summary,
             gate.ToolId,
-            RemoteSessionState.RiskPending,
-            LastInterventionOutcome: InterventionOutcome.FailedStillActive);
+            RemoteSessionState.Connected,
+            LastInterventionOutcome: InterventionOutcome.Failed);
 
         await _store.SaveIncidentAsync(incident, cancellationToken);
 
         var unstopped = new RiskAlertPayload(
             incident.IncidentId,
-            RiskLevel.TransferReady.ToString(),
+            RiskLevel.Critical.ToString(),
             incident.Trigger,
             incident.Summary,
             gate.ToolId,
@@ -165,7 +165,7 @@ public sealed partial class ProtectionCoordinator
             ResolveApproverPhone(),
             false,
             IncidentStatus.InterventionFailed.ToString(),
-            InterventionOutcome.FailedStillActive.ToString(),
+            InterventionOutcome.Failed.ToString(),
             _approvals.Mode,
             gate.Address);
         EnqueueAlert(unstopped, WindowsSessionForGate(gate.SessionKey));
@@ -204,7 +204,7 @@ public sealed partial class ProtectionCoordinator
         }
 
         var (outcome, _) = await ExecuteInterventionAsync(incidentId, gate.ToolId, cancellationToken, gate.SessionKey);
-        return outcome == InterventionOutcome.Eliminated;
+        return outcome == InterventionOutcome.Succeeded;
     }
 
     internal static RemoteSessionObservation? ObservationForHold(
@@ -305,8 +305,7 @@ public sealed partial class ProtectionCoordinator
 
     private static bool IsKnownRemoteToolAddressed(ConnectionGateResult gate)
     {
-        if (gate.Decision is not (ConnectionGateDecision.ApprovalRequired
-            or ConnectionGateDecision.ApprovalPending
+        if (gate.Decision is not (ConnectionGateDecision.Pending
             or ConnectionGateDecision.Blocked))
             return false;
 
@@ -378,7 +377,7 @@ public sealed partial class ProtectionCoordinator
             }
         }
 
-        if (incident is not null && incident.Status is IncidentStatus.Restored or IncidentStatus.PenaltyRequired)
+        if (incident is not null && incident.Status is IncidentStatus.TemporaryReleaseGranted)
             return TemporaryUnlockResult.Granted("Already unlocked");
         if (!RecoveryPolicy.IsSupportedUnlockMode(payload.Mode))
             return TemporaryUnlockResult.UnsupportedMode(payload.Mode);
@@ -405,7 +404,7 @@ public sealed partial class ProtectionCoordinator
             // Only sessions eliminated at TransferReady or higher count as active incident ids.
             // Distinct guards against one incident id being shared by several sessions.
             activeIncidentIds = _incidentsBySession.Values
-                .Where(s => s.Status == IncidentStatus.Eliminated && s.Level >= RiskLevel.TransferReady)
+                .Where(s => s.Status == IncidentStatus.InterventionSucceeded && s.Level >= RiskLevel.Critical)
                 .Select(s => s.IncidentId)
                 .Distinct()
                 .ToArray();

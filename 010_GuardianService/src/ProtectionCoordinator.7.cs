@@ -44,7 +44,7 @@ public sealed partial class ProtectionCoordinator
         {
             if (existingIncident != null && existingIncident.Level >= RiskLevel.High)
             {
-                if (existingIncident.Status == IncidentStatus.Contained)
+                if (existingIncident.Status == IncidentStatus.InterventionSucceeded)
                 {
                     lock (_gate)
                     {
@@ -65,7 +65,7 @@ public sealed partial class ProtectionCoordinator
                         return;
                     }
 
-                    await _store.SaveIncidentAsync(storedIncident with { Status = IncidentStatus.ClearedAutomatically }, cancellationToken);
+                    await _store.SaveIncidentAsync(storedIncident with { Status = IncidentStatus.Resolved }, cancellationToken);
                     _logger.LogInformation(
                         "Cleared stale Open/NotAttempted incident={Incident} session={Session} after risk dropped to {Level}",
                         storedIncident.IncidentId, resolvedKey, assessment.Level);
@@ -83,8 +83,8 @@ public sealed partial class ProtectionCoordinator
                 // cleared or contained.
                 if (_incidentsBySession.Values.Any(s =>
                         s.Level >= RiskLevel.High
-                        && s.Status != IncidentStatus.ClearedAutomatically
-                        && s.Status != IncidentStatus.Contained))
+                        && s.Status != IncidentStatus.Resolved
+                        && s.Status != IncidentStatus.InterventionSucceeded))
                 {
                     return;
                 }
@@ -99,7 +99,7 @@ public sealed partial class ProtectionCoordinator
             // Even a calm state respects the license lease phase. In the soft-degraded phase the
             // lease message replaces the assessment summary.
             ProtectionDisplayState calmDisplay = LicenseLeaseEvaluator.ResolveDisplay(ProtectionDisplayState.Protected, phase);
-            string calmMessage = calmDisplay == ProtectionDisplayState.SoftDegraded
+            string calmMessage = calmDisplay == ProtectionDisplayState.LicenseGrace
                 ? LicenseLeaseEvaluator.SoftDegradeStatusMessage(phase)
                 : assessment.HumanSummary;
             var calmState = new ProtectionState(calmDisplay, assessment.Level, DateTimeOffset.UtcNow, null, calmMessage);
@@ -127,8 +127,8 @@ public sealed partial class ProtectionCoordinator
             IncidentStatus existingStatus = existingIncident.Status;
             bool retryable = existingStatus is IncidentStatus.Open
                 or IncidentStatus.InterventionFailed
-                or IncidentStatus.Containment
-                or IncidentStatus.PartialInterventionFailure;
+                or IncidentStatus.AwaitingRecovery
+                or IncidentStatus.InterventionPartial;
             if (!retryable)
             {
                 return;
@@ -156,11 +156,11 @@ public sealed partial class ProtectionCoordinator
         RiskAssessment finalAssessment = assessment;
         bool interventionSucceeded = false;
         bool shouldInterrupt = !skipInterrupt
-            && (assessment.Actions.Contains(RiskAction.InterruptHostSession) || assessment.Actions.Contains(RiskAction.HoldRemoteSession)) | isRetry;
+            && assessment.Actions.Contains(RiskAction.InterruptRemoteAccess) | isRetry;
 
         if (shouldInterrupt)
         {
-            incidentStatus = IncidentStatus.Containment;
+            incidentStatus = IncidentStatus.AwaitingRecovery;
             if (_controllers == null)
             {
                 interventionOutcome = InterventionOutcome.NotAttempted;
@@ -188,7 +188,7 @@ public sealed partial class ProtectionCoordinator
                 }
                 else if (outcome == InterventionOutcome.Succeeded)
                 {
-                    incidentStatus = IncidentStatus.Contained;
+                    incidentStatus = IncidentStatus.InterventionSucceeded;
                     // A firewall hold keeps the remote session alive but blocked, so it is not
                     // reported as stopped. Only the other success path calls ReportSessionStopped.
                     if (string.Equals(evidence, "firewall_hold", StringComparison.Ordinal))
@@ -201,10 +201,10 @@ public sealed partial class ProtectionCoordinator
                         interventionTag = "stopped";
                     }
                 }
-                else if (outcome == InterventionOutcome.PartialSuccess)
+                else if (outcome == InterventionOutcome.PartiallySucceeded)
                 {
                     finalAssessment = RiskEngine.ForInterventionPartial(assessment);
-                    incidentStatus = IncidentStatus.PartialInterventionFailure;
+                    incidentStatus = IncidentStatus.InterventionPartial;
                     interventionSucceeded = false;
                     interventionTag = "held";
                     _logger.LogError(
@@ -252,16 +252,16 @@ public sealed partial class ProtectionCoordinator
 
         ProtectionDisplayState display = incidentStatus switch
         {
-            IncidentStatus.Contained => LicenseLeaseEvaluator.ResolveDisplay(ProtectionDisplayState.Protected, _licensePhase),
-            IncidentStatus.InterventionFailed or IncidentStatus.PartialInterventionFailure => ProtectionDisplayState.InterventionFailed,
-            IncidentStatus.Containment when finalAssessment.Level == RiskLevel.Critical => ProtectionDisplayState.Protecting,
-            IncidentStatus.Open when finalAssessment.Level == RiskLevel.Critical => ProtectionDisplayState.Warning,
-            _ => finalAssessment.Level == RiskLevel.Critical ? ProtectionDisplayState.Protecting : ProtectionDisplayState.Warning
+            IncidentStatus.InterventionSucceeded => LicenseLeaseEvaluator.ResolveDisplay(ProtectionDisplayState.Protected, _licensePhase),
+            IncidentStatus.InterventionFailed or IncidentStatus.InterventionPartial => ProtectionDisplayState.InterventionFailed,
+            IncidentStatus.AwaitingRecovery when finalAssessment.Level == RiskLevel.Critical => ProtectionDisplayState.InterventionInProgress,
+            IncidentStatus.Open when finalAssessment.Level == RiskLevel.Critical => ProtectionDisplayState.AttentionNeeded,
+            _ => finalAssessment.Level == RiskLevel.Critical ? ProtectionDisplayState.InterventionInProgress : ProtectionDisplayState.AttentionNeeded
         };
         // A contained incident is shown as Safe with no incident id, even though the incident
         // itself keeps the assessed level.
-        RiskLevel displayLevel = incidentStatus == IncidentStatus.Contained ? RiskLevel.Safe : finalAssessment.Level;
-        string displayMessage = incidentStatus == IncidentStatus.Contained
+        RiskLevel displayLevel = incidentStatus == IncidentStatus.InterventionSucceeded ? RiskLevel.None : finalAssessment.Level;
+        string displayMessage = incidentStatus == IncidentStatus.InterventionSucceeded
             ? (LicenseLeaseEvaluator.ShouldSoftDegradeDisplay(_licensePhase)
                 ? LicenseLeaseEvaluator.SoftDegradeStatusMessage(_licensePhase)
                 : "No dangerous activity detected")
@@ -270,12 +270,12 @@ public sealed partial class ProtectionCoordinator
             display,
             displayLevel,
             DateTimeOffset.UtcNow,
-            incidentStatus != IncidentStatus.Contained ? incidentId : null,
+            incidentStatus != IncidentStatus.InterventionSucceeded ? incidentId : null,
             displayMessage);
 
         lock (_gate)
         {
-            if (incidentStatus == IncidentStatus.ClearedAutomatically)
+            if (incidentStatus == IncidentStatus.Resolved)
             {
                 _incidentsBySession.Remove(resolvedKey);
             }
@@ -301,7 +301,7 @@ public sealed partial class ProtectionCoordinator
                 _state = state;
                 // A contained result leaves the previous intervention outcome in place rather than
                 // overwriting it.
-                if (incidentStatus != IncidentStatus.Contained)
+                if (incidentStatus != IncidentStatus.InterventionSucceeded)
                 {
                     _lastInterventionOutcome = interventionOutcome;
                 }
@@ -312,7 +312,7 @@ public sealed partial class ProtectionCoordinator
 
         // Retries never re-raise the admin alert or the sticky warning. The user and trusted
         // contact hear about an incident once per incident id.
-        if (finalAssessment.Actions.Contains(RiskAction.CreateAdminAlert) && !isRetry)
+        if (finalAssessment.Actions.Contains(RiskAction.ShowEmergencyWarning) && !isRetry)
         {
             var alert = new RiskAlertPayload(
                 incidentId,

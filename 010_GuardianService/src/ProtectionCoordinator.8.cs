@@ -54,9 +54,9 @@ public sealed partial class ProtectionCoordinator
             }
         }
 
-        // Relies on enum order: every category from Banking through MsiSiteActivity counts as
+        // Relies on enum order: every category from Banking through Financial counts as
         // financial, so reordering BrowserCategory changes this range.
-        var financialActivity = browserCategory is >= BrowserCategory.Banking and <= BrowserCategory.MsiSiteActivity;
+        var financialActivity = browserCategory is >= BrowserCategory.Banking and <= BrowserCategory.Financial;
         if (financialActivity)
         {
             await PersistFinancialRemoteHitIfNeededAsync(browserCategory!.Value, browserSignalSource, browserConfidence, cancellationToken).ConfigureAwait(false);
@@ -148,7 +148,7 @@ public sealed partial class ProtectionCoordinator
                 _approvals.RefuseClosed(context.gateByIndex[i].Address, item.ObservationKey, item.ToolId, item.PartnerId, null);
                 context.gateByIndex[i] = _approvals.Evaluate(item.DeviceFingerprint, item.ObservationKey, item.ToolId, now, item.PartnerId, allowsCloudRequests, linkedOrUnmanaged);
             }
-            else if (context.gateByIndex[i].Decision == ConnectionGateDecision.PendingApproval && ShouldAskGuardian(item))
+            else if (context.gateByIndex[i].Decision == ConnectionGateDecision.Pending && ShouldAskGuardian(item))
             {
                 // Checked again because the guardian can only be asked through the cloud; keyed by
                 // session key so duplicates collapse to one ask.
@@ -185,13 +185,13 @@ public sealed partial class ProtectionCoordinator
         {
             var item = context.evidence[i];
             var grantKind = SessionTrustMatcher.EvaluateGrantKind(context.grants, item.ToolId, item.ExecutableIdentity, item.PartnerId, item.DeviceFingerprint, item.UserSid, context.now, item.ObservationKey);
-            var verifiedGrant = grantKind == TrustGrantKind.Verified;
-            var granted = grantKind is TrustGrantKind.Provisional or TrustGrantKind.Verified;
+            var verifiedGrant = grantKind == TrustGrantKind.TrustedSupportSession;
+            var granted = grantKind is TrustGrantKind.TrustedTool or TrustGrantKind.TrustedSupportSession;
             var sessionTrust = granted ? SessionTrustState.Trusted : SessionTrustState.Untrusted;
 
             if (item.State == RemoteSessionState.ToolRunning)
             {
-                riskSignals.Add(new RiskSignal(SignalType.RemoteToolRunning, item.ObservedAt, "process-monitor", item.Confidence, DescribeSession(item, sessionTrust, grantKind, false), null));
+                riskSignals.Add(new RiskSignal(SignalType.RemoteToolDetected, item.ObservedAt, "process-monitor", item.Confidence, DescribeSession(item, sessionTrust, grantKind, false), null));
             }
             else if (item.State >= RemoteSessionState.RemoteSessionActive)
             {
@@ -205,18 +205,18 @@ public sealed partial class ProtectionCoordinator
                     && string.Equals(item.DetectionRule, "KNOWN_TOOL_SESSION_HINT", StringComparison.OrdinalIgnoreCase)
                     && !IsUnaddressedIncomingSession(item))
                 {
-                    riskSignals.Add(new RiskSignal(SignalType.RemoteToolRunning, item.ObservedAt, "process-monitor", item.Confidence, DescribeSession(item, sessionTrust, grantKind, true), null));
+                    riskSignals.Add(new RiskSignal(SignalType.RemoteToolDetected, item.ObservedAt, "process-monitor", item.Confidence, DescribeSession(item, sessionTrust, grantKind, true), null));
                 }
                 else
                 {
-                    var signalType = item.State == RemoteSessionState.RemoteControlActive ? SignalType.RemoteControlActive : SignalType.RemoteSessionActive;
+                    var signalType = item.State == RemoteSessionState.RemoteControlActive ? SignalType.RemoteSessionConfirmed : SignalType.RemoteSessionSuspected;
                     riskSignals.Add(new RiskSignal(signalType, item.ObservedAt, "process-monitor", item.Confidence, DescribeSession(item, sessionTrust, grantKind, false), null));
 
                     context.gateByIndex.TryGetValue(i, out var gate);
-                    var gateAllowed = gate != null && gate.Decision == ConnectionGateDecision.Allowed;
-                    // Relies on enum order: any decision from Allowed through Refused counts as
-                    // settled, so a refused session raises no untrusted alert here.
-                    var gateDecided = gate is { Decision: >= ConnectionGateDecision.Allowed and <= ConnectionGateDecision.Refused };
+                    var gateAllowed = gate != null && gate.Decision == ConnectionGateDecision.Approved;
+                    // Any decision other than Pending counts as settled, so a refused session
+                    // raises no untrusted alert here.
+                    var gateDecided = gate is { Decision: not (ConnectionGateDecision.NoAddress or ConnectionGateDecision.Pending) };
                     if (verifiedGrant || granted || gateAllowed)
                     {
                         // Only a verified grant or an allowed gate counts as a trusted session
@@ -228,7 +228,7 @@ public sealed partial class ProtectionCoordinator
                         }
 
                         riskSignals.Add(new RiskSignal(
-                            SignalType.TrustedSession,
+                            SignalType.TrustedHelperConfirmed,
                             item.ObservedAt,
                             "session-trust",
                             verifiedGrant || gateAllowed ? 0.95 : 0.7,
@@ -243,7 +243,7 @@ public sealed partial class ProtectionCoordinator
                     {
                         alertRaised = true;
                         riskSignals.Add(new RiskSignal(
-                            SignalType.UntrustedSession,
+                            SignalType.UnknownHelper,
                             item.ObservedAt,
                             "session-trust",
                             0.8,
@@ -262,17 +262,17 @@ public sealed partial class ProtectionCoordinator
         if (financialActivity)
         {
             riskSignals.Add(new RiskSignal(
-                SignalType.FinancialSiteActivity,
+                SignalType.FinancialWebsiteObserved,
                 context.now,
                 browserSignalSource,
                 browserConfidence,
                 new Dictionary<string, string> { ["category"] = browserCategory!.Value.ToString() },
                 context.now.AddMinutes(10)));
         }
-        else if (browserCategory == BrowserCategory.SuspiciousPage)
+        else if (browserCategory == BrowserCategory.ScarewareSuspect)
         {
             riskSignals.Add(new RiskSignal(
-                SignalType.SuspiciousPage,
+                SignalType.SuspiciousPageDetected,
                 context.now,
                 browserSignalSource,
                 browserConfidence,
@@ -291,10 +291,10 @@ public sealed partial class ProtectionCoordinator
         // above.
         if (suspiciousPageExpiresAt is { } expiresAt
             && expiresAt > context.now
-            && browserCategory != BrowserCategory.SuspiciousPage)
+            && browserCategory != BrowserCategory.ScarewareSuspect)
         {
             riskSignals.Add(new RiskSignal(
-                SignalType.BlockedHost,
+                SignalType.SuspiciousPageDetected,
                 context.now,
                 browserSignalSource,
                 browserConfidence,
@@ -317,14 +317,14 @@ public sealed partial class ProtectionCoordinator
         ReportInSessionCloudEvents(context.evidence, correlationResult.Features);
 
         var allowedSessionKeys = context.gateByIndex.Values
-            .Where(g => g.Decision == ConnectionGateDecision.Allowed)
+            .Where(g => g.Decision == ConnectionGateDecision.Approved)
             .Select(g => g.SessionKey)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         List<string> sessionKeys;
         // At high risk every session key is acted on, narrowed to untrusted ones when any exist; a
         // fallback incident key keeps the list from being empty.
-        if (riskAssessment.Level >= RiskLevel.HighRisk)
+        if (riskAssessment.Level >= RiskLevel.High)
         {
             sessionKeys = CollectAssessmentSessionKeys(context.evidence, context.toolId, context.gateByIndex);
             if (sessionKeys.Count == 0)

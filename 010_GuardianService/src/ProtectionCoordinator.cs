@@ -218,7 +218,7 @@ public sealed partial class ProtectionCoordinator
             // because message is null and the display has not changed.
             var clearsLeaseMessage = updateLeaseMessage &&
                                      _leaseMessage is null &&
-                                     phase == LicenseLeasePhase.Active &&
+                                     phase == LicenseLeasePhase.Valid &&
                                      _state.Display == ProtectionDisplayState.Protected &&
                                      !string.Equals(_state.StatusMessage, "No dangerous activity detected", StringComparison.Ordinal);
             if (display != _state.Display ||
@@ -227,7 +227,7 @@ public sealed partial class ProtectionCoordinator
             {
                 // In a non-active phase with no message, the current status text is kept. In the
                 // Active phase it falls back to the default text.
-                var resolvedMessage = message ?? (phase != LicenseLeasePhase.Active
+                var resolvedMessage = message ?? (phase != LicenseLeasePhase.Valid
                     ? _state.StatusMessage ?? "No dangerous activity detected"
                     : "No dangerous activity detected");
                 updated = new ProtectionState(display, _state.CurrentRisk, _utcNow(), _state.ActiveIncidentId, resolvedMessage);
@@ -251,8 +251,8 @@ public sealed partial class ProtectionCoordinator
         lock (_gate)
         {
             _leaseMessage = pausedMessage;
-            _licensePhase = LicenseLeasePhase.Paused;
-            _state = new ProtectionState(ProtectionDisplayState.Paused, _state.CurrentRisk, _utcNow(), _state.ActiveIncidentId, pausedMessage);
+            _licensePhase = LicenseLeasePhase.Expired;
+            _state = new ProtectionState(ProtectionDisplayState.LicenseGrace, _state.CurrentRisk, _utcNow(), _state.ActiveIncidentId, pausedMessage);
         }
         // The save is started without awaiting it, so the caller is not blocked on the store. It
         // reads _state outside the lock, so a later state change may be written instead.
@@ -379,7 +379,6 @@ public sealed partial class ProtectionCoordinator
         {
             var incident = await _store.GetIncidentAsync(incidentId, cancellationToken);
             if (incident is not null &&
-                incident.Status != IncidentStatus.Closed &&
                 incident.Status != IncidentStatus.Resolved)
             {
                 // Restores the per-session incident under the same key scheme used at runtime:
@@ -457,7 +456,7 @@ public sealed partial class ProtectionCoordinator
         }
 
         var succeeded = incident is not null &&
-                        (incident.Status is IncidentStatus.Resolved or IncidentStatus.Closed ||
+                        (incident.Status is IncidentStatus.Resolved ||
                          incident.LastInterventionOutcome == InterventionOutcome.Succeeded);
         var staleOpenNotAttempted = incident is not null &&
                                     incident.Status == IncidentStatus.Open &&
@@ -467,9 +466,9 @@ public sealed partial class ProtectionCoordinator
         {
             return;
         }
-        if (state.Display != ProtectionDisplayState.Warning &&
-            state.Display != ProtectionDisplayState.Danger &&
-            state.Display != ProtectionDisplayState.Watching &&
+        if (state.Display != ProtectionDisplayState.AttentionNeeded &&
+            state.Display != ProtectionDisplayState.InterventionFailed &&
+            state.Display != ProtectionDisplayState.InterventionInProgress &&
             state.CurrentRisk < RiskLevel.High)
         {
             return;
@@ -479,7 +478,7 @@ public sealed partial class ProtectionCoordinator
         // succeeded are left as they are.
         if (staleOpenNotAttempted && incident is not null)
         {
-            await _store.SaveIncidentAsync(incident with { Status = IncidentStatus.Closed }, cancellationToken);
+            await _store.SaveIncidentAsync(incident with { Status = IncidentStatus.Resolved }, cancellationToken);
         }
 
         LicenseLeasePhase phase;
@@ -537,7 +536,7 @@ public sealed partial class ProtectionCoordinator
             _lastInterventionOutcome = incident?.LastInterventionOutcome;
             // An incident that is resolved, closed or successfully handled must not keep its
             // emergency warning on screen.
-            if (incident?.Status is IncidentStatus.Resolved or IncidentStatus.Closed ||
+            if (incident?.Status is IncidentStatus.Resolved ||
                 incident?.LastInterventionOutcome == InterventionOutcome.Succeeded)
             {
                 _stickyAlert = null;
@@ -658,12 +657,12 @@ public sealed partial class ProtectionCoordinator
             properties["domainHost"] = signal.DomainHost;
         }
 
-        // This range check depends on the enum order: every value from Banking to Crypto counts as
+        // This range check depends on the enum order: every value from Banking to Financial counts as
         // financial.
-        var isFinancial = signal.Category is >= BrowserCategory.Banking and <= BrowserCategory.Crypto;
+        var isFinancial = signal.Category is >= BrowserCategory.Banking and <= BrowserCategory.Financial;
         var eventType = isFinancial
             ? "FinancialCategoryObserved"
-            : signal.Category == BrowserCategory.Scareware ? "ScarewareDetected" : "BrowserCategoryObserved";
+            : signal.Category == BrowserCategory.ScarewareSuspect ? "ScarewareDetected" : "BrowserCategoryObserved";
 
         // The persist check and mark run before the await. A repeat of the same hit is then not
         // written again while this write is in progress.

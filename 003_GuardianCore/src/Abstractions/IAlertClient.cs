@@ -10,5 +10,5 @@ public interface IAlertClient
     /// alertOutcome is optional and follows the token, so callers pass it by name or after the
     /// token.
     /// </summary>
-    Task NotifyGuardianAsync(Incident incident, CancellationToken cancellationToken, string? alertOutcome = null);
+    Task NotifyGuardianAsync(Models.Incident incident, CancellationToken cancellationToken, string? alertOutcome = null);
 }

@@ -13,14 +13,14 @@ public static class IpcAuthPolicy
     private static readonly HashSet<IpcMessageType> PublicMessages =
     [
         IpcMessageType.ClientAuthenticate,
-        IpcMessageType.StatusSnapshot,
+        IpcMessageType.Status,
         IpcMessageType.Ack,
     ];
 
     private static readonly Dictionary<IpcClientRole, HashSet<IpcMessageType>> RoleMessages = BuildRoleMessages();
 
     /// <summary>
-    /// StatusSnapshot and ClientAuthenticate are listed here too, but IsAuthorized already allows
+    /// Status and ClientAuthenticate are listed here too, but IsAuthorized already allows
     /// them through the public check.
     /// </summary>
     private static Dictionary<IpcClientRole, HashSet<IpcMessageType>> BuildRoleMessages() =>
@@ -30,18 +30,18 @@ public static class IpcAuthPolicy
             {
                 IpcMessageType.AgentHello,
                 IpcMessageType.AgentHeartbeat,
-                IpcMessageType.PendingAlertsRequest,
+                IpcMessageType.PollPendingAlert,
                 IpcMessageType.RequestDashboard,
                 IpcMessageType.RequestGuardianCall,
                 IpcMessageType.RefuseConnection,
-                IpcMessageType.StatusSnapshot,
-                IpcMessageType.IncidentStorySnapshot,
+                IpcMessageType.Status,
+                IpcMessageType.RequestIncidentStory,
                 IpcMessageType.BrowserSignalReport,
             },
             [IpcClientRole.Desktop] = new()
             {
                 IpcMessageType.AgentHello,
-                IpcMessageType.StatusSnapshot,
+                IpcMessageType.Status,
                 IpcMessageType.UpdateSettings,
                 IpcMessageType.SetGuardian,
                 IpcMessageType.GetGuardian,
@@ -49,20 +49,20 @@ public static class IpcAuthPolicy
                 IpcMessageType.RequestGuardianCall,
                 IpcMessageType.FamilyDevicesSnapshot,
                 IpcMessageType.LicenseStatus,
-                IpcMessageType.IncidentStorySnapshot,
-                IpcMessageType.ProtectionHistoryList,
-                IpcMessageType.TrustedHelpersList,
-                IpcMessageType.ConnectionApprovalSnapshot,
-                IpcMessageType.PreviewDeviceLink,
-                IpcMessageType.LinkDevice,
-                IpcMessageType.DeviceLinkStatus,
+                IpcMessageType.RequestIncidentStory,
+                IpcMessageType.RequestProtectionHistory,
+                IpcMessageType.ListTrustedHelpers,
+                IpcMessageType.GetConnectionApprovalSnapshot,
+                IpcMessageType.PreviewDeviceTransfer,
+                IpcMessageType.ExecuteDeviceTransfer,
+                IpcMessageType.GetDeviceLinkStatus,
                 IpcMessageType.SetProtectionEnabled,
             },
             [IpcClientRole.NativeHost] = new()
             {
                 IpcMessageType.ClientAuthenticate,
                 IpcMessageType.BrowserSignalReport,
-                IpcMessageType.StatusSnapshot,
+                IpcMessageType.Status,
             },
         };
 
@@ -81,8 +81,8 @@ public static class IpcAuthPolicy
             or IpcMessageType.ApproveConnection
             or IpcMessageType.SetApprovalMode
             or IpcMessageType.SetUserApprovalPin
-            or IpcMessageType.PreviewDeviceLink
-            or IpcMessageType.LinkDevice
+            or IpcMessageType.PreviewDeviceTransfer
+            or IpcMessageType.ExecuteDeviceTransfer
             or IpcMessageType.RefuseConnection
             or IpcMessageType.SetProtectionEnabled;
 

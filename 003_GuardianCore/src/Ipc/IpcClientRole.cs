@@ -13,5 +13,6 @@ public enum IpcClientRole
     /// <summary>Browser native-messaging host; same user, separate from UI.</summary>
     NativeHost = 4,
     Desktop = 2,
-    DevTools = 3
+    DevTools = 3,
+    WebOperatorCloud = 5
 }

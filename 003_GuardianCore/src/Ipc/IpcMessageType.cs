@@ -5,7 +5,7 @@ namespace Guardian.Core.Ipc
     /// </summary>
     public enum IpcMessageType
     {
-        StatusSnapshot = 0,
+        Status = 0,
         RiskAlert = 1,
         IncidentUpdate = 2,
         ProtectionStateChanged = 3,
@@ -18,7 +18,7 @@ namespace Guardian.Core.Ipc
         GetGuardian = 10,
         AgentHello = 11,
         AgentHeartbeat = 12,
-        PendingAlertsRequest = 13,
+        PollPendingAlert = 13,
         Ack = 14,
         DebugInjectSignals = 15,
         /// <summary>
@@ -29,19 +29,27 @@ namespace Guardian.Core.Ipc
         BrowserSignalReport = 18,
         FamilyDevicesSnapshot = 19,
         LicenseStatus = 20,
-        IncidentStorySnapshot = 21,
-        ProtectionHistoryList = 22,
-        TrustedHelpersList = 23,
+        RequestIncidentStory = 21,
+        RequestProtectionHistory = 22,
+        ListTrustedHelpers = 23,
         LabIngestRemotePayloadChain = 24,
         ApproveConnection = 25,
-        ConnectionApprovalSnapshot = 26,
+        GetConnectionApprovalSnapshot = 26,
         SetApprovalMode = 27,
         SetUserApprovalPin = 28,
-        PreviewDeviceLink = 29,
-        LinkDevice = 30,
-        DeviceLinkStatus = 31,
+        PreviewDeviceTransfer = 29,
+        ExecuteDeviceTransfer = 30,
+        GetDeviceLinkStatus = 31,
         RefuseConnection = 32,
         SetProtectionEnabled = 33,
-        DismissTermsNotice = 34
+        DismissTermsNotice = 34,
+        Error = 35,
+        ApprovalRespond = 36,
+        ApplyPendingDecision = 37,
+        RequestElevatedAction = 38,
+        ApproveElevatedAction = 39,
+        DenyConnection = 40,
+        TestEscalation = 41,
+        InvalidEnvelope = 42
     }
 }

@@ -13,5 +13,14 @@ public enum IdentityLevel
     /// </summary>
     Unknown = 0,
     Candidate = 1,
-    Verified = 2
+    Verified = 2,
+    NoMatch = Unknown,
+    Inventory = Unknown,
+    Unverified = Candidate,
+    Approximate = Candidate,
+    HeuristicComposite = Candidate,
+    FreshObservation = Candidate,
+    VerifiedStrong = Verified,
+    SignedHashAndPath = Verified,
+    VerifiedTool = Verified
 }

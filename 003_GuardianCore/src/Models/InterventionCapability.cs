@@ -13,5 +13,11 @@ public enum InterventionCapability
     SessionDisconnect = 2,
 
     /// <summary>Holding network access for the session.</summary>
-    NetworkHold = 3
+    NetworkHold = 3,
+
+    /// <summary>A tool controller can end the session's processes.</summary>
+    Soft = ProcessTerminate,
+
+    /// <summary>The session itself can be cut: a WTS disconnect, or the controller's process tree.</summary>
+    Hard = SessionDisconnect
 }

@@ -12,5 +12,11 @@ public enum RemoteSessionState
     SessionConfirmed = 4,
     Active = SessionConfirmed,
     Allowed = Installed,
-    Stopping = 5
+    Stopping = 5,
+    None = NotPresent,
+    ToolRunning = RunningIdle,
+    Connected = SessionSuspected,
+    RemoteSessionActive = SessionSuspected,
+    ActiveUnverified = SessionConfirmed,
+    RemoteControlActive = SessionConfirmed
 }

@@ -8,5 +8,6 @@ public enum StoryOutcome
     DetectOnly,
     Interrupted,
     Partial,
-    Failed
+    Failed,
+    Unknown
 }

@@ -79,7 +79,7 @@ public sealed class GenericProcessController : IRemoteSessionController
             var matches = FindInstanceMatches(instances);
             return Task.FromResult(new RemoteSessionEvidence(
                 ToolId,
-                matches.Count == 0 ? RemoteSessionState.NotDetected : RemoteSessionState.ActiveSession,
+                matches.Count == 0 ? RemoteSessionState.NotPresent : RemoteSessionState.SessionSuspected,
                 matches.Count == 0 ? 0.1 : 0.7,
                 DateTimeOffset.UtcNow,
                 "Generic instance-target controller",
@@ -90,7 +90,7 @@ public sealed class GenericProcessController : IRemoteSessionController
         var nameMatches = FindMatchingNames(targets);
         return Task.FromResult(new RemoteSessionEvidence(
             ToolId,
-            nameMatches.Count == 0 ? RemoteSessionState.NotDetected : RemoteSessionState.ActiveSession,
+            nameMatches.Count == 0 ? RemoteSessionState.NotPresent : RemoteSessionState.SessionSuspected,
             nameMatches.Count == 0 ? 0.1 : 0.7,
             DateTimeOffset.UtcNow,
             "Generic conservative controller",
@@ -115,7 +115,7 @@ public sealed class GenericProcessController : IRemoteSessionController
 
         var matches = FindMatchingNames(targets);
         if (matches.Count == 0)
-            return InterventionOutcome.AlreadyApplied;
+            return InterventionOutcome.NotAttempted;
 
         var killed = 0;
         var failures = 0;

@@ -51,7 +51,7 @@ public abstract class RemoteSessionControllerBase : IRemoteSessionController
         var sessions = FindSessionProcesses();
         // 0.2 when nothing matches and 0.85 when any session process matches; there are no values
         // in between.
-        var state = sessions.Count == 0 ? RemoteSessionState.NoSession : RemoteSessionState.Connected;
+        var state = sessions.Count == 0 ? RemoteSessionState.NotPresent : RemoteSessionState.Connected;
         var evidence = new RemoteSessionEvidence(
             ToolId,
             state,
@@ -87,7 +87,7 @@ public abstract class RemoteSessionControllerBase : IRemoteSessionController
             // earlier interrupt. The lock then uses currently observed processes instead.
             lock (_snapshotGate) _interruptSnapshot = Array.Empty<SessionProcessInfo>();
             _logger.LogInformation("Interrupt {ToolId} incident={Incident}: no session processes present — not claiming stopped", ToolId, incidentId);
-            return InterventionOutcome.AlreadyStopped;
+            return InterventionOutcome.NotAttempted;
         }
 
         // Never kill the guardian service shell processes.

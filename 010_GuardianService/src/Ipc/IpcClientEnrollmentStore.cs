@@ -182,7 +182,7 @@ public sealed class IpcClientEnrollmentStore
 
             // IpcClientRole.None as the hint skips the role check; any other hint must match the
             // enrolled role exactly.
-            if (roleHint != IpcClientRole.None && record.Role != roleHint)
+            if (roleHint != IpcClientRole.Unknown && record.Role != roleHint)
             {
                 error = "role_mismatch";
                 return false;
@@ -217,7 +217,7 @@ public sealed class IpcClientEnrollmentStore
         lock (_gate)
         {
             var record = _doc.EnrolledClients.FirstOrDefault(c => string.Equals(c.ClientId, clientId, StringComparison.OrdinalIgnoreCase));
-            return record?.Role ?? IpcClientRole.None;
+            return record?.Role ?? IpcClientRole.Unknown;
         }
     }
 

@@ -464,7 +464,7 @@ public sealed class NamedPipeServerHostedService : BackgroundService
 
             case IpcMessageType.BrowserSignalReport:
                 if (!auth.IsAuthenticated
-                    || auth.Role is not (IpcClientRole.Agent or IpcClientRole.BrowserNativeHost))
+                    || auth.Role is not (IpcClientRole.Agent or IpcClientRole.NativeHost))
                 {
                     return IpcEnvelope.Create(
                         IpcMessageType.Error,
@@ -1013,7 +1013,7 @@ public sealed class NamedPipeServerHostedService : BackgroundService
         var lease = _coordinator.CurrentLicenseLease
             ?? (_license is null ? null : await _license.GetCachedLeaseAsync(cancellationToken));
         var phase = _coordinator.CurrentLicensePhase;
-        if (lease is not null && phase == LicenseLeasePhase.Unknown)
+        if (lease is not null && phase == LicenseLeasePhase.Missing)
         {
             phase = LicenseLeaseEvaluator.Evaluate(lease, DateTimeOffset.UtcNow);
         }
@@ -1066,7 +1066,7 @@ public sealed class NamedPipeServerHostedService : BackgroundService
         // The phase is always recomputed from the lease at the current time. With no lease it is
         // Unknown.
         var phase = lease is null
-            ? LicenseLeasePhase.Unknown
+            ? LicenseLeasePhase.Missing
             : LicenseLeaseEvaluator.Evaluate(lease, DateTimeOffset.UtcNow);
 
         return new LicenseStatusPayload(

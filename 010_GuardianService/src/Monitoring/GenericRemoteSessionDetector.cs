@@ -54,13 +54,13 @@ public sealed class GenericRemoteSessionDetector
                 detectionRule: "WTS_REMOTE_ACTIVE",
                 windowsSessionId: session.SessionId);
 
-            // A WTS session is observe-only and has no process target, so nothing here can be
-            // terminated.
+            // A WTS session has no process target, so nothing here can be terminated; it can only
+            // be cut by a session disconnect.
             results.Add(new RemoteSessionObservation(
                 IdentityKey: key,
                 Evidence: evidence,
                 DetectionRule: "WTS_REMOTE_ACTIVE",
-                Capability: InterventionCapability.ObserveOnly,
+                Capability: InterventionCapability.SessionDisconnect,
                 InterventionTargets: Array.Empty<InterventionTarget>()));
         }
 
@@ -175,7 +175,7 @@ public sealed class GenericRemoteSessionDetector
                 ProcessName: process.ProcessName);
 
             // Unlike RDP rows, these carry a concrete process target that may be terminated.
-            var capability = InterventionCapability.TerminateProcessTreeBestEffort;
+            var capability = InterventionCapability.Hard;
 
             // Child activity scores 0.82 and a plain networked controller 0.78, both below the
             // 0.90 given to RDP sessions.

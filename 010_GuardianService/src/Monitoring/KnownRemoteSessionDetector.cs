@@ -136,8 +136,8 @@ public sealed class KnownRemoteSessionDetector(
                 // Advisory alert needs at least one process to hold. Otherwise the observation
                 // carries evidence only.
                 var capability = holdTargets.Count > 0
-                    ? InterventionCapability.AdvisoryAlert
-                    : InterventionCapability.EvidenceOnly;
+                    ? InterventionCapability.ProcessTerminate
+                    : InterventionCapability.None;
                 // A split link reads its own evidence row, whose host rule
                 // describes its own host. The group-built row describes the
                 // whole tool's sessions, which is exactly what split removed.
@@ -159,13 +159,13 @@ public sealed class KnownRemoteSessionDetector(
                 if (RemoteToolMatcher.IsAlwaysOnTrayTool(clusterBest.Tool.ToolId)
                     && string.IsNullOrWhiteSpace(peerAddress)
                     && string.IsNullOrWhiteSpace(partnerId)
-                    && itemEvidence.State >= RemoteSessionState.Incoming)
+                    && itemEvidence.State >= RemoteSessionState.SessionSuspected)
                 {
                     // The downgrade only ever lowers state, from Incoming or above to Running. A
                     // tray tool that already sits below Incoming keeps its state and summary.
                     itemEvidence = itemEvidence with
                     {
-                        State = RemoteSessionState.Running,
+                        State = RemoteSessionState.RunningIdle,
                         EvidenceSummary = clusterBest.Tool.DisplayName + ": installed and running, with no incoming session"
                     };
                 }

@@ -193,7 +193,7 @@ public sealed class ProcessMonitorHostedService : BackgroundService, IProcessMon
                 ?? previousObservations.FirstOrDefault(p =>
                     string.Equals(p.Evidence.ToolId, item.ToolId, StringComparison.OrdinalIgnoreCase) &&
                     string.IsNullOrWhiteSpace(p.ObservationKey))?.Evidence.State
-                ?? RemoteSessionState.NotConnected;
+                ?? RemoteSessionState.NotPresent;
             // A process counts as newly introduced when a known match of at least Approximate
             // identity shares its key and either its file or the process itself is recent;
             // otherwise only a recent file creation time qualifies.

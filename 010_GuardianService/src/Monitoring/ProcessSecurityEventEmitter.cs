@@ -631,11 +631,11 @@ public sealed class ProcessSecurityEventEmitter
         string? eventType = null;
         // Only two forward steps emit an event: any lower state to Suspected, and Suspected to
         // Confirmed. A jump straight to Confirmed, or any regression, returns null.
-        if (previousState < RemoteSessionState.Suspected && evidence.State == RemoteSessionState.Suspected)
+        if (previousState < RemoteSessionState.SessionSuspected && evidence.State == RemoteSessionState.SessionSuspected)
         {
             eventType = SecurityEventType.RemoteSessionSuspected;
         }
-        else if (previousState == RemoteSessionState.Suspected && evidence.State == RemoteSessionState.Confirmed)
+        else if (previousState == RemoteSessionState.SessionSuspected && evidence.State == RemoteSessionState.SessionConfirmed)
         {
             eventType = SecurityEventType.RemoteSessionConfirmed;
         }

@@ -35,7 +35,7 @@ public sealed class RemoteSessionStateEvaluator
 
             if (hasSessionProcess)
             {
-                sessionState = RemoteSessionState.ActiveSessionLikely;
+                sessionState = RemoteSessionState.SessionSuspected;
                 // Confidence is scaled into a fixed band and capped; for example a best confidence
                 // of 0.9 gives 0.55 + 0.27 = 0.82, and 1.0 is capped at 0.85.
                 sessionConfidence = Math.Min(0.85, 0.55 + (bestConfidence * 0.3));
@@ -45,7 +45,7 @@ public sealed class RemoteSessionStateEvaluator
             else if (onlyServiceProcesses || observedProcesses.Count > 0)
             {
                 // Services/background components running - NOT active session proof
-                sessionState = RemoteSessionState.RecentActivityDetected;
+                sessionState = RemoteSessionState.RunningIdle;
                 // The background band is lower than the session band; for example a best
                 // confidence of 0.8 gives 0.4 + 0.2 = 0.6, with a cap of 0.7.
                 sessionConfidence = Math.Min(0.7, 0.4 + (bestConfidence * 0.25));
@@ -53,7 +53,7 @@ public sealed class RemoteSessionStateEvaluator
             }
             else
             {
-                sessionState = RemoteSessionState.InstalledOnly;
+                sessionState = RemoteSessionState.Installed;
                 sessionConfidence = 0.4;
                 reason = $"{tool.DisplayName}: installed indicators only";
             }

@@ -811,7 +811,7 @@ public sealed class QuasarexAccountService : IQuasarexApprovalBroker, IHostedSer
 			var phase = _licensePhase;
 			// Both pattern tests apply, so the pause is lifted only in Grace or ReadOnly with
 			// seats available, and only while protection is enabled locally.
-			var paidWithSeats = phase is LicenseLeasePhase.Grace or LicenseLeasePhase.ReadOnly
+			var paidWithSeats = phase is LicenseLeasePhase.InGrace or LicenseLeasePhase.Expired
 				&& check.Body.PcsAllowed is null or > 0;
 			if (paidWithSeats && _protection.Enabled)
 				_serverProtectionPaused = false;

@@ -127,9 +127,9 @@ public sealed class QuasarexAlertClient : IAlertClient
 
         return last switch
         {
-            InterventionOutcome.Stopped => "stopped",
-            InterventionOutcome.Held => "held",
-            InterventionOutcome.NotStopped => "not_stopped",
+            InterventionOutcome.Succeeded => "stopped",
+            InterventionOutcome.PartiallySucceeded => "held",
+            InterventionOutcome.Failed => "not_stopped",
             _ => "none"
         };
     }

@@ -218,7 +218,7 @@ public static class QuasarexLifecycleNotify
             // caller-supplied api is never disposed here.
             using var owned = api is null
                 ? new QuasarexDeviceApi(
-                    productVersionStamp: ProductVersionStamp.FromAssembly(typeof(QuasarexLifecycleNotify).Assembly))
+                    productVersion: ProductVersionStamp.FromAssembly(typeof(QuasarexLifecycleNotify).Assembly))
                 : null;
             var client = api ?? owned!;
             var evt = new QuasarexEvent(kind, null, null, null, null, DateTimeOffset.UtcNow, null);
