@@ -227,8 +227,8 @@ public sealed class UpdateOrchestrator
             // Roll back when processes may be down or a backup exists. Earlier errors, such as
             // download failures or cancellation, only mark the attempt failed and do not record
             // the version as failed.
-            if (_machine.Phase is UpdatePhase.StoppingProtected or UpdatePhase.Installing
-                or UpdatePhase.StartingProtected or UpdatePhase.RollingBack
+            if (_machine.Phase is UpdatePhase.StoppingProtectedProcesses or UpdatePhase.Installing
+                or UpdatePhase.StartingProtectedProcesses or UpdatePhase.RollingBack
                 || !string.IsNullOrWhiteSpace(_machine.Snapshot().BackupPath))
             {
                 discardBackup = await RollbackAsync(ex.Message, restoreFiles: !restorePlatform, cancellationToken)

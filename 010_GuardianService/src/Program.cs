@@ -137,7 +137,7 @@ try
     builder.Services.AddSingleton(intelligenceBundle);
     builder.Services.AddSingleton(RiskEngine.FromBundle(intelligenceBundle));
     builder.Services.AddSingleton(sp => new CorrelationChainBuilder(
-        signalCorrelationWindow: sp.GetRequiredService<IntelligenceBundle>().Risk.SignalCorrelationWindow));
+        correlationWindow: sp.GetRequiredService<IntelligenceBundle>().Risk.SignalCorrelationWindow));
     builder.Services.AddSingleton<SqliteStore>();
     // Forwarding registrations like this one, and at 136, 185–189, 220, 221 and 237–239, resolve
     // to the concrete singleton. Every interface and the hosted service therefore share one
@@ -227,22 +227,22 @@ try
         sp.GetRequiredService<SqliteStore>(),
         sp.GetRequiredService<RiskEngine>(),
         sp.GetRequiredService<CorrelationChainBuilder>(),
-        remoteSessionController: sp.GetRequiredService<IRemoteSessionControllerSelector>(),
-        restartLockStore: sp.GetRequiredService<RestartLockStore>(),
+        controllers: sp.GetRequiredService<IRemoteSessionControllerSelector>(),
+        restartLocks: sp.GetRequiredService<RestartLockStore>(),
         alertClient: sp.GetRequiredService<IAlertClient>(),
-        approvalBook: sp.GetRequiredService<ConnectionApprovalStore>().Book,
-        saveApprovalState: sp.GetRequiredService<ConnectionApprovalStore>().Save,
-        approvalBroker: sp.GetRequiredService<QuasarexAccountService>(),
+        approvals: sp.GetRequiredService<ConnectionApprovalStore>().Book,
+        persistApprovals: sp.GetRequiredService<ConnectionApprovalStore>().Save,
+        quasarex: sp.GetRequiredService<QuasarexAccountService>(),
         intelligence: sp.GetRequiredService<IntelligenceBundle>()));
     builder.Services.AddSingleton(sp => new QuasarexAccountService(
         sp.GetRequiredService<ILogger<QuasarexAccountService>>(),
         sp.GetRequiredService<ConnectionApprovalStore>(),
         sp.GetRequiredService<QuasarexDeviceApi>(),
-        updateCoordinator: sp.GetRequiredService<Guardian.Service.Quasarex.QuasarexUpdateCoordinator>(),
-        protectionEnabledStore: sp.GetRequiredService<ProtectionEnabledStore>(),
+        updates: sp.GetRequiredService<Guardian.Service.Quasarex.QuasarexUpdateCoordinator>(),
+        protection: sp.GetRequiredService<ProtectionEnabledStore>(),
         outbox: sp.GetRequiredService<QuasarexEventOutbox>(),
-        licenseClient: sp.GetRequiredService<ILicenseClient>(),
-        protectionCoordinatorFactory: () => sp.GetRequiredService<ProtectionCoordinator>(),
+        license: sp.GetRequiredService<ILicenseClient>(),
+        coordinator: () => sp.GetRequiredService<ProtectionCoordinator>(),
         installId: installId)); // stable install identity
     // Hosted services start one after another in registration order and stop in reverse. This one
     // starts before bootstrap and the monitors.

@@ -166,7 +166,7 @@ public sealed partial class ProtectionCoordinator
             if (normalized == null)
                 return Task.FromResult(false);
 
-            _approvals.DropWithoutStrike(normalized);
+            _approvals.DropWithoutStrike(normalized, null, "", null, null);
             _persistApprovals?.Invoke();
             return Task.FromResult(true);
         }
@@ -544,13 +544,13 @@ public sealed partial class ProtectionCoordinator
     {
         var decisionId = Guid.NewGuid();
         var decision = new IncidentDecisionRecord(
-            decisionId: decisionId,
-            incidentId: incidentId,
-            decidedAt: decidedAt,
-            level: assessment.Level.ToString(),
-            reasonCode: assessment.ReasonCode,
-            interventionOutcome: interventionOutcome.ToString(),
-            correlationVersion: correlationVersion);
+            DecisionId: decisionId,
+            IncidentId: incidentId,
+            DecidedAt: decidedAt,
+            RiskLevel: assessment.Level.ToString(),
+            ReasonCode: assessment.ReasonCode,
+            Outcome: interventionOutcome.ToString(),
+            CorrelationVersion: correlationVersion);
 
         // The decision is saved before its evidence. An empty related list still leaves the
         // decision stored.

@@ -137,12 +137,12 @@ public sealed partial class ProtectionCoordinator
         // decision or event record backs this story.
         return new IncidentStorySnapshot(
             incident.IncidentId,
-            IncidentId: incident.IncidentId,
+            DecisionId: incident.IncidentId,
             incident.CreatedAt,
             incident.RiskLevel.ToString(),
             incident.ReasonCode,
             outcome.Value,
-            Source: "incident",
+            CorrelationVersion: "incident",
             Beats: [new StoryBeat(visibleAction, incident.CreatedAt, Guid.Empty)],
             Evidence: []);
     }
@@ -158,7 +158,7 @@ public sealed partial class ProtectionCoordinator
     /// </summary>
     private static List<string> SessionProcessNames(RemoteSessionObservation? matched)
         => (matched?.Evidence.ProcessNames ?? [])
-            .Where(name => !SessionProcessRole.IsHelper(name)).ToList();
+            .Where(name => !SessionProcessRole.IsHelper(name, null)).ToList();
 
     private async Task<(InterventionOutcome Outcome, string? ControllerFailure)> ExecuteInterventionAsync(
         Guid incidentId,
@@ -228,7 +228,7 @@ public sealed partial class ProtectionCoordinator
                 // identity and no other running session of the same tool exists. Otherwise a stale
                 // or foreign process could be swept in.
                 var canBindInstance = bindTargets.Any(GenericProcessController.HasStableIdentity) && !ambiguous;
-                generic.BindInstanceTargets(bindTargets, allowIdentityMismatchClear: canBindInstance);
+                generic.BindInstanceTargets(bindTargets, allowNameRestartLock: canBindInstance);
             }
             else
             {

@@ -102,7 +102,7 @@ public sealed partial class ProtectionCoordinator
             if (!_incidentsBySession.TryGetValue(sessionKey, out var incident))
                 return false;
             // Only statuses where a prior attempt left the session unfinished hold it in backoff.
-            // Any other status, including Eliminated, lets the caller proceed at once.
+            // Any other status lets the caller proceed at once.
             if (incident.Status != IncidentStatus.InterventionFailed
                 && incident.Status != IncidentStatus.InterventionSucceeded
                 && incident.Status != IncidentStatus.InterventionPartial
@@ -151,6 +151,8 @@ public sealed partial class ProtectionCoordinator
             summary,
             gate.ToolId,
             RemoteSessionState.Connected,
+            BrowserCategory: null,
+            TrustedHelperConfirmed: false,
             LastInterventionOutcome: InterventionOutcome.Failed);
 
         await _store.SaveIncidentAsync(incident, cancellationToken);
@@ -158,8 +160,8 @@ public sealed partial class ProtectionCoordinator
         var unstopped = new RiskAlertPayload(
             incident.IncidentId,
             RiskLevel.Critical.ToString(),
-            incident.Trigger,
-            incident.Summary,
+            incident.ReasonCode,
+            incident.HumanSummary,
             gate.ToolId,
             ResolveApproverDisplayName(),
             ResolveApproverPhone(),
@@ -176,7 +178,7 @@ public sealed partial class ProtectionCoordinator
             return;
         try
         {
-            await _alertClient.NotifyGuardianAsync(incident, cancellationToken, kind: "not_stopped")
+            await _alertClient.NotifyGuardianAsync(incident, cancellationToken, alertOutcome: "not_stopped")
                 .ConfigureAwait(false);
         }
         catch (Exception ex)

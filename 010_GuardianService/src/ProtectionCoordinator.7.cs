@@ -20,11 +20,11 @@ public sealed partial class ProtectionCoordinator
         RemoteSessionState sessionState,
         BrowserCategory? browser,
         bool trusted,
+        IReadOnlyList<Guid> relatedEventIds,
+        string correlationVersion,
         CancellationToken cancellationToken,
-        bool skipInterrupt = false,
         string sessionKey = null,
-        IReadOnlyList<Guid> relatedEventIds = null,
-        string correlationVersion = null,
+        bool skipInterrupt = false,
         int? windowsSessionId = null)
     {
         string resolvedKey = string.IsNullOrWhiteSpace(sessionKey) ? IncidentSessionKey(null, toolId) : sessionKey.Trim();

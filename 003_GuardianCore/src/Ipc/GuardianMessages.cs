@@ -22,7 +22,7 @@ public sealed record DeviceLinkPreviewPayload(
     bool Ok,
     string? Error,
     string? Message,
-    string? AccountName,
-    string? AccountEmail,
+    string? AccountName = null,
+    string? AccountEmail = null,
     string? TermsVersion = null,
     string? TermsUrl = null);

@@ -35,7 +35,7 @@ public sealed partial class StoryPage : Page
     private async Task LoadAsync(StoryNavigationArgs? args)
     {
         IncidentStorySnapshot? snapshot = args?.PrefetchedSnapshot;
-        StoryPresentationMode presentation = args?.PresentationMode ?? StoryPresentationMode.Live;
+        StoryPresentationMode presentation = args?.PresentationMode ?? StoryPresentationMode.RealIncident;
         _productDemo = StoryPresentation.IsProductDemoSimulation(presentation);
         // Chrome is applied before loading, so the demo banner and back label are right even when
         // the story fails.

@@ -163,7 +163,7 @@ public sealed class AppSession
     /// </summary>
     public CustomerProtectionStatus ResolveCustomerStatus()
         => StatusIpcOk == false
-            ? CustomerProtectionStatus.ProtectionNeedsSetup
+            ? CustomerProtectionStatus.NotSure
             : CustomerStatusMapper.FromSnapshot(LastStatus);
 
     public async Task RefreshFromServiceAsync(GuardianIpcClient ipc)
@@ -217,7 +217,7 @@ public sealed class AppSession
             // A null payload is treated like an offline service, and both lists are emptied.
             if (payload is null)
             {
-                ClearProtectionHistory(ProtectionHistoryAvailability.ServiceOffline);
+                ClearProtectionHistory(ProtectionHistoryAvailability.Unavailable);
                 return;
             }
 
@@ -236,7 +236,7 @@ public sealed class AppSession
         }
         catch
         {
-            ClearProtectionHistory(ProtectionHistoryAvailability.ServiceOffline);
+            ClearProtectionHistory(ProtectionHistoryAvailability.Unavailable);
         }
     }
 
@@ -313,10 +313,10 @@ public sealed class AppSession
         if (!string.IsNullOrWhiteSpace(DetectedRemoteTool)
             && LastStatus?.StatusMessage?.Contains("idle", StringComparison.OrdinalIgnoreCase) == true)
         {
-            DetectedSession = RemoteSessionState.Connected;
+            DetectedSession = RemoteSessionState.Installed;
         }
         else if (string.IsNullOrWhiteSpace(DetectedRemoteTool))
-            DetectedSession = RemoteSessionState.NoSessionDetected;
+            DetectedSession = RemoteSessionState.NotPresent;
 
         var customer = ResolveCustomerStatus();
         // Every tile and orb flag requires a live snapshot, so after a failed fetch they all show
@@ -345,12 +345,12 @@ public sealed class AppSession
 
         // When protection is on, a stopped remote-access status is presented as protected
         // everywhere.
-        if (customer == CustomerProtectionStatus.SuspiciousRemoteAccessStopped && protOn)
-            customer = CustomerProtectionStatus.ActiveEverywhereProtected;
+        if (customer == CustomerProtectionStatus.RemoteAccessStopped && protOn)
+            customer = CustomerProtectionStatus.Protected;
 
         // The service lease message replaces the mapper line unless setup is needed or the message
         // is blank.
-        var supporting = customer == CustomerProtectionStatus.ProtectionNeedsSetup
+        var supporting = customer == CustomerProtectionStatus.NotSure
                          || string.IsNullOrWhiteSpace(LastStatus?.LeaseMessage)
             ? CustomerStatusMapper.SupportingLine(customer, DetectedRemoteTool, DetectedSession)
             : LastStatus!.LeaseMessage;

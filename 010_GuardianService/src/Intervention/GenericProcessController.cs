@@ -83,7 +83,7 @@ public sealed class GenericProcessController : IRemoteSessionController
                 matches.Count == 0 ? 0.1 : 0.7,
                 DateTimeOffset.UtcNow,
                 "Generic instance-target controller",
-                Matches: matches.Select(m => m.ProcessName).ToList()));
+                ProcessNames: matches.Select(m => m.ProcessName).ToList()));
         }
 
         var targets = CurrentNameTargets();
@@ -94,7 +94,7 @@ public sealed class GenericProcessController : IRemoteSessionController
             nameMatches.Count == 0 ? 0.1 : 0.7,
             DateTimeOffset.UtcNow,
             "Generic conservative controller",
-            Matches: nameMatches.Select(m => m.ProcessName).ToList()));
+            ProcessNames: nameMatches.Select(m => m.ProcessName).ToList()));
     }
 
     public async Task<InterventionOutcome> InterruptAsync(Guid incidentId, CancellationToken cancellationToken)

@@ -26,7 +26,7 @@ public sealed class RemoteUtilitiesController : RemoteSessionControllerBase
             processes,
             locks,
             logger,
-            serviceProcessNames: ["rutserv.exe"])
+            protectedServicePatterns: ["rutserv.exe"])
     {
     }
 }

@@ -705,6 +705,6 @@ public sealed class ScreenConnectController : RemoteSessionControllerBase
             logger,
             // ScreenConnect.Service.exe is the installed host service
             // and is left alone.
-            excludedProcessPatterns: ["ScreenConnect.Service.exe"])
+            protectedServicePatterns: ["ScreenConnect.Service.exe"])
     { }
 }

@@ -24,7 +24,7 @@ public sealed class TeamViewerController : RemoteSessionControllerBase
             processes,
             locks,
             logger,
-            serviceProcessNames: ["TeamViewer_Service.exe", "tv_w32.exe", "tv_x64.exe"])
+            protectedServicePatterns: ["TeamViewer_Service.exe", "tv_w32.exe", "tv_x64.exe"])
     {
     }
 }

@@ -180,7 +180,7 @@ public sealed class IpcClientEnrollmentStore
                 return false;
             }
 
-            // IpcClientRole.None as the hint skips the role check; any other hint must match the
+            // IpcClientRole.Unknown as the hint skips the role check; any other hint must match the
             // enrolled role exactly.
             if (roleHint != IpcClientRole.Unknown && record.Role != roleHint)
             {

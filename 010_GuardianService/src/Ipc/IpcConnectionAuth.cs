@@ -3,7 +3,7 @@ using Guardian.Core.Ipc;
 namespace Guardian.Service.Ipc;
 
 /// <summary>
-/// Auth state for one connection: starts unauthenticated with role None until MarkAuthenticated is
+/// Auth state for one connection: starts unauthenticated with role Unknown until MarkAuthenticated is
 /// called.
 /// </summary>
 public sealed class IpcConnectionAuth

@@ -748,7 +748,7 @@ public sealed class NamedPipeServerHostedService : BackgroundService
                         record.Plan,
                         record.UpdateVersion,
                         linked ? "This PC is linked." : "This PC is not linked yet. Enter the code from the account page.",
-                        LastCheckInOk: linked && _quasarex.LastCheckInSucceeded,
+                        CheckedOnline: linked && _quasarex.LastCheckInSucceeded,
                         PcsAllowed: record.PcsAllowed,
                         ProtectionEnabled: _quasarex.ProtectionEnabled,
                         InstallId: _quasarex.InstallId,

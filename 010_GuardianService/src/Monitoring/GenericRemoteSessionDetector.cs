@@ -42,25 +42,25 @@ public sealed class GenericRemoteSessionDetector
             var evidence = new RemoteSessionEvidence(
                 "rdp",
                 RemoteSessionState.Active,
-                confidence: 0.90,
-                observedAt: context.ObservationTime,
-                reason: reason,
-                toolNames: null,
-                executablePath: "unknown",
-                networkPeer: BuildRdpPartnerBinder(session),
-                remoteAddress: session.ClientAddress,
-                userSid: session.UserSid,
-                observationIdentityKey: key,
-                detectionRule: "WTS_REMOTE_ACTIVE",
-                windowsSessionId: session.SessionId);
+                Confidence: 0.90,
+                ObservedAt: context.ObservationTime,
+                EvidenceSummary: reason,
+                ProcessNames: null,
+                ExecutableIdentity: "unknown",
+                PartnerId: BuildRdpPartnerBinder(session),
+                DeviceFingerprint: session.ClientAddress,
+                UserSid: session.UserSid,
+                ObservationKey: key,
+                DetectionRule: "WTS_REMOTE_ACTIVE",
+                WindowsSessionId: session.SessionId);
 
             // A WTS session has no process target, so nothing here can be terminated; it can only
             // be cut by a session disconnect.
             results.Add(new RemoteSessionObservation(
-                IdentityKey: key,
+                ObservationKey: key,
                 Evidence: evidence,
                 DetectionRule: "WTS_REMOTE_ACTIVE",
-                Capability: InterventionCapability.SessionDisconnect,
+                InterventionCapability: InterventionCapability.SessionDisconnect,
                 InterventionTargets: Array.Empty<InterventionTarget>()));
         }
 
@@ -168,10 +168,10 @@ public sealed class GenericRemoteSessionDetector
             var target = new InterventionTarget(
                 ProcessId: process.ProcessId,
                 CreationTime: process.CreationTime,
-                ExecutablePath: process.Path,
+                ImagePath: process.Path,
                 WindowsSessionId: process.WindowsSessionId,
                 FileHashSha256: process.FileHashSha256,
-                Publisher: process.AuthenticodePublisher ?? process.CompanyName,
+                Signer: process.AuthenticodePublisher ?? process.CompanyName,
                 ProcessName: process.ProcessName);
 
             // Unlike RDP rows, these carry a concrete process target that may be terminated.
@@ -182,25 +182,25 @@ public sealed class GenericRemoteSessionDetector
             var evidence = new RemoteSessionEvidence(
                 "unknown-remote-session",
                 RemoteSessionState.Active,
-                confidence: detectionRule == "REMOTE_CHILD_ACTIVITY" ? 0.82 : 0.78,
-                observedAt: context.ObservationTime,
-                reason: reason,
-                toolNames: string.IsNullOrWhiteSpace(process.ProcessName)
+                Confidence: detectionRule == "REMOTE_CHILD_ACTIVITY" ? 0.82 : 0.78,
+                ObservedAt: context.ObservationTime,
+                EvidenceSummary: reason,
+                ProcessNames: string.IsNullOrWhiteSpace(process.ProcessName)
                     ? null
                     : new[] { process.ProcessName },
-                executablePath: process.Path ?? process.ProcessName ?? "unknown",
-                networkPeer: netPeer,
-                remoteAddress: peer?.RemoteAddress,
-                userSid: process.UserSid,
-                observationIdentityKey: identityKey,
-                detectionRule: detectionRule,
-                windowsSessionId: process.WindowsSessionId);
+                ExecutableIdentity: process.Path ?? process.ProcessName ?? "unknown",
+                PartnerId: netPeer,
+                DeviceFingerprint: peer?.RemoteAddress,
+                UserSid: process.UserSid,
+                ObservationKey: identityKey,
+                DetectionRule: detectionRule,
+                WindowsSessionId: process.WindowsSessionId);
 
             results.Add(new RemoteSessionObservation(
-                IdentityKey: identityKey,
+                ObservationKey: identityKey,
                 Evidence: evidence,
                 DetectionRule: detectionRule,
-                Capability: capability,
+                InterventionCapability: capability,
                 InterventionTargets: new[] { target },
                 RepresentativeProcess: process,
                 IdentityLevel: IdentityLevel.FreshObservation));

@@ -119,7 +119,7 @@ public sealed class ProcessMonitorHostedService : BackgroundService, IProcessMon
             _logger.LogWarning("Restart lock blocked {Count} respawned session process(es)", restarted);
         }
 
-        var processes = _snapshots.Capture(includePath: true);
+        var processes = _snapshots.Capture(computeHashesForNewOrUnsigned: true);
         await ReconcileProcessesAsync(processes, cancellationToken);
     }
 

@@ -47,7 +47,7 @@ public sealed class ProcessSecurityEventEmitter
     private readonly ConcurrentDictionary<string, byte> _sessionTransitionKeys = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Records processes for which a <see cref="SecurityEventType.ProcessObservationEnriched"/>
+    /// Records processes for which a <see cref="SecurityEventTypes.ProcessObservationEnriched"/>
     /// Link has already been emitted, so multiple rebuild ticks
     /// don’t spam the store. Pruned together with
     /// <see cref="_processEventIds"/> when the process exits.
@@ -113,7 +113,7 @@ public sealed class ProcessSecurityEventEmitter
         ApplyIdentityMetadata(metadata, identityMatch);
         StampCapturedInstallTrust(metadata, process);
 
-        var eventType = SecurityEventType.ProcessStarted;
+        var eventType = SecurityEventTypes.ProcessStarted;
         var eventId = Guid.NewGuid();
         // The pid is claimed before the store write so that two concurrent callers cannot both
         // emit a ProcessStarted for it. The loser returns null without touching the store.
@@ -123,23 +123,23 @@ public sealed class ProcessSecurityEventEmitter
         }
 
         var securityEvent = new SecurityEvent(
-            eventId: eventId,
-            eventType: eventType,
-            occurredAt: occurredAt,
-            observedAt: observedAt,
-            source: source,
-            confidence: confidence,
-            processId: process.ProcessId,
-            parentProcessId: process.ParentProcessId,
-            windowsSessionId: process.WindowsSessionId,
-            userSid: process.UserSid,
-            executablePath: process.Path,
-            commandLine: process.CommandLine,
-            toolId: identityMatch is { IdentityLevel: >= IdentityLevel.HeuristicComposite } ? identityMatch.Identity.ToolId : null,
-            fileHashSha256: process.FileHashSha256,
-            signer: process.Signer,
-            integrityLevel: process.IntegrityLevel,
-            metadata: metadata);
+            EventId: eventId,
+            EventType: eventType,
+            OccurredAt: occurredAt,
+            ObservedAt: observedAt,
+            Source: source,
+            Confidence: confidence,
+            ProcessId: process.ProcessId,
+            ParentProcessId: process.ParentProcessId,
+            WindowsSessionId: process.WindowsSessionId,
+            UserSid: process.UserSid,
+            ExecutablePath: process.Path,
+            CommandLine: process.CommandLine,
+            ToolId: identityMatch is { IdentityLevel: >= IdentityLevel.HeuristicComposite } ? identityMatch.Identity.ToolId : null,
+            FileHash: process.FileHashSha256,
+            Signer: process.Signer,
+            IntegrityLevel: process.IntegrityLevel,
+            Metadata: metadata);
 
         // Routine background processes are tracked for remote detection,
         // but only processes worth keeping are written to the store.
@@ -234,19 +234,19 @@ public sealed class ProcessSecurityEventEmitter
         }
 
         var securityEvent = new SecurityEvent(
-            eventId: eventId,
-            eventType: SecurityEventType.ProcessStarted,
-            occurredAt: occurredAt,
-            observedAt: observedAt,
-            source: "process-start-etw",
-            confidence: confidence,
-            processId: processId,
-            parentProcessId: parentProcessId,
-            windowsSessionId: windowsSessionId,
-            userSid: userSid,
-            executablePath: string.IsNullOrWhiteSpace(imageName) ? null : imageName,
-            sensorCorrelationKey: $"etw-pid-{processId}-{occurredAt.UtcTicks}",
-            metadata: metadata);
+            EventId: eventId,
+            EventType: SecurityEventTypes.ProcessStarted,
+            OccurredAt: occurredAt,
+            ObservedAt: observedAt,
+            Source: "process-start-etw",
+            Confidence: confidence,
+            ProcessId: processId,
+            ParentProcessId: parentProcessId,
+            WindowsSessionId: windowsSessionId,
+            UserSid: userSid,
+            ExecutablePath: string.IsNullOrWhiteSpace(imageName) ? null : imageName,
+            SensorCorrelationKey: $"etw-pid-{processId}-{occurredAt.UtcTicks}",
+            Metadata: metadata);
 
         // A partial ObservedProcess is built only for matching and the persistence check. Fields
         // such as integrity and elevation stay unset, so only a tool match or a user-writable temp
@@ -375,25 +375,25 @@ public sealed class ProcessSecurityEventEmitter
             // The original event id is reused so that references already made to this pid through
             // _processEventIds, such as parent links from children, now resolve to a stored event.
             var full = new SecurityEvent(
-                eventId: originalEventId,
-                eventType: SecurityEventType.ProcessStarted,
-                occurredAt: process.CreationTime ?? observedAt,
-                observedAt: observedAt,
-                source: "process-start-enrichment",
-                confidence: 0.9,
-                processId: process.ProcessId,
-                parentProcessId: process.ParentProcessId,
-                windowsSessionId: process.WindowsSessionId,
-                userSid: process.UserSid,
-                executablePath: process.Path,
-                commandLine: process.CommandLine,
-                toolId: identityMatch is { IdentityLevel: >= IdentityLevel.HeuristicComposite }
+                EventId: originalEventId,
+                EventType: SecurityEventTypes.ProcessStarted,
+                OccurredAt: process.CreationTime ?? observedAt,
+                ObservedAt: observedAt,
+                Source: "process-start-enrichment",
+                Confidence: 0.9,
+                ProcessId: process.ProcessId,
+                ParentProcessId: process.ParentProcessId,
+                WindowsSessionId: process.WindowsSessionId,
+                UserSid: process.UserSid,
+                ExecutablePath: process.Path,
+                CommandLine: process.CommandLine,
+                ToolId: identityMatch is { IdentityLevel: >= IdentityLevel.HeuristicComposite }
                     ? identityMatch.Identity.ToolId : null,
-                fileHashSha256: process.FileHashSha256,
-                signer: process.Signer,
-                integrityLevel: process.IntegrityLevel,
-                sensorCorrelationKey: $"etw-pid-{process.ProcessId}-{(process.CreationTime ?? observedAt).UtcTicks}",
-                metadata: metadata);
+                FileHash: process.FileHashSha256,
+                Signer: process.Signer,
+                IntegrityLevel: process.IntegrityLevel,
+                SensorCorrelationKey: $"etw-pid-{process.ProcessId}-{(process.CreationTime ?? observedAt).UtcTicks}",
+                Metadata: metadata);
             try
             {
                 await _store.AppendEventAsync(full, cancellationToken);
@@ -462,25 +462,25 @@ public sealed class ProcessSecurityEventEmitter
         // The enrichment is a new event with its own id, linked to the original. It inherits the
         // original's correlation key, and its confidence never drops below 0.9 or the original's.
         var enrichedEvent = new SecurityEvent(
-            eventId: Guid.NewGuid(),
-            eventType: SecurityEventType.ProcessObservationEnriched,
-            occurredAt: process.CreationTime ?? original.OccurredAt,
-            observedAt: observedAt,
-            source: "process-start-enrichment",
-            confidence: Math.Max(original.Confidence, 0.9),
-            processId: process.ProcessId,
-            parentProcessId: process.ParentProcessId,
-            windowsSessionId: process.WindowsSessionId,
-            userSid: process.UserSid,
-            executablePath: process.Path,
-            commandLine: process.CommandLine,
-            toolId: identityMatch is { IdentityLevel: >= IdentityLevel.HeuristicComposite }
+            EventId: Guid.NewGuid(),
+            EventType: SecurityEventTypes.ProcessObservationEnriched,
+            OccurredAt: process.CreationTime ?? original.OccurredAt,
+            ObservedAt: observedAt,
+            Source: "process-start-enrichment",
+            Confidence: Math.Max(original.Confidence, 0.9),
+            ProcessId: process.ProcessId,
+            ParentProcessId: process.ParentProcessId,
+            WindowsSessionId: process.WindowsSessionId,
+            UserSid: process.UserSid,
+            ExecutablePath: process.Path,
+            CommandLine: process.CommandLine,
+            ToolId: identityMatch is { IdentityLevel: >= IdentityLevel.HeuristicComposite }
                 ? identityMatch.Identity.ToolId : null,
-            fileHashSha256: process.FileHashSha256,
-            signer: process.Signer,
-            integrityLevel: process.IntegrityLevel,
-            sensorCorrelationKey: original.SensorCorrelationKey,
-            metadata: enrichedMetadata);
+            FileHash: process.FileHashSha256,
+            Signer: process.Signer,
+            IntegrityLevel: process.IntegrityLevel,
+            SensorCorrelationKey: original.SensorCorrelationKey,
+            Metadata: enrichedMetadata);
 
         // If the link append fails after the event append succeeded, the claim is released. A
         // retry then writes a second enriched event.
@@ -488,14 +488,14 @@ public sealed class ProcessSecurityEventEmitter
         {
             await _store.AppendEventAsync(enrichedEvent, cancellationToken);
             var link = new EventLink(
-                linkId: Guid.NewGuid(),
-                sourceEventId: originalEventId,
-                targetEventId: enrichedEvent.EventId,
-                linkType: "Enriches",
-                confidence: 0.95,
-                createdAt: observedAt,
-                createdBy: "process-start-enrichment",
-                signalRuleVersion: ProcessEnrichmentLinkVersion);
+                LinkId: Guid.NewGuid(),
+                FromEventId: originalEventId,
+                ToEventId: enrichedEvent.EventId,
+                RelationType: "Enriches",
+                Confidence: 0.95,
+                CreatedAt: observedAt,
+                Source: "process-start-enrichment",
+                CorrelationVersion: ProcessEnrichmentLinkVersion);
             await _store.AppendLinkAsync(link, cancellationToken);
         }
         catch
@@ -633,11 +633,11 @@ public sealed class ProcessSecurityEventEmitter
         // Confirmed. A jump straight to Confirmed, or any regression, returns null.
         if (previousState < RemoteSessionState.SessionSuspected && evidence.State == RemoteSessionState.SessionSuspected)
         {
-            eventType = SecurityEventType.RemoteSessionSuspected;
+            eventType = SecurityEventTypes.RemoteSessionSuspected;
         }
         else if (previousState == RemoteSessionState.SessionSuspected && evidence.State == RemoteSessionState.SessionConfirmed)
         {
-            eventType = SecurityEventType.RemoteSessionConfirmed;
+            eventType = SecurityEventTypes.RemoteSessionConfirmed;
         }
 
         if (eventType is null)
@@ -690,24 +690,24 @@ public sealed class ProcessSecurityEventEmitter
         }
 
         var securityEvent = new SecurityEvent(
-            eventId: Guid.NewGuid(),
-            eventType: eventType,
-            occurredAt: occurredAt,
-            observedAt: observedAt,
-            source: source,
-            confidence: evidence.Confidence,
-            processId: representativeProcess?.ProcessId,
-            parentProcessId: representativeProcess?.ParentProcessId,
-            windowsSessionId: evidence.WindowsSessionId ?? representativeProcess?.WindowsSessionId,
-            userSid: evidence.UserSid ?? representativeProcess?.UserSid,
-            executablePath: representativeProcess?.Path,
-            commandLine: representativeProcess?.CommandLine,
-            toolId: evidence.ToolId,
-            fileHashSha256: representativeProcess?.FileHashSha256,
-            signer: representativeProcess?.Signer,
-            integrityLevel: representativeProcess?.IntegrityLevel,
-            sensorCorrelationKey: $"session-transition:{key}:{evidence.State}",
-            metadata: metadata);
+            EventId: Guid.NewGuid(),
+            EventType: eventType,
+            OccurredAt: occurredAt,
+            ObservedAt: observedAt,
+            Source: source,
+            Confidence: evidence.Confidence,
+            ProcessId: representativeProcess?.ProcessId,
+            ParentProcessId: representativeProcess?.ParentProcessId,
+            WindowsSessionId: evidence.WindowsSessionId ?? representativeProcess?.WindowsSessionId,
+            UserSid: evidence.UserSid ?? representativeProcess?.UserSid,
+            ExecutablePath: representativeProcess?.Path,
+            CommandLine: representativeProcess?.CommandLine,
+            ToolId: evidence.ToolId,
+            FileHash: representativeProcess?.FileHashSha256,
+            Signer: representativeProcess?.Signer,
+            IntegrityLevel: representativeProcess?.IntegrityLevel,
+            SensorCorrelationKey: $"session-transition:{key}:{evidence.State}",
+            Metadata: metadata);
 
         try
         {
@@ -769,18 +769,18 @@ public sealed class ProcessSecurityEventEmitter
             }
 
             var firstSeenEvent = new SecurityEvent(
-                eventId: Guid.NewGuid(),
-                eventType: SecurityEventType.RemoteToolFirstSeen,
-                occurredAt: process.FileCreationTime ?? process.CreationTime ?? observedAt,
-                observedAt: observedAt,
-                source: source,
-                confidence: identity.Confidence,
-                processId: process.ProcessId,
-                executablePath: process.Path,
-                toolId: identity.ToolId,
-                fileHashSha256: process.FileHashSha256,
-                signer: process.Signer,
-                metadata: firstSeenMetadata);
+                EventId: Guid.NewGuid(),
+                EventType: SecurityEventTypes.RemoteToolFirstSeen,
+                OccurredAt: process.FileCreationTime ?? process.CreationTime ?? observedAt,
+                ObservedAt: observedAt,
+                Source: source,
+                Confidence: identity.Confidence,
+                ProcessId: process.ProcessId,
+                ExecutablePath: process.Path,
+                ToolId: identity.ToolId,
+                FileHash: process.FileHashSha256,
+                Signer: process.Signer,
+                Metadata: firstSeenMetadata);
             await _store.AppendEventAsync(firstSeenEvent, cancellationToken);
             _logger.LogInformation(
                 "RemoteToolFirstSeen tool={ToolId} level={Level} recentlyIntroduced={Recent}",
@@ -814,22 +814,22 @@ public sealed class ProcessSecurityEventEmitter
         }
 
         var sessionEvent = new SecurityEvent(
-            eventId: Guid.NewGuid(),
-            eventType: SecurityEventType.RemoteSessionProcessObserved,
-            occurredAt: process.CreationTime ?? observedAt,
-            observedAt: observedAt,
-            source: source,
-            confidence: identity.IdentityLevel == IdentityLevel.VerifiedTool
+            EventId: Guid.NewGuid(),
+            EventType: SecurityEventTypes.RemoteSessionProcessObserved,
+            OccurredAt: process.CreationTime ?? observedAt,
+            ObservedAt: observedAt,
+            Source: source,
+            Confidence: identity.IdentityLevel == IdentityLevel.VerifiedTool
                 ? Math.Min(0.55, identity.Confidence)
                 : Math.Min(0.4, identity.Confidence),
-            processId: process.ProcessId,
-            windowsSessionId: process.WindowsSessionId,
-            userSid: process.UserSid,
-            executablePath: process.Path,
-            toolId: identity.ToolId,
-            signer: process.Signer,
-            integrityLevel: process.IntegrityLevel,
-            metadata: sessionMetadata);
+            ProcessId: process.ProcessId,
+            WindowsSessionId: process.WindowsSessionId,
+            UserSid: process.UserSid,
+            ExecutablePath: process.Path,
+            ToolId: identity.ToolId,
+            Signer: process.Signer,
+            IntegrityLevel: process.IntegrityLevel,
+            Metadata: sessionMetadata);
         await _store.AppendEventAsync(sessionEvent, cancellationToken);
         _logger.LogDebug("RemoteSessionProcessObserved hook tool={ToolId} level={Level}", identity.ToolId, identity.IdentityLevel);
     }
@@ -846,14 +846,14 @@ public sealed class ProcessSecurityEventEmitter
             return;
 
         var link = new EventLink(
-            linkId: Guid.NewGuid(),
-            sourceEventId: parentEventId,
-            targetEventId: childEvent.EventId,
-            linkType: LinkType.ParentProcess,
-            confidence: 0.9,
-            createdAt: DateTimeOffset.UtcNow,
-            createdBy: childEvent.Source,
-            signalRuleVersion: SensorParentLinkVersion);
+            LinkId: Guid.NewGuid(),
+            FromEventId: parentEventId,
+            ToEventId: childEvent.EventId,
+            RelationType: EventLinkRelationTypes.ParentProcess,
+            Confidence: 0.9,
+            CreatedAt: DateTimeOffset.UtcNow,
+            Source: childEvent.Source,
+            CorrelationVersion: SensorParentLinkVersion);
 
         await _store.AppendLinkAsync(link, cancellationToken);
         _logger.LogDebug(
@@ -903,8 +903,8 @@ public sealed class ProcessSecurityEventEmitter
             process.CommandLine,
             process.ParentProcessId,
             process.WindowsSessionId,
-            observedAt: null,
-            processStartedAt: processStarted?.OccurredAt ?? process.CreationTime,
+            userSid: process.UserSid,
+            processOccurredAt: processStarted?.OccurredAt ?? process.CreationTime,
             cancellationToken);
         if (emitted is not null && !string.IsNullOrWhiteSpace(emitted.ExecutablePath))
         {

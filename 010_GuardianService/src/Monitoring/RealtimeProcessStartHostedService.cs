@@ -245,7 +245,7 @@ public sealed class RealtimeProcessStartHostedService : BackgroundService, IProc
             var minimal = await _emitter.TryEmitMinimalProcessStartedAsync(
                 observation.Payload.ProcessId,
                 observation.OccurredAt,
-                imagePath: observation.Payload.ImageName,
+                imageName: observation.Payload.ImageName,
                 confidence: 0.95,
                 parentProcessId: observation.Payload.ParentProcessId,
                 windowsSessionId: observation.Payload.SessionId,
@@ -275,7 +275,7 @@ public sealed class RealtimeProcessStartHostedService : BackgroundService, IProc
     {
         try
         {
-            var snapshot = _snapshots.Capture(includeHashes: false);
+            var snapshot = _snapshots.Capture(computeHashesForNewOrUnsigned: false);
             lock (_baselineGate)
             {
                 _baselineAtStart.Clear();
@@ -306,7 +306,7 @@ public sealed class RealtimeProcessStartHostedService : BackgroundService, IProc
                 pruned, _etwBuffer.EnrichmentTtl.TotalSeconds);
         }
 
-        var current = _snapshots.Capture(includeHashes: true);
+        var current = _snapshots.Capture(computeHashesForNewOrUnsigned: true);
         var live = new HashSet<int>();
 
         foreach (var process in current)

@@ -77,20 +77,15 @@ public sealed class RemoteSessionStateEvaluator
             // and duration are left null here.
             results.Add(new RemoteSessionEvidence(
                 ToolId: tool.ToolId,
-                SessionState: sessionState,
-                SessionConfidence: sessionConfidence,
+                State: sessionState,
+                Confidence: sessionConfidence,
                 ObservedAt: DateTimeOffset.UtcNow,
-                Reason: reason,
+                EvidenceSummary: reason,
                 // Observed ProcessNames for evidence reporting
                 ProcessNames: observedProcesses.Select(p => p.ProcessName).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
                 // ExecutableIdentity for Session Trust Rule Engine tokens
                 ExecutableIdentity: executableIdentity,
-                RemoteSourcePublicIp: null,
-                RemoteSourcePrivateIp: null,
-                UserSid: representative.UserSid,
-                ParentProcessName: null,
-                ParentProcessPath: null,
-                ObservedSeconds: null
+                UserSid: representative.UserSid
             ));
         }
 

@@ -484,7 +484,7 @@ public sealed partial class App : Application
             var isCriticalOrHigh = string.Equals(alert.RiskLevel, "Critical", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(alert.RiskLevel, "High", StringComparison.OrdinalIgnoreCase);
             var showIntervention = warningMode == Guardian.Core.Presentation.InterventionWarningMode.Succeeded
-                || (warningMode == Guardian.Core.Presentation.InterventionWarningMode.Pending && isCriticalOrHigh);
+                || isCriticalOrHigh;
             // Alerts that are neither approval prompts nor intervention warnings are dropped
             // without being marked dismissed, so a later alert for the same incident can still
             // open a window.

@@ -47,12 +47,12 @@ public sealed partial class EmergencyWarningWindow : Window
         HeadlineText.Text = content.Headline;
         BodyText.Text = content.Body;
         FooterText.Text = content.Foot;
-        // Any mode other than Succeeded or Failed gets the amber detect-only accent with a navy
-        // headline.
+        // Any mode other than Succeeded or FailedOrPartial gets the amber detect-only accent with a
+        // navy headline.
         var (accent, headline) = content.Mode switch
         {
             InterventionWarningMode.Succeeded => (AccentSucceeded, HeadlineNavy),
-            InterventionWarningMode.Failed => (AccentFailed, HeadlineDanger),
+            InterventionWarningMode.FailedOrPartial => (AccentFailed, HeadlineDanger),
             _ => (AccentDetectOnly, HeadlineNavy),
         };
         ModeAccentBar.Background = new SolidColorBrush(accent);

@@ -60,24 +60,20 @@ public sealed class PersistenceSecurityEventEmitter
         // The metadata is copied into a new case-insensitive dictionary. dedupKey and mechanism
         // are set afterwards, so they overwrite same-named entries from the observation.
         var securityEvent = new SecurityEvent(
-            eventId: eventId,
-            eventType: eventType,
-            occurredAt: occurredAt,
-            observedAt: observedAt,
-            source: source,
-            confidence: PersistencePollConfidence,
-            processId: null,
-            parentProcessId: null,
-            windowsSessionId: observation.WindowsSessionId,
-            userSid: observation.UserSid,
-            executablePath: observation.ExecutablePath,
-            commandLine: observation.CommandLine,
-            entityType: null,
-            entityName: null,
-            triggerType: null,
-            targetEntityName: null,
-            correlationKey: observation.DedupKey,
-            metadata: new Dictionary<string, string>(observation.Metadata, StringComparer.OrdinalIgnoreCase)
+            EventId: eventId,
+            EventType: eventType,
+            OccurredAt: occurredAt,
+            ObservedAt: observedAt,
+            Source: source,
+            Confidence: PersistencePollConfidence,
+            ProcessId: null,
+            ParentProcessId: null,
+            WindowsSessionId: observation.WindowsSessionId,
+            UserSid: observation.UserSid,
+            ExecutablePath: observation.ExecutablePath,
+            CommandLine: observation.CommandLine,
+            SensorCorrelationKey: observation.DedupKey,
+            Metadata: new Dictionary<string, string>(observation.Metadata, StringComparer.OrdinalIgnoreCase)
             {
                 ["dedupKey"] = observation.DedupKey,
                 ["mechanism"] = observation.Mechanism.ToString()
@@ -154,20 +150,20 @@ public sealed class PersistenceSecurityEventEmitter
         }
 
         var securityEvent = new SecurityEvent(
-            eventId: eventId,
-            eventType: "TempScriptExecuted",
-            occurredAt: occurredAt,
-            observedAt: observedAt,
-            source: "temp-script-monitor",
-            confidence: TempScriptConfidence,
-            processId: processId,
-            parentProcessId: parentProcessId,
-            windowsSessionId: windowsSessionId,
-            userSid: userSid,
-            executablePath: payloadPath,
-            commandLine: commandLine,
-            correlationKey: null,
-            metadata: metadata);
+            EventId: eventId,
+            EventType: "TempScriptExecuted",
+            OccurredAt: occurredAt,
+            ObservedAt: observedAt,
+            Source: "temp-script-monitor",
+            Confidence: TempScriptConfidence,
+            ProcessId: processId,
+            ParentProcessId: parentProcessId,
+            WindowsSessionId: windowsSessionId,
+            UserSid: userSid,
+            ExecutablePath: payloadPath,
+            CommandLine: commandLine,
+            SensorCorrelationKey: null,
+            Metadata: metadata);
 
         try
         {
@@ -221,20 +217,20 @@ public sealed class PersistenceSecurityEventEmitter
         }
 
         var securityEvent = new SecurityEvent(
-            eventId: eventId,
-            eventType: "ExecutableCreated",
-            occurredAt: reappearedAt,
-            observedAt: observedAt,
-            source: "post-remediation-watch",
-            confidence: ReappearConfidence,
-            processId: null,
-            parentProcessId: null,
-            windowsSessionId: null,
-            userSid: null,
-            executablePath: path,
-            commandLine: null,
-            correlationKey: dedupKey,
-            metadata: metadata);
+            EventId: eventId,
+            EventType: "ExecutableCreated",
+            OccurredAt: reappearedAt,
+            ObservedAt: observedAt,
+            Source: "post-remediation-watch",
+            Confidence: ReappearConfidence,
+            ProcessId: null,
+            ParentProcessId: null,
+            WindowsSessionId: null,
+            UserSid: null,
+            ExecutablePath: path,
+            CommandLine: null,
+            SensorCorrelationKey: dedupKey,
+            Metadata: metadata);
 
         try
         {

@@ -118,17 +118,14 @@ public sealed class BrowserGuardLoop : IAsyncDisposable
                 try
                 {
                     ack = await _ipc.ReportBrowserSignalAsync(new BrowserSignalReportPayload(
-                        Surface: string.Empty,
-                        ObservedAt: now,
+                        Category: string.Empty,
+                        OccurredAt: now,
                         Confidence: 0,
-                        Text: null,
                         Url: observation.Url,
-                        Title: observation.Title,
+                        PageTitle: observation.Title,
                         Source: "uia",
                         EventId: null,
-                        ActiveApp: "browser-uiautomation",
                         IsFullscreen: observation.IsFullscreen,
-                        InputFocused: false,
                         WindowKey: observation.WindowKey));
                 }
                 catch (Exception ex)

@@ -40,7 +40,7 @@ public static class BrowserSignalAckParser
             IReadOnlyList<string>? phrases = null;
             // A phrases value that is not an array leaves phrases null; an array is always
             // returned as a list, possibly empty, which the loop treats as no update.
-            if (root.TryGetProperty("phrases", out JsonElement phrasesProperty) &&
+            if (root.TryGetProperty("scarewarePhrases", out JsonElement phrasesProperty) &&
                 phrasesProperty.ValueKind == JsonValueKind.Array)
             {
                 List<string> parsed = new();
