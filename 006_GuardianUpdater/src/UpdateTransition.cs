@@ -1,0 +1,3 @@
+namespace Guardian.Updater;
+
+public sealed record UpdateTransition(UpdatePhase From, UpdatePhase To, string Reason, DateTimeOffset At);
