@@ -94,6 +94,9 @@ internal sealed class GuardianContext : ApplicationContext
                     _childIdentity = null;
                     var info = new ProcessStartInfo(api) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(api)! };
                     _child = Process.Start(info) ?? throw new InvalidOperationException();
+                    // Under Mono, Start returns before the child has exec'd its image and MainModule is
+                    // cached, so the image is read again (up to 2 s) until it is the API's.
+                    for (var wait = 0; wait < 40 && !_child.HasExited && !string.Equals(_child.MainModule?.FileName, api, StringComparison.OrdinalIgnoreCase); wait++) { await Task.Delay(50, _shutdown.Token); _child.Refresh(); }
                     // Identity is recorded only when the started image is the located
                     // Guardian.Api.exe; otherwise exit detection and kill on exit both ignore this
                     // child.
