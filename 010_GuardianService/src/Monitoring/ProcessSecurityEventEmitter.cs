@@ -5,7 +5,6 @@ using Guardian.Core.Abstractions;
 using Guardian.Core.Correlation;
 using Guardian.Core.Events;
 using Guardian.Core.Models;
-using Guardian.Core.SignalProcessing;
 using Guardian.Core.Updates;
 using Guardian.Service.Monitoring.Persistence;
 using Guardian.Service.Ipc;

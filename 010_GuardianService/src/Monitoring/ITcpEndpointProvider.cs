@@ -1,0 +1,6 @@
+namespace Guardian.Service.Monitoring;
+
+public interface ITcpEndpointProvider
+{
+    IReadOnlyList<ObservedTcpEndpoint> Capture();
+}

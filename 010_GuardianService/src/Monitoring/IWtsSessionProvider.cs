@@ -1,0 +1,6 @@
+namespace Guardian.Service.Monitoring;
+
+public interface IWtsSessionProvider
+{
+    IReadOnlyList<WtsSessionInfo> Capture();
+}

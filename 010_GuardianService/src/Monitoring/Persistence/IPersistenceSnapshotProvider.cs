@@ -1,0 +1,6 @@
+namespace Guardian.Service.Monitoring.Persistence;
+
+public interface IPersistenceSnapshotProvider
+{
+    IReadOnlyList<PersistenceObservation> Capture();
+}

@@ -1,0 +1,8 @@
+namespace Guardian.Service.Monitoring;
+
+public enum RemoteSessionSignalStrength
+{
+    Weak,
+    Medium,
+    Strong
+}
