@@ -1,3 +1,5 @@
+using Guardian.Core.Updates;
+
 namespace Guardian.Core.Ipc;
 
 /// <summary>Named-pipe protocol constants shared by the agent and its clients.</summary>
@@ -15,4 +17,11 @@ public static class IpcProtocol
     public const string ClientIdDesktop = "guardian-desktop";
     public const string ClientIdDevTools = "guardian-devtools";
     public const string ClientIdNativeHost = "guardian-nativehost";
+
+    /// <summary>The service's IPC folder: enrollment.json and clients\*.token.</summary>
+    public static string DefaultIpcDirectory { get; } = Path.Combine(ProgramDataAcl.ProtectedRoot, "ipc");
+
+    /// <summary>The token file the service writes for an enrolled client and the client presents.</summary>
+    public static string ClientTokenPath(string ipcDirectory, string clientId) =>
+        Path.Combine(ipcDirectory, "clients", clientId + ".token");
 }

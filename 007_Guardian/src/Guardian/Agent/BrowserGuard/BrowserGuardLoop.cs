@@ -22,7 +22,7 @@ public sealed class BrowserGuardLoop : IAsyncDisposable
     private static readonly TimeSpan ErrorLogThrottle = TimeSpan.FromSeconds(30);
 
     private readonly GuardianIpcClient _ipc;
-    private readonly BrowserUiAutomationReader _reader;
+    private readonly IBrowserWindowReader _reader;
     private bool _scanAllWindows;
     private int _busy;
     private int _consecutiveTickFailures;
@@ -41,9 +41,14 @@ public sealed class BrowserGuardLoop : IAsyncDisposable
     private DateTimeOffset _lastIpcErrorLog = DateTimeOffset.MinValue;
 
     public BrowserGuardLoop(GuardianIpcClient ipc)
+        : this(ipc, new BrowserUiAutomationReader())
+    {
+    }
+
+    internal BrowserGuardLoop(GuardianIpcClient ipc, IBrowserWindowReader reader)
     {
         _ipc = ipc;
-        _reader = new BrowserUiAutomationReader();
+        _reader = reader;
         try
         {
             // A baseline that fails to load is logged and the loop starts with no phrases until an

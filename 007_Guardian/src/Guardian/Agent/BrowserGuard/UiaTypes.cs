@@ -110,3 +110,19 @@ internal interface IUIAutomationSelectionItemPattern
     /// </summary>
     void Select();
 }
+
+[ComImport]
+[Guid("e22ad333-b25f-460c-83d0-0581107395c9")]
+internal class CUIAutomation8
+{
+}
+
+/// <summary>
+/// Conditions are only created and passed back to UIA; no member is called on them.
+/// </summary>
+[ComImport]
+[Guid("352ffba8-0973-437c-a61f-f64cafd81df9")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IUIAutomationCondition
+{
+}
