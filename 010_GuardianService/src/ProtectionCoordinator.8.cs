@@ -21,7 +21,7 @@ public sealed partial class ProtectionCoordinator
     /// account link is absent but not removed, before any state is updated beyond the evidence
     /// snapshot.
     /// </summary>
-    private async Task AssessAsync(IReadOnlyList<RemoteSessionEvidence> evidence, CancellationToken cancellationToken)
+    private async Task ReassessRemoteEvidenceAsync(IReadOnlyList<RemoteSessionEvidence> evidence, CancellationToken cancellationToken)
     {
         var context = new AssessmentContext();
         context.evidence = evidence;
