@@ -37,6 +37,8 @@ public static class IpcAuthPolicy
                 IpcMessageType.Status,
                 IpcMessageType.RequestIncidentStory,
                 IpcMessageType.BrowserSignalReport,
+                IpcMessageType.DismissTermsNotice,
+                IpcMessageType.ApprovalRespond,
             },
             [IpcClientRole.Desktop] = new()
             {
@@ -57,12 +59,21 @@ public static class IpcAuthPolicy
                 IpcMessageType.ExecuteDeviceTransfer,
                 IpcMessageType.GetDeviceLinkStatus,
                 IpcMessageType.SetProtectionEnabled,
+                IpcMessageType.SetTrustedHelper,
+                IpcMessageType.DismissTermsNotice,
+                IpcMessageType.TestEscalation,
             },
             [IpcClientRole.NativeHost] = new()
             {
                 IpcMessageType.ClientAuthenticate,
                 IpcMessageType.BrowserSignalReport,
                 IpcMessageType.Status,
+            },
+            [IpcClientRole.WebOperatorCloud] = new()
+            {
+                IpcMessageType.RequestIncidentStory,
+                IpcMessageType.RequestProtectionHistory,
+                IpcMessageType.ListTrustedHelpers,
             },
         };
 

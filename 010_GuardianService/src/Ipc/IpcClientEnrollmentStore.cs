@@ -35,7 +35,7 @@ public sealed class IpcClientEnrollmentStore
     public IpcClientEnrollmentStore(ILogger<IpcClientEnrollmentStore> logger, string? enrollmentPath = null)
     {
         _logger = logger;
-        _path = enrollmentPath ?? Path.Combine(GuardianPaths.IpcDirectory, "enrollment.json");
+        _path = enrollmentPath ?? Path.Combine(IpcProtocol.DefaultIpcDirectory, "enrollment.json");
         // Token files go under a "clients" folder next to the enrollment file, so a custom
         // enrollmentPath also moves every token.
         _rootDirectory = Path.GetDirectoryName(_path) ?? GuardianPaths.IpcDirectory;
@@ -315,7 +315,7 @@ public sealed class IpcClientEnrollmentStore
     /// clientId is inserted into the file name as given, so it decides where the token file is
     /// written.
     /// </summary>
-    private string ClientTokenPath(string clientId) => Path.Combine(_rootDirectory, "clients", $"{clientId}.token");
+    private string ClientTokenPath(string clientId) => IpcProtocol.ClientTokenPath(_rootDirectory, clientId);
 
     private void TryHardenAcl(string path)
     {

@@ -108,8 +108,11 @@ public sealed class NamedPipeServerHostedService : BackgroundService
     /// listening while earlier clients are still being served.
     /// </summary>
     private static NamedPipeServerStream CreateServer()
-        => NamedPipeServerStreamAcl.Create(
-            "QuasarexGuardian.v1",
+        => !OperatingSystem.IsWindows()
+            ? new NamedPipeServerStream(IpcProtocol.PipeShortName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536)
+            : NamedPipeServerStreamAcl.Create(
+            IpcProtocol.PipeShortName,
             PipeDirection.InOut,
             NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte,
@@ -1018,26 +1021,24 @@ public sealed class NamedPipeServerHostedService : BackgroundService
             phase = LicenseLeaseEvaluator.Evaluate(lease, DateTimeOffset.UtcNow);
         }
 
-        FamilyRosterDocument roster;
+        FamilyRosterDocument? roster = null;
         if (_family is not null)
         {
             roster = await _family.GetRosterAsync(cancellationToken);
         }
-        else
-        {
-            // With no family client, the roster contains only this PC, under the lease account or
-            // "local-dev-account".
-            roster = new FamilyRosterDocument(
-                lease?.AccountId ?? "local-dev-account",
-                DateTimeOffset.UtcNow,
-                [
-                    new DeviceStatus(
-                        _deviceId,
-                        Environment.MachineName + " (This PC)",
-                        _coordinator.CurrentState.Display,
-                        DateTimeOffset.UtcNow)
-                ]);
-        }
+
+        // With no family client or no roster, the roster contains only this PC, under the
+        // lease account or "local-dev-account".
+        roster ??= new FamilyRosterDocument(
+            lease?.AccountId ?? "local-dev-account",
+            DateTimeOffset.UtcNow,
+            [
+                new DeviceStatus(
+                    _deviceId,
+                    Environment.MachineName + " (This PC)",
+                    _coordinator.CurrentState.Display,
+                    DateTimeOffset.UtcNow)
+            ]);
 
         var devices = roster.Devices
             .Select(d => new FamilyDeviceIpcItem(

@@ -11,7 +11,8 @@ namespace Guardian.Service.Quasarex;
 ///
 /// Under the protected ProgramData tree the token lives in Windows Credential Manager
 /// (LOCAL_MACHINE persistence); otherwise it falls back to a DPAPI-protected
-/// <see cref="FileName"/> blob.
+/// <see cref="FileName"/> blob. Off Windows <see cref="FileName"/> holds the token as text,
+/// readable by its owner only.
 ///
 /// Legacy <see cref="FileName"/> blobs migrate on first load; the file is deleted once
 /// the Credential Manager write succeeds.
@@ -94,6 +95,20 @@ public static class DeviceTokenStore
         }
 
         string path = Path.Combine(directory, FileName);
+        if (!OperatingSystem.IsWindows())
+        {
+            // No DPAPI off Windows: the token is kept in a file only its owner may read or write.
+            File.Delete(path);
+            using var file = new FileStream(path, new FileStreamOptions
+            {
+                Mode = FileMode.CreateNew,
+                Access = FileAccess.Write,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+            });
+            file.Write(Encoding.UTF8.GetBytes(normalized));
+            return;
+        }
+
         // LocalMachine scope lets any account on this machine unprotect the blob; the per-purpose
         // entropy must match on read.
         byte[] blob = ProtectedData.Protect(
@@ -149,6 +164,13 @@ public static class DeviceTokenStore
     {
         token = null;
         string? utf8;
+        if (!OperatingSystem.IsWindows())
+        {
+            utf8 = Encoding.UTF8.GetString(blob);
+            token = string.IsNullOrWhiteSpace(utf8) ? null : utf8;
+            return token is not null;
+        }
+
         // Order matters: the current entropy is tried first, then null entropy for legacy blobs.
         byte[]?[] shapes = [Entropy, null];
         for (int i = 0; i < shapes.Length; i++)
