@@ -12,6 +12,7 @@ namespace Guardian.Core.Quasarex { }
 namespace Guardian.Core.Remote { }
 namespace Guardian.Core.Response { }
 namespace Guardian.Core.Scoring { }
+namespace Guardian.Core.Security { }
 namespace Guardian.Core.Status { }
 namespace Guardian.Core.Telemetry { }
 namespace Guardian.Service.Actions { }

@@ -14,6 +14,8 @@ using Xunit;
 
 namespace Guardian.Tests;
 
+// Shares the GUARDIAN_CLOUD_* environment and the service pipe with IpcServerTests, so it runs apart from them.
+[Collection("service pipe")]
 public sealed class CloudClientTests : IDisposable
 {
     private const string InstallId = "i-0123456789abcdef0123456789abcdef";

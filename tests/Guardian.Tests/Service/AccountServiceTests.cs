@@ -25,6 +25,8 @@ using Xunit;
 namespace Guardian.Tests.Service;
 
 /// <summary>The device account service, built as the service's Program.cs builds it, against the cloud stand-in.</summary>
+// Shares the GUARDIAN_CLOUD_* environment and the service pipe with IpcServerTests, so it runs apart from them.
+[Collection("service pipe")]
 public sealed class AccountServiceTests : IAsyncLifetime
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "guardian-account-" + Guid.NewGuid().ToString("N"));
