@@ -143,6 +143,7 @@ try
     // to the concrete singleton. Every interface and the hosted service therefore share one
     // instance instead of each getting its own.
     builder.Services.AddSingleton<ISecurityEventStore>(sp => sp.GetRequiredService<SqliteStore>());
+    builder.Services.AddSingleton<IRemoteSessionSnapshotStore>(sp => sp.GetRequiredService<SqliteStore>());
     builder.Services.AddSingleton(cloudRoot);
     builder.Services.AddSingleton(_ => new QuasarexDeviceApi(
         productVersion: ProductVersionStamp.FromAssembly(typeof(QuasarexAccountService).Assembly)));
@@ -234,6 +235,7 @@ try
         persistApprovals: sp.GetRequiredService<ConnectionApprovalStore>().Save,
         quasarex: sp.GetRequiredService<QuasarexAccountService>(),
         intelligence: sp.GetRequiredService<IntelligenceBundle>()));
+    builder.Services.AddSingleton<IRemoteObservationSink>(sp => sp.GetRequiredService<ProtectionCoordinator>());
     builder.Services.AddSingleton(sp => new QuasarexAccountService(
         sp.GetRequiredService<ILogger<QuasarexAccountService>>(),
         sp.GetRequiredService<ConnectionApprovalStore>(),
@@ -264,9 +266,11 @@ try
     builder.Services.AddSingleton<ProcessSecurityEventEmitter>();
     builder.Services.AddSingleton<RealtimeProcessStartHostedService>();
     builder.Services.AddSingleton<IProcessStartSensor>(sp => sp.GetRequiredService<RealtimeProcessStartHostedService>());
+    builder.Services.AddSingleton<ProcessMonitorHostedService>();
+    builder.Services.AddSingleton<IProcessMonitor>(sp => sp.GetRequiredService<ProcessMonitorHostedService>());
     builder.Services.AddHostedService<ServiceBootstrapHostedService>();
     builder.Services.AddHostedService(sp => sp.GetRequiredService<RealtimeProcessStartHostedService>());
-    builder.Services.AddHostedService<ProcessMonitorHostedService>();
+    builder.Services.AddHostedService(sp => sp.GetRequiredService<ProcessMonitorHostedService>());
     builder.Services.AddHostedService<PersistenceMonitorHostedService>();
     builder.Services.AddHostedService<PostRemediationWatchHostedService>();
     builder.Services.AddHostedService<NamedPipeServerHostedService>();
