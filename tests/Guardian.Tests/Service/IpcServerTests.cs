@@ -100,8 +100,8 @@ public sealed class IpcServerFixture : IAsyncLifetime
         Store.Dispose();
         Cloud.Dispose();
         await _standIn.DisposeAsync();
-        Directory.Delete(Dir, recursive: true);
         _copies.ForEach(File.Delete);
+        Directory.Delete(Dir, recursive: true);
         if (_contactBefore is null)
             File.Delete(_contact);
         else

@@ -9,6 +9,8 @@ using Xunit;
 
 namespace Guardian.Tests.Service;
 
+// Runs apart from ServiceStartTests, whose renamed AnyDesk would already be in the sensor's baseline.
+[Collection("service pipe")]
 public sealed class MonitoringTests
 {
     private static readonly IntelligenceBundle Baseline = IntelligenceBundleSerializer.LoadBaseline();
@@ -68,6 +70,9 @@ public sealed class MonitoringTests
         using var tool = System.Diagnostics.Process.Start(Path.Combine(dir, "AnyDesk"), "30");
         try
         {
+            // The child may not have exec'd the copy yet, so wait until its image is the copy.
+            for (var i = 0; i < 50 && new FileInfo($"/proc/{tool.Id}/exe").LinkTarget != Path.Combine(dir, "AnyDesk"); i++)
+                await Task.Delay(20);
             await sensor.PollOnceForTestsAsync();
 
             var started = store.Events.Single(e => e.ProcessId == tool.Id && e.EventType == SecurityEventTypes.ProcessStarted);
