@@ -44,6 +44,7 @@ public sealed class UpdaterTests : IDisposable
     {
         _server.Close();
         Directory.Delete(_dir, true);
+        UpdateStopMarker.Clear(); // the orchestrator writes it at the machine's default path
     }
 
     private string Install => Path.Combine(_dir, "install");
