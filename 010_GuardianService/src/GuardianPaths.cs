@@ -8,17 +8,15 @@ namespace Guardian.Service;
 /// </summary>
 public static class GuardianPaths
 {
-    public static string ProgramDataRoot { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QuasaRex", "Guardian");
+    public static string ProgramDataRoot => ProgramDataAcl.ProtectedRoot;
 
     public static string StateDirectory => Path.Combine(ProgramDataRoot, "state");
     public static string LogsDirectory => Path.Combine(ProgramDataRoot, "logs");
-    public static string IpcDirectory => Path.Combine(ProgramDataRoot, "ipc");
+    public static string IpcDirectory => Guardian.Core.Ipc.IpcProtocol.DefaultIpcDirectory;
     public static string DatabasePath => Path.Combine(ProgramDataRoot, "guardian.db");
     public static string AgentPathFile => Path.Combine(StateDirectory, "agent-path.txt");
 
-    public static string DefaultInstallDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "QuasaRex", "Guardian");
+    public static string DefaultInstallDirectory => Guardian.Core.Ipc.PipeServerAttestation.DefaultInstallDirectory;
 
     public static string DefaultServiceExecutable => Path.Combine(DefaultInstallDirectory, "Guardian.Service.exe");
     public static string DefaultAgentExecutable => Path.Combine(DefaultInstallDirectory, "Guardian.Agent.exe");
@@ -30,7 +28,6 @@ public static class GuardianPaths
         Directory.CreateDirectory(StateDirectory);
         Directory.CreateDirectory(LogsDirectory);
         Directory.CreateDirectory(IpcDirectory);
-        return !ProgramDataAcl.IsUnderProtectedTree(ProgramDataRoot)
-               || ProgramDataAcl.TryHardenProtectedTree(ProgramDataAcl.ProtectedRoot);
+        return ProgramDataAcl.TryHardenProtectedTree(ProgramDataRoot);
     }
 }

@@ -143,7 +143,6 @@ try
     // to the concrete singleton. Every interface and the hosted service therefore share one
     // instance instead of each getting its own.
     builder.Services.AddSingleton<ISecurityEventStore>(sp => sp.GetRequiredService<SqliteStore>());
-    builder.Services.AddSingleton<IRemoteSessionSnapshotStore>(sp => sp.GetRequiredService<SqliteStore>());
     builder.Services.AddSingleton(cloudRoot);
     builder.Services.AddSingleton(_ => new QuasarexDeviceApi(
         productVersion: ProductVersionStamp.FromAssembly(typeof(QuasarexAccountService).Assembly)));
@@ -235,7 +234,6 @@ try
         persistApprovals: sp.GetRequiredService<ConnectionApprovalStore>().Save,
         quasarex: sp.GetRequiredService<QuasarexAccountService>(),
         intelligence: sp.GetRequiredService<IntelligenceBundle>()));
-    builder.Services.AddSingleton<IRemoteObservationSink>(sp => sp.GetRequiredService<ProtectionCoordinator>());
     builder.Services.AddSingleton(sp => new QuasarexAccountService(
         sp.GetRequiredService<ILogger<QuasarexAccountService>>(),
         sp.GetRequiredService<ConnectionApprovalStore>(),

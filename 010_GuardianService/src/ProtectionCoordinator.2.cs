@@ -395,7 +395,7 @@ public sealed partial class ProtectionCoordinator
         else
         {
             var grantKind = requestedGrantKind ?? TrustGrantKind.TrustedTool;
-            // The unknown-remote-session tool always requests ObservationExempt, whatever the
+            // The unknown-remote-session tool always requests TrustedSupportSession, whatever the
             // caller asked for.
             if (string.Equals(toolId, "unknown-remote-session", StringComparison.OrdinalIgnoreCase))
                 grantKind = TrustGrantKind.TrustedSupportSession;

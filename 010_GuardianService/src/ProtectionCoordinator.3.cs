@@ -119,7 +119,7 @@ public sealed partial class ProtectionCoordinator
             item.UserSid,
             now,
             item.ObservationKey);
-        // Any result other than Trusted or TrustedUnverified holds the session, including the case
+        // Any result other than TrustedSupportSession or TrustedTool holds the session, including the case
         // where no grant matched.
         return kind is not (TrustGrantKind.TrustedSupportSession or TrustGrantKind.TrustedTool);
     }

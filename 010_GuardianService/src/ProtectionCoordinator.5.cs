@@ -403,7 +403,7 @@ public sealed partial class ProtectionCoordinator
             lastInterventionOutcome = _lastInterventionOutcome;
             lastBrowserSignalAt = _lastBrowserSignalAt;
             sticky = _stickyAlert;
-            // Only sessions eliminated at TransferReady or higher count as active incident ids.
+            // Only sessions stopped at Critical count as active incident ids.
             // Distinct guards against one incident id being shared by several sessions.
             activeIncidentIds = _incidentsBySession.Values
                 .Where(s => s.Status == IncidentStatus.InterventionSucceeded && s.Level >= RiskLevel.Critical)

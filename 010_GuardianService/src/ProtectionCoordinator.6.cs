@@ -1,10 +1,9 @@
 using Guardian.Core.Approval;
 using Guardian.Core.Models;
-using Guardian.Service.Monitoring;
 
 namespace Guardian.Service;
 
-public sealed partial class ProtectionCoordinator : IRemoteObservationSink
+public sealed partial class ProtectionCoordinator
 {
     private readonly partial record struct FinancialWindowHold;
 

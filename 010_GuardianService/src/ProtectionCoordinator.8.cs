@@ -214,7 +214,7 @@ public sealed partial class ProtectionCoordinator
 
                     context.gateByIndex.TryGetValue(i, out var gate);
                     var gateAllowed = gate != null && gate.Decision == ConnectionGateDecision.Approved;
-                    // Any decision other than Pending counts as settled, so a refused session
+                    // Any decision other than NoAddress or Pending counts as settled, so a refused session
                     // raises no untrusted alert here.
                     var gateDecided = gate is { Decision: not (ConnectionGateDecision.NoAddress or ConnectionGateDecision.Pending) };
                     if (verifiedGrant || granted || gateAllowed)

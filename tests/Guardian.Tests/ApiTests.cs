@@ -271,7 +271,7 @@ public class SetupWorkerTests
             runtime.Store.SaveSetupOperation(new SetupOperation { OperationId = "running", OperationKind = "firewall-enable", State = "executing", ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(5) });
             runtime.Store.SaveSetupOperation(new SetupOperation { OperationId = "old", OperationKind = "firewall-enable", State = "approved", ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(-1) });
             runtime.Store.SaveSetupOperation(new SetupOperation { OperationId = "fresh", OperationKind = "firewall-enable", State = "approved", ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(5) });
-            var worker = new SetupWorker(runtime);
+            var worker = new SetupWorker(runtime, Microsoft.Extensions.Logging.Abstractions.NullLogger<SetupWorker>.Instance);
             await worker.StartAsync(CancellationToken.None);
             for (var i = 0; i < 50 && runtime.Store.GetSetupOperation("old")!.State == "approved"; i++) await Task.Delay(100);
             await worker.StopAsync(CancellationToken.None);

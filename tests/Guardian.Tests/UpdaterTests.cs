@@ -11,6 +11,8 @@ namespace Guardian.Tests;
 /// <summary>
 /// One update run against a loopback server; the install "package" is a text file holding its version.
 /// </summary>
+// The orchestrator writes the machine-wide update stop marker, which the service tests read.
+[Collection("service pipe")]
 public sealed class UpdaterTests : IDisposable
 {
     private static readonly byte[] Package = Encoding.UTF8.GetBytes("2.0.0");

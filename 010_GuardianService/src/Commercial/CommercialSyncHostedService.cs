@@ -59,7 +59,7 @@ public sealed class CommercialSyncHostedService : BackgroundService
             {
                 await SyncOnceAsync(stoppingToken);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
             {
                 _logger.LogWarning(ex, "Commercial sync failed");
             }

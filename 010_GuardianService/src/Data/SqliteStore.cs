@@ -15,7 +15,7 @@ namespace Guardian.Service.Data;
 /// that are searched. The file and schema are made on first use, so calls that come before
 /// InitializeAsync (the account service starts first) work too.
 /// </summary>
-public sealed class SqliteStore : ISecurityEventStore, IRemoteSessionSnapshotStore, IDisposable
+public sealed class SqliteStore : ISecurityEventStore, IDisposable
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -50,8 +50,16 @@ public sealed class SqliteStore : ISecurityEventStore, IRemoteSessionSnapshotSto
 
     public void Dispose()
     {
-        _db?.Dispose();
-        _db = null;
+        _lock.Wait();
+        try
+        {
+            _db?.Dispose();
+            _db = null;
+        }
+        finally
+        {
+            _lock.Release();
+        }
     }
 
     public Task InitializeAsync(CancellationToken cancellationToken = default) => RunAsync(_ => 0, cancellationToken);

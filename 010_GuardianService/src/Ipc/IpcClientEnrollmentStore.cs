@@ -35,7 +35,7 @@ public sealed class IpcClientEnrollmentStore
     public IpcClientEnrollmentStore(ILogger<IpcClientEnrollmentStore> logger, string? enrollmentPath = null)
     {
         _logger = logger;
-        _path = enrollmentPath ?? Path.Combine(IpcProtocol.DefaultIpcDirectory, "enrollment.json");
+        _path = enrollmentPath ?? Path.Combine(GuardianPaths.IpcDirectory, "enrollment.json");
         // Token files go under a "clients" folder next to the enrollment file, so a custom
         // enrollmentPath also moves every token.
         _rootDirectory = Path.GetDirectoryName(_path) ?? GuardianPaths.IpcDirectory;

@@ -1012,7 +1012,7 @@ public sealed class NamedPipeServerHostedService : BackgroundService
     {
         // The coordinator's lease is preferred, then the cached lease from the license client if
         // there is one. The phase is recomputed from the lease only when the coordinator reports
-        // Unknown.
+        // Missing.
         var lease = _coordinator.CurrentLicenseLease
             ?? (_license is null ? null : await _license.GetCachedLeaseAsync(cancellationToken));
         var phase = _coordinator.CurrentLicensePhase;
@@ -1065,7 +1065,7 @@ public sealed class NamedPipeServerHostedService : BackgroundService
         var lease = _coordinator.CurrentLicenseLease
             ?? (_license is null ? null : await _license.GetCachedLeaseAsync(cancellationToken));
         // The phase is always recomputed from the lease at the current time. With no lease it is
-        // Unknown.
+        // Missing.
         var phase = lease is null
             ? LicenseLeasePhase.Missing
             : LicenseLeaseEvaluator.Evaluate(lease, DateTimeOffset.UtcNow);

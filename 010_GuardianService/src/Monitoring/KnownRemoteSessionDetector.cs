@@ -133,8 +133,8 @@ public sealed class KnownRemoteSessionDetector(
                     seenAt => RemoteCallerIdReader.TryReadFromAny(
                         clusterBest.Tool.ToolId, split ? cluster : toolMatches, context.ObservationTime, seenAt));
 
-                // Advisory alert needs at least one process to hold. Otherwise the observation
-                // carries evidence only.
+                // Process termination needs at least one process to hold. Otherwise the
+                // observation carries no intervention capability.
                 var capability = holdTargets.Count > 0
                     ? InterventionCapability.ProcessTerminate
                     : InterventionCapability.None;
@@ -161,8 +161,8 @@ public sealed class KnownRemoteSessionDetector(
                     && string.IsNullOrWhiteSpace(partnerId)
                     && itemEvidence.State >= RemoteSessionState.SessionSuspected)
                 {
-                    // The downgrade only ever lowers state, from Incoming or above to Running. A
-                    // tray tool that already sits below Incoming keeps its state and summary.
+                    // The downgrade only ever lowers state, from SessionSuspected or above to RunningIdle. A
+                    // tray tool that already sits below SessionSuspected keeps its state and summary.
                     itemEvidence = itemEvidence with
                     {
                         State = RemoteSessionState.RunningIdle,

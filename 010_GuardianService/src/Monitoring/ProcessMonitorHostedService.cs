@@ -2,6 +2,7 @@ namespace Guardian.Service.Monitoring;
 
 using Guardian.Core.Abstractions;
 using Guardian.Core.Models;
+using Guardian.Service.Data;
 using Guardian.Service.Intervention;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -19,8 +20,8 @@ public sealed class ProcessMonitorHostedService : BackgroundService, IProcessMon
     private readonly GenericRemoteSessionDetector _genericDetector;
     private readonly IWtsSessionProvider _wtsSessions;
     private readonly ITcpEndpointProvider _tcpEndpoints;
-    private readonly IRemoteSessionSnapshotStore _store;
-    private readonly IRemoteObservationSink _coordinator;
+    private readonly SqliteStore _store;
+    private readonly ProtectionCoordinator _coordinator;
     private readonly ProcessSecurityEventEmitter _emitter;
     private readonly IRemoteSessionControllerSelector? _controllers;
     private readonly object _gate = new();
@@ -32,8 +33,8 @@ public sealed class ProcessMonitorHostedService : BackgroundService, IProcessMon
         ProcessSnapshotProvider snapshots,
         RemoteToolMatcher matcher,
         RemoteSessionStateEvaluator evaluator,
-        IRemoteSessionSnapshotStore store,
-        IRemoteObservationSink coordinator,
+        SqliteStore store,
+        ProtectionCoordinator coordinator,
         ProcessSecurityEventEmitter emitter,
         IRemoteSessionControllerSelector? controllers = null,
         IWtsSessionProvider? wtsSessions = null,

@@ -46,7 +46,7 @@ public sealed class UpdateCheckHostedService : BackgroundService
             {
                 await CheckOnceAsync(stoppingToken);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
             {
                 _logger.LogWarning(ex, "Intelligence update check failed");
             }

@@ -2,8 +2,12 @@ using System.Net;
 using Guardian.Core.Events;
 using Guardian.Core.Intelligence;
 using Guardian.Core.Models;
+using Guardian.Service;
+using Guardian.Service.Data;
+using Guardian.Service.Intervention;
 using Guardian.Service.Monitoring;
 using Guardian.Service.Monitoring.Persistence;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -11,30 +15,29 @@ namespace Guardian.Tests.Service;
 
 // Runs apart from ServiceStartTests, whose renamed AnyDesk would already be in the sensor's baseline.
 [Collection("service pipe")]
-public sealed class MonitoringTests
+public sealed class MonitoringTests : IDisposable
 {
     private static readonly IntelligenceBundle Baseline = IntelligenceBundleSerializer.LoadBaseline();
     private static readonly RemoteToolMatcher Matcher = new(Baseline);
+    private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"guardian-{Guid.NewGuid():N}.db");
+    private readonly SqliteStore _store;
+    private readonly ProtectionCoordinator _coordinator;
 
-    private sealed class Coordinator : IRemoteObservationSink, IRemoteSessionSnapshotStore
+    public MonitoringTests()
     {
-        public readonly List<IReadOnlyList<RemoteSessionObservation>> Cycles = new();
-        public readonly List<RemoteSessionEvidence> Saved = new();
-
-        public Task OnRemoteObservationsUpdatedAsync(IReadOnlyList<RemoteSessionObservation> observations, CancellationToken cancellationToken)
-        {
-            Cycles.Add(observations);
-            return Task.CompletedTask;
-        }
-
-        public void NoteProcessMonitorCycle() { }
-
-        public Task SaveRemoteSessionSnapshotAsync(RemoteSessionEvidence evidence, CancellationToken cancellationToken)
-        {
-            Saved.Add(evidence);
-            return Task.CompletedTask;
-        }
+        _store = new SqliteStore(_dbPath);
+        _coordinator = ProtectionCoordinatorTests.Build(_store, new FakeSessionProcessOperations());
     }
+
+    public void Dispose()
+    {
+        _store.Dispose();
+        foreach (var file in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(_dbPath) + "*"))
+            File.Delete(file);
+    }
+
+    private ProcessMonitorHostedService Monitor(InMemorySecurityEventStore events) =>
+        new(NullLogger<ProcessMonitorHostedService>.Instance, Snapshots(), Matcher, new RemoteSessionStateEvaluator(), _store, _coordinator, Emitter(events));
 
     private sealed class Persistence(params PersistenceObservation[][] polls) : IPersistenceSnapshotProvider
     {
@@ -90,9 +93,7 @@ public sealed class MonitoringTests
     public async Task Reconcile_reports_a_known_tool_an_rdp_session_and_an_unknown_networked_controller()
     {
         var store = new InMemorySecurityEventStore();
-        var coordinator = new Coordinator();
-        var monitor = new ProcessMonitorHostedService(NullLogger<ProcessMonitorHostedService>.Instance, Snapshots(), Matcher,
-            new RemoteSessionStateEvaluator(), coordinator, coordinator, Emitter(store));
+        var monitor = Monitor(store);
 
         await monitor.ReconcileOnceForTestsAsync(
             [Process(4100, "AnyDesk.exe", @"C:\Program Files (x86)\AnyDesk\AnyDesk.exe"), Process(4200, "vnchost.exe", @"C:\Tools\vnchost.exe")],
@@ -100,12 +101,19 @@ public sealed class MonitoringTests
             [new WtsSessionInfo(2, "bob", "PC", WtsConnectState.Active, GenericRemoteSessionDetector.RdpClientProtocolType, "198.51.100.7")],
             [Peer(4100, "203.0.113.9", 7070), Peer(4200, "203.0.113.10", 5900)]);
 
-        var byTool = Assert.Single(coordinator.Cycles).ToDictionary(o => o.Evidence.ToolId);
+        var byTool = monitor.GetCurrentObservations().ToDictionary(o => o.Evidence.ToolId);
         Assert.Equal(InterventionCapability.ProcessTerminate, byTool["anydesk"].InterventionCapability);
         Assert.Equal("203.0.113.9", byTool["anydesk"].Evidence.DeviceFingerprint);
         Assert.Equal(("WTS_REMOTE_ACTIVE", InterventionCapability.Hard, 2), (byTool["rdp"].DetectionRule, byTool["rdp"].InterventionCapability, byTool["rdp"].Evidence.WindowsSessionId));
         Assert.Equal(("UNKNOWN_NETWORKED_CONTROLLER", 4200), (byTool["unknown-remote-session"].DetectionRule, byTool["unknown-remote-session"].InterventionTargets.Single().ProcessId));
-        Assert.Equal(3, coordinator.Saved.Count);
+        using (var db = new SqliteConnection($"Data Source={_dbPath}"))
+        {
+            db.Open();
+            using var query = db.CreateCommand();
+            query.CommandText = "SELECT COUNT(*) FROM remote_sessions";
+            Assert.Equal(3L, query.ExecuteScalar());
+        }
+        Assert.True(_coordinator.CreateStatusSnapshot("pc-1").ProcessProtectionHealthy);
         var anydeskEvents = store.Events.Where(e => e.ToolId == "anydesk").Select(e => e.EventType).ToList();
         Assert.Equal([SecurityEventTypes.ProcessStarted, SecurityEventTypes.RemoteToolFirstSeen, SecurityEventTypes.RemoteSessionProcessObserved, SecurityEventTypes.RemoteSessionSuspected], anydeskEvents);
     }
@@ -115,13 +123,11 @@ public sealed class MonitoringTests
     [InlineData(@"C:\Program Files (x86)\AnyDesk\AnyDesk.exe", false)]
     public async Task Generic_row_for_a_catalog_process_survives_only_while_the_tool_is_unverified(string? path, bool unknownRowKept)
     {
-        var coordinator = new Coordinator();
-        var monitor = new ProcessMonitorHostedService(NullLogger<ProcessMonitorHostedService>.Instance, Snapshots(), Matcher,
-            new RemoteSessionStateEvaluator(), coordinator, coordinator, Emitter(new InMemorySecurityEventStore()));
+        var monitor = Monitor(new InMemorySecurityEventStore());
 
         await monitor.ReconcileOnceForTestsAsync([Process(4100, "AnyDesk.exe", path)], default, [], [Peer(4100, "203.0.113.9", 7070)]);
 
-        Assert.Equal(unknownRowKept, coordinator.Cycles[0].Any(o => o.Evidence.ToolId == "unknown-remote-session"));
+        Assert.Equal(unknownRowKept, monitor.GetCurrentObservations().Any(o => o.Evidence.ToolId == "unknown-remote-session"));
     }
 
     [Theory]

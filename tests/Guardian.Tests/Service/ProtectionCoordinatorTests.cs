@@ -43,20 +43,24 @@ public sealed class ProtectionCoordinatorTests : IDisposable
             File.Delete(file);
     }
 
-    private ProtectionCoordinator Build(IQuasarexApprovalBroker? broker)
+    private ProtectionCoordinator Build(IQuasarexApprovalBroker? broker) =>
+        Build(_store, _processes, _alerts, _approvals, () => _approvalSaves++, broker);
+
+    internal static ProtectionCoordinator Build(SqliteStore store, ISessionProcessOperations processes, IAlertClient? alerts = null,
+        ConnectionApprovalBook? approvals = null, Action? persistApprovals = null, IQuasarexApprovalBroker? broker = null)
     {
         var bundle = IntelligenceBundleSerializer.LoadBaseline();
         var locks = new RestartLockStore();
         var controllers = new RemoteSessionControllerSelector(new IRemoteSessionController[]
         {
-            new AnyDeskController(bundle, _processes, locks, NullLogger<AnyDeskController>.Instance),
-            new TeamViewerController(bundle, _processes, locks, NullLogger<TeamViewerController>.Instance),
-            new GenericProcessController(_processes, locks, NullLogger<GenericProcessController>.Instance),
+            new AnyDeskController(bundle, processes, locks, NullLogger<AnyDeskController>.Instance),
+            new TeamViewerController(bundle, processes, locks, NullLogger<TeamViewerController>.Instance),
+            new GenericProcessController(processes, locks, NullLogger<GenericProcessController>.Instance),
         });
-        return new ProtectionCoordinator(NullLogger<ProtectionCoordinator>.Instance, _store, RiskEngine.FromBundle(bundle),
+        return new ProtectionCoordinator(NullLogger<ProtectionCoordinator>.Instance, store, RiskEngine.FromBundle(bundle),
             new CorrelationChainBuilder(correlationWindow: bundle.Risk.SignalCorrelationWindow),
-            controllers: controllers, restartLocks: locks, alertClient: _alerts, approvals: _approvals,
-            persistApprovals: () => _approvalSaves++, quasarex: broker, intelligence: bundle);
+            controllers: controllers, restartLocks: locks, alertClient: alerts, approvals: approvals,
+            persistApprovals: persistApprovals, quasarex: broker, intelligence: bundle);
     }
 
     private static RemoteSessionObservation Session(string toolId, string? address) =>
