@@ -57,19 +57,5 @@ public static class UninstallStopMarker
         }
     }
 
-    public static void Clear(string? path = null)
-    {
-        string file = path ?? DefaultPath;
-        try
-        {
-            if (File.Exists(file))
-            {
-                File.Delete(file);
-            }
-        }
-        catch (Exception ex)
-        {
-            GuardianDiag.Warning(ex, "Uninstall stop marker at " + file + " could not be cleared");
-        }
-    }
+    public static void Clear(string? path = null) => UpdateStopMarker.Clear(path ?? DefaultPath);
 }
