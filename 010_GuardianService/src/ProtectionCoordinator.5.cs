@@ -196,16 +196,36 @@ public sealed partial class ProtectionCoordinator
             return false;
 
         Guid incidentId;
+        SessionIncidentState prior;
         lock (_gate)
         {
             // An existing incident id is reused so repeated attempts on the same session
             // accumulate under one incident instead of creating a new one each cycle.
-            incidentId = _incidentsBySession.TryGetValue(gate.SessionKey, out var prior)
+            incidentId = _incidentsBySession.TryGetValue(gate.SessionKey, out prior)
                 ? prior.IncidentId
                 : Guid.NewGuid();
         }
 
         var (outcome, _) = await ExecuteInterventionAsync(incidentId, gate.ToolId, cancellationToken, gate.SessionKey);
+        // The session's incident is recorded as interrupted, as the assessment path records a
+        // successful interrupt, so the status, history and story follow.
+        if (outcome == InterventionOutcome.Succeeded && prior != null
+            && await _store.GetIncidentAsync(incidentId, cancellationToken) is { } stored)
+        {
+            await _store.SaveIncidentAsync(stored with
+            {
+                Status = IncidentStatus.InterventionSucceeded,
+                LastInterventionOutcome = InterventionOutcome.Succeeded
+            }, cancellationToken);
+            await PersistDecisionEvidenceAsync(incidentId, _utcNow(),
+                new RiskAssessment(stored.RiskLevel, [], [], stored.ReasonCode, stored.HumanSummary),
+                InterventionOutcome.Succeeded, [], "p5-chain-v1", cancellationToken);
+            lock (_gate)
+            {
+                prior.Status = IncidentStatus.InterventionSucceeded;
+                PromoteGlobalIncidentUnlocked();
+            }
+        }
         return outcome == InterventionOutcome.Succeeded;
     }
 

@@ -147,6 +147,20 @@ public sealed class ProtectionCoordinatorTests : IDisposable
         Assert.Equal(incidentId, Assert.Single(await _coordinator.GetProtectionHistoryAsync()).IncidentId);
     }
 
+    [Fact]
+    public async Task A_session_the_connection_gate_stops_is_recorded_as_interrupted()
+    {
+        _processes.Add("AnyDesk.exe", @"C:\Program Files (x86)\AnyDesk\AnyDesk.exe");
+        await _coordinator.OnRemoteObservationsUpdatedAsync([Session("anydesk", Address)], default);
+
+        var incident = Assert.Single(await _store.ListRecentIncidentsAsync(10));
+        Assert.Empty(_processes.Snapshot);
+        Assert.Equal((IncidentStatus.InterventionSucceeded, InterventionOutcome.Succeeded), (incident.Status, incident.LastInterventionOutcome));
+        Assert.Equal(StoryOutcome.Interrupted, Assert.Single(await _coordinator.GetProtectionHistoryAsync()).Outcome);
+        await _coordinator.OnRemoteObservationsUpdatedAsync([], default);
+        Assert.Equal(ProtectionDisplayState.Protected, _coordinator.CurrentState.Display);
+    }
+
     [Theory]
     [InlineData("https://www.chase.com/", null, false, "Banking", false)]
     [InlineData("https://help-desk.example/", "Your computer is infected", true, "ScarewareSuspect", true)]
