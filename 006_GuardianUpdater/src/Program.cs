@@ -12,13 +12,13 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 }
 
 if (!options.TryGetValue("version", out var version) || !options.TryGetValue("url", out var url)
-    || !options.TryGetValue("sha256", out var sha256) || !options.TryGetValue("current", out var current))
+    || !options.TryGetValue("sha256", out var sha256) || !options.TryGetValue("current", out var current)
+    || !long.TryParse(options.GetValueOrDefault("size"), out long size) || size <= 0)
 {
     Console.Error.WriteLine("usage: Guardian.Updater --version V --url URL --sha256 HEX --size BYTES --current V");
     return 64;
 }
 
-long.TryParse(options.GetValueOrDefault("size"), out long size);
 using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
 var actions = new WindowsUpdateActions(http);
 var store = new UpdateStateStore();

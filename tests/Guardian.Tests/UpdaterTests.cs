@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -126,6 +127,34 @@ public sealed class UpdaterTests : IDisposable
 
         Assert.Equal((UpdatePhase.Idle, recovered), (Store.Load().Phase, File.ReadAllText(App)));
         Assert.Equal(UpdatePhase.Succeeded, (await RunAsync(Manifest(), machine: machine)).Phase);
+    }
+
+    [Fact]
+    public void Updater_program_refuses_a_bad_size_and_fails_a_size_mismatch_before_the_install_folder()
+    {
+        // Off Windows the install folder is QuasaRex/Guardian under the working folder.
+        string install = Directory.CreateDirectory(Path.Combine(_dir, "QuasaRex", "Guardian")).FullName;
+        File.WriteAllText(Path.Combine(install, "app.txt"), "1.0.0");
+        (int, string) Updater(string size)
+        {
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                { WorkingDirectory = _dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { "exec", Path.Combine(AppContext.BaseDirectory, "Guardian.Updater.dll"), "--version", "9.9.9",
+                "--url", _url, "--sha256", Convert.ToHexString(SHA256.HashData(Package)), "--size", size, "--current", "1.0.0" })
+                start.ArgumentList.Add(arg);
+            using var process = Process.Start(start)!;
+            var output = process.StandardOutput.ReadToEndAsync();
+            process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output.Result);
+        }
+
+        Assert.Equal(64, Updater("-5").Item1);
+        var (code, output) = Updater((Package.Length + 1).ToString());
+        Assert.Equal(1, code);
+        Assert.Contains("error=size_mismatch", output);
+        Assert.Equal(["app.txt"], Directory.GetFileSystemEntries(install).Select(Path.GetFileName));
+        Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(install, "app.txt")));
     }
 
     /// <summary>The real download, backup and restore; install copies the package over app.txt.</summary>

@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 namespace Guardian.Core.Updates;
 
 /// <summary>
-/// Checks a downloaded package through a stream the caller keeps open: SHA-256 against the manifest
+/// Checks a downloaded package through a stream the caller keeps open: size and SHA-256 against the manifest
 /// and, when required, Authenticode through the same file handle.
 /// </summary>
 public static class PackageVerifier
@@ -28,6 +28,11 @@ public static class PackageVerifier
 
     public static PackageVerifyResult VerifyHash(UpdateManifest manifest, Stream package)
     {
+        if (package.Length != manifest.Size)
+        {
+            return PackageVerifyResult.Fail("size_mismatch");
+        }
+
         package.Position = 0;
         string actual = Convert.ToHexString(SHA256.HashData(package));
         return actual.Equals(manifest.Sha256Hex?.Trim(), StringComparison.OrdinalIgnoreCase)

@@ -36,7 +36,6 @@ public sealed class ProcessUpdateTrigger : IUpdateTrigger
         var start = new ProcessStartInfo(_updaterPath)
         {
             UseShellExecute = false,
-            WorkingDirectory = Path.GetDirectoryName(_updaterPath)!,
         };
         foreach (var argument in new[] { "--version", manifest.Version, "--url", manifest.Url, "--sha256", manifest.Sha256Hex,
             "--size", manifest.Size.ToString(CultureInfo.InvariantCulture), "--current", currentVersion })

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -180,20 +179,15 @@ public sealed class AccountServiceTests : IAsyncLifetime
     }
 
     [Theory]
-    [InlineData("2.0.0", false, 0, true)]
-    [InlineData("2.0.0", true, 0, false)]
-    [InlineData("0.9.0", false, 0, false)]
-    [InlineData("2.0.0", false, 1, false)]
-    [InlineData("2.0.0", false, -1, false)]
-    public async Task Update_coordinator_hands_over_only_a_newer_package_of_the_offered_size_and_hash(
-        string version, bool liveSession, int sizeDelta, bool triggered)
+    [InlineData("2.0.0", false, true)]
+    [InlineData("2.0.0", true, false)]
+    [InlineData("0.9.0", false, false)]
+    public async Task Update_coordinator_hands_over_only_a_newer_release_while_no_session_is_allowed(
+        string version, bool liveSession, bool triggered)
     {
-        var package = "package bytes"u8.ToArray();
         var trigger = new RecordingTrigger();
-        using var http = new HttpClient(new PackageHandler(package));
-        var coordinator = new QuasarexUpdateCoordinator(trigger, NullLogger<QuasarexUpdateCoordinator>.Instance, http);
-        var update = new QuasarexUpdate(version, "https://updates.example.invalid/guardian.msi", Convert.ToHexString(SHA256.HashData(package)),
-            package.Length + sizeDelta, "", false, null);
+        var coordinator = new QuasarexUpdateCoordinator(trigger, NullLogger<QuasarexUpdateCoordinator>.Instance);
+        var update = new QuasarexUpdate(version, "https://updates.example.invalid/guardian.msi", new string('0', 64), 13, "", false, null);
 
         await coordinator.TryApplyAsync(update, "1.0.0", liveSession, default);
         Assert.Equal(triggered, trigger.Manifests.Count == 1);
@@ -217,11 +211,5 @@ public sealed class AccountServiceTests : IAsyncLifetime
             Manifests.Add(manifest);
             return Task.FromResult(true);
         }
-    }
-
-    private sealed class PackageHandler(byte[] package) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(package) });
     }
 }
