@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
@@ -27,7 +28,7 @@ internal sealed class DesktopWindow : Form
         ClientSize = new Size(560, 260);
         StartPosition = FormStartPosition.CenterScreen;
         _retry.Click += (_, _) => RetryRequested?.Invoke(this, EventArgs.Empty);
-        _open.LinkClicked += (_, _) => { if (_launchUri is not null) Process.Start(new ProcessStartInfo(_launchUri.AbsoluteUri) { UseShellExecute = true }); };
+        _open.LinkClicked += (_, _) => OpenConsole();
         var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(12) };
         actions.Controls.AddRange(new Control[] { _retry, _open });
         Controls.Add(_message);
@@ -56,6 +57,17 @@ internal sealed class DesktopWindow : Form
             SetState("이 PC의 보호 서비스에 연결되었습니다. 아래 링크로 AI Guardian 콘솔을 여세요.", retry: false, open: true);
         }
         return Task.CompletedTask;
+    }
+
+    private void OpenConsole()
+    {
+        if (_launchUri is null) return;
+        // Mono hands no URL to the shell off Windows, so the system browser is asked through xdg-open.
+        var start = Environment.OSVersion.Platform == PlatformID.Win32NT
+            ? new ProcessStartInfo(_launchUri.AbsoluteUri) { UseShellExecute = true }
+            : new ProcessStartInfo("xdg-open", _launchUri.AbsoluteUri) { UseShellExecute = false };
+        try { Process.Start(start)?.Dispose(); }
+        catch (Win32Exception) { ShowProblem("보호 서비스 주소가 올바르지 않습니다. 다시 시도하세요.", fatal: false); }
     }
 
     private void SetState(string message, bool retry, bool open)

@@ -93,6 +93,8 @@ internal sealed class GuardianContext : ApplicationContext
                     _child?.Dispose();
                     _childIdentity = null;
                     var info = new ProcessStartInfo(api) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(api)! };
+                    // The API uses the tray's data folder, so both read and write one guardian.db.
+                    info.Environment["GUARDIAN_DATA_DIR"] = Program.DataDirectory;
                     _child = Process.Start(info) ?? throw new InvalidOperationException();
                     // Under Mono, Start returns before the child has exec'd its image and MainModule is
                     // cached, so the image is read again (up to 2 s) until it is the API's.

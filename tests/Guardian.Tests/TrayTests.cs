@@ -4,11 +4,10 @@ using System.Net.Sockets;
 using Guardian.Infrastructure;
 using Guardian.Tray;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Guardian.Tests;
 
-public class TrayTests(ITestOutputHelper output)
+public class TrayTests
 {
     [Theory]
     [InlineData("http://127.0.0.1:5188/#token=abc", true)]
@@ -58,13 +57,8 @@ public class TrayTests(ITestOutputHelper output)
         Assert.Equal(reload, ServiceRecoveryPolicy.RequiresPageRefresh(connected, previous, current));
 
     [Fact]
-    public async Task TrayUnderMonoStartsTheApiAndStopsItOnExit()
+    public async Task TrayUnderMonoStartsTheApiOpensTheConsoleAndStopsTheApiOnExit()
     {
-        if (new[] { "mono", "xvfb-run", "script" }.Any(tool => !File.Exists("/usr/bin/" + tool)))
-        {
-            output.WriteLine("skipped: needs mono, xvfb-run and script (apt-get install mono-complete xvfb)");
-            return;
-        }
         // tests/Guardian.Tests/bin/<configuration>/net10.0 → the README's tray/ and backend/ layout.
         var bin = new DirectoryInfo(AppContext.BaseDirectory).Parent!;
         var repo = bin.Parent!.Parent!.Parent!.Parent!.FullName;
@@ -72,7 +66,13 @@ public class TrayTests(ITestOutputHelper output)
         Copy(Path.Combine(repo, "001_GuardianTray", "bin", bin.Name, "net48"), Path.Combine(root, "tray"));
         Copy(Path.Combine(repo, "004_Api", "bin", bin.Name, "net10.0"), Path.Combine(root, "backend"));
         File.Move(Path.Combine(root, "backend", "Guardian.Api"), Path.Combine(root, "backend", "Guardian.Api.exe"));
-        var data = Path.Combine(root, "data");
+        // No GUARDIAN_DATA_DIR: the tray's default folder under HOME is handed to the API it starts.
+        var data = Path.Combine(root, "home", ".local", "share", "AIGuardian");
+        // A logging xdg-open stands in for the system browser.
+        var opened = Path.Combine(root, "opened.txt");
+        Directory.CreateDirectory(Path.Combine(root, "bin"));
+        File.WriteAllText(Path.Combine(root, "bin", "xdg-open"), $"#!/bin/sh\necho \"$@\" >> {opened}\n");
+        File.SetUnixFileMode(Path.Combine(root, "bin", "xdg-open"), (UnixFileMode)0b111_101_101);
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -80,7 +80,9 @@ public class TrayTests(ITestOutputHelper output)
         // script gives the tray a terminal, so SIGINT reaches it as Ctrl+C; the sleep keeps that
         // terminal open, so only the tray itself can stop the API.
         var start = new ProcessStartInfo("sh", ["-c", "exec script -qfc 'xvfb-run -a mono tray/Guardian.Tray.exe; sleep 30' /dev/null >/dev/null 2>&1 </dev/null"]) { WorkingDirectory = root };
-        start.Environment["GUARDIAN_DATA_DIR"] = data;
+        start.Environment.Remove("GUARDIAN_DATA_DIR");
+        start.Environment["HOME"] = Path.Combine(root, "home");
+        start.Environment["PATH"] = Path.Combine(root, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         start.Environment["GUARDIAN_PORT"] = port.ToString();
         using var tray = Process.Start(start)!;
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
@@ -100,6 +102,16 @@ public class TrayTests(ITestOutputHelper output)
             Assert.NotEqual(0, api);
             var trayPid = int.Parse(Stat(api).Split(' ')[1]);
             Assert.Contains("Guardian.Tray.exe", File.ReadAllText($"/proc/{trayPid}/cmdline"));
+            // A click on the console link (bottom right of the 560x260 window) opens the launch URL.
+            var click = new ProcessStartInfo("xdotool", ["search", "--sync", "--name", "^AI Guardian$", "mousemove", "--window", "%1", "525", "238", "click", "1"]);
+            foreach (var variable in File.ReadAllText($"/proc/{trayPid}/environ").Split('\0').Where(v => v.StartsWith("DISPLAY=") || v.StartsWith("XAUTHORITY=")))
+                click.Environment[variable[..variable.IndexOf('=')]] = variable[(variable.IndexOf('=') + 1)..];
+            for (var i = 0; i < 20 && !File.Exists(opened); i++)
+            {
+                Process.Start(click)!.WaitForExit();
+                await Task.Delay(500);
+            }
+            Assert.Contains($"http://127.0.0.1:{port}/#token=", File.ReadAllText(opened));
             Process.Start("kill", ["-INT", trayPid.ToString()])!.WaitForExit();
             for (var i = 0; i < 40 && Alive(api); i++) await Task.Delay(250);
             Assert.False(Alive(api));
