@@ -167,7 +167,7 @@ public sealed partial class ProtectionCoordinator
         string? holdKey = null)
     {
         // RDP is held through a session disconnect, not through a process controller or firewall
-        // hold. Unavailability is reported as Skipped, not Failed.
+        // hold. Unavailability is reported as NotAttempted, not Failed.
         if (IsRdpHoldObservation(toolId))
         {
             return TryHoldRdpSession(toolId, holdKey)
@@ -247,7 +247,7 @@ public sealed partial class ProtectionCoordinator
                 else
                 {
                     // No session process is known, so there is nothing to interrupt. This is
-                    // Skipped, not Failed.
+                    // NotAttempted, not Failed.
                     return (InterventionOutcome.NotAttempted, "no_session_process");
                 }
             }
@@ -299,8 +299,8 @@ public sealed partial class ProtectionCoordinator
             _logger.LogWarning("RestoreSession refused: unknown incident={Incident}", payload.IncidentId);
             return false;
         }
-        // Restore is allowed only from Stopped or Stopping. Any other status means the session was
-        // never stopped, or recovery is not in reach.
+        // Restore is allowed only from InterventionSucceeded or AwaitingRecovery. Any other status
+        // means the session was never stopped, or recovery is not in reach.
         if (incident.Status is not (IncidentStatus.InterventionSucceeded or IncidentStatus.AwaitingRecovery))
         {
             _logger.LogWarning("RestoreSession refused: incident={Incident} status={Status} (unlock required first)",
@@ -308,8 +308,8 @@ public sealed partial class ProtectionCoordinator
             return false;
         }
         var unlock = await _store.GetRecoveryUnlockAsync(payload.IncidentId, cancellationToken).ConfigureAwait(false);
-        // A granted unlock is checked case-insensitively. It is required only for Stopped, so a
-        // Stopping incident proceeds without one.
+        // A granted unlock is checked case-insensitively. It is required only for
+        // InterventionSucceeded, so an AwaitingRecovery incident proceeds without one.
         if (unlock is null || !string.Equals(unlock.Status, "granted", StringComparison.OrdinalIgnoreCase))
         {
             if (incident.Status == IncidentStatus.InterventionSucceeded)

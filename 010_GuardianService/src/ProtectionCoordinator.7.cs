@@ -170,7 +170,7 @@ public sealed partial class ProtectionCoordinator
             {
                 interventionOutcome = InterventionOutcome.NotAttempted;
                 interventionSucceeded = false;
-                // No controllers still counts as Containment, while a tool whose capability
+                // No controllers still counts as AwaitingRecovery, while a tool whose capability
                 // forbids a hold drops back to Open and is displayed as a plain warning.
                 incidentStatus = IncidentStatus.Open;
                 _logger.LogWarning("Skipping interrupt for tool={Tool}: InterventionCapability does not permit a hold", toolId);
@@ -215,7 +215,7 @@ public sealed partial class ProtectionCoordinator
                 {
                     finalAssessment = RiskEngine.ForInterventionFailure(assessment);
                     incidentStatus = IncidentStatus.InterventionFailed;
-                    // Any outcome other than NotAttempted, Succeeded or PartialSuccess is recorded
+                    // Any outcome other than NotAttempted, Succeeded or PartiallySucceeded is recorded
                     // as Failed, so the stored incident and the alert only ever carry those four
                     // values.
                     interventionOutcome = InterventionOutcome.Failed;

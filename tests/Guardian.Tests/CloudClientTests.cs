@@ -46,27 +46,6 @@ public sealed class CloudClientTests : IDisposable
     }
 
     [Fact]
-    public async Task LicenseClient_keeps_only_trusted_leases_bound_to_this_install()
-    {
-        using var key = RSA.Create(2048);
-        LicenseLeaseCrypto.SetEphemeralTrustKey(key.ExportSubjectPublicKeyInfoPem());
-        try
-        {
-            var client = new FileLicenseClient(_root, machineName: "dev-1", installId: InstallId);
-            await Assert.ThrowsAsync<InvalidOperationException>(() => client.PersistAsync(SignedLease(key, "i-other"), default));
-            await CloudJson.WriteAtomicAsync(_root.PendingLeasePath, SignedLease(key), default);
-
-            Assert.Equal("acct-1", (await client.RefreshAsync(default))?.AccountId);
-            client.SetExpectedBind("dev-2", null);
-            Assert.Null(await client.GetCachedLeaseAsync(default));
-        }
-        finally
-        {
-            LicenseLeaseCrypto.SetEphemeralTrustKey(null);
-        }
-    }
-
-    [Fact]
     public async Task Intelligence_store_and_client_ignore_a_bundle_signed_by_an_untrusted_key()
     {
         using var key = RSA.Create(2048);

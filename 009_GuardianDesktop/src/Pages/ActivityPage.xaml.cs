@@ -22,6 +22,8 @@ public sealed partial class ActivityPage : Page
         await using (var ipc = new GuardianIpcClient())
         {
             await session.RefreshProtectionHistoryAsync(ipc);
+            // The device list is replaced when refreshed, so it is fetched before it is bound.
+            await session.RefreshSecondaryAsync(ipc);
         }
 
         ActivityList.ItemsSource = session.Activity;

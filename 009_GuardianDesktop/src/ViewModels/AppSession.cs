@@ -158,7 +158,7 @@ public sealed class AppSession
     }
 
     /// <summary>
-    /// A failed fetch reports needs-setup even while an older snapshot is held. Before any attempt,
+    /// A failed fetch reports NotSure even while an older snapshot is held. Before any attempt,
     /// the snapshot (possibly null) goes to the mapper.
     /// </summary>
     public CustomerProtectionStatus ResolveCustomerStatus()
@@ -348,8 +348,8 @@ public sealed class AppSession
         if (customer == CustomerProtectionStatus.RemoteAccessStopped && protOn)
             customer = CustomerProtectionStatus.Protected;
 
-        // The service lease message replaces the mapper line unless setup is needed or the message
-        // is blank.
+        // The service lease message replaces the mapper line unless the status is NotSure or the
+        // message is blank.
         var supporting = customer == CustomerProtectionStatus.NotSure
                          || string.IsNullOrWhiteSpace(LastStatus?.LeaseMessage)
             ? CustomerStatusMapper.SupportingLine(customer, DetectedRemoteTool, DetectedSession)

@@ -232,7 +232,7 @@ public sealed class GenericProcessController : IRemoteSessionController
     {
         var matches = FindInstanceMatches(instances);
         // Unlike the name path, no surviving instance returns Succeeded rather than
-        // AlreadyApplied.
+        // NotAttempted.
         if (matches.Count == 0)
             return InterventionOutcome.Succeeded;
 

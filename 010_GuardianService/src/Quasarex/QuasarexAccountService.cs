@@ -809,7 +809,7 @@ public sealed class QuasarexAccountService : IQuasarexApprovalBroker, IHostedSer
 			try { _coordinator?.Invoke().ClearProtectionPauseNotice(); }
 			catch (Exception exception) { _logger.LogDebug(exception, "ClearProtectionPauseNotice skipped"); }
 			var phase = _licensePhase;
-			// Both pattern tests apply, so the pause is lifted only in Grace or ReadOnly with
+			// Both pattern tests apply, so the pause is lifted only in InGrace or Expired with
 			// seats available, and only while protection is enabled locally.
 			var paidWithSeats = phase is LicenseLeasePhase.InGrace or LicenseLeasePhase.Expired
 				&& check.Body.PcsAllowed is null or > 0;

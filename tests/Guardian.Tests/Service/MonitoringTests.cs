@@ -62,8 +62,6 @@ public sealed class MonitoringTests : IDisposable
     [Fact]
     public async Task Realtime_sensor_reports_a_process_started_after_it_by_polling()
     {
-        if (!File.Exists("/bin/sleep"))
-            return;
         var dir = Directory.CreateTempSubdirectory().FullName;
         File.Copy("/bin/sleep", Path.Combine(dir, "AnyDesk"));
         File.SetUnixFileMode(Path.Combine(dir, "AnyDesk"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
