@@ -27,8 +27,8 @@ public sealed class CloudClientTests : IDisposable
             Directory.Delete(_root.RootDirectory, recursive: true);
     }
 
-    private static LicenseLease SignedLease(RSA key, string installId = InstallId) => LicenseLeaseCrypto.SignLease(
-        new LicenseLease("acct-1", "dev-1", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(30), DateTimeOffset.UtcNow.AddDays(37), "Family", 3, "", installId),
+    private static LicenseLease SignedLease(RSA key) => LicenseLeaseCrypto.SignLease(
+        new LicenseLease("acct-1", "dev-1", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(30), DateTimeOffset.UtcNow.AddDays(37), "Family", 3, "", InstallId),
         key.ExportPkcs8PrivateKeyPem());
 
     [Fact]
