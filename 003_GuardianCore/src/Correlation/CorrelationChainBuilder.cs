@@ -440,8 +440,8 @@ public sealed class CorrelationChainBuilder
         if (!string.IsNullOrWhiteSpace(session.SensorCorrelationKey) &&
             string.Equals(session.SensorCorrelationKey, other.SensorCorrelationKey, StringComparison.Ordinal))
             return true;
-        if (SameSessionContextStrict(session, other))
-            return true;
+        if (!SameSessionContextStrict(session, other))
+            return false;
         if (other.ParentProcessId is { } parentPid)
         {
             // Process ids can be reused, so the first event with that id in time order is taken as

@@ -95,13 +95,15 @@ public sealed class RiskAndCorrelationTests
         [
             Ev(SecurityEventTypes.RemoteSessionStarted, 0, tool: "anydesk"),
             Ev(SecurityEventTypes.ExecutableCreated, 1, payload),
-            Ev(SecurityEventTypes.ProcessStarted, 2, payload, integrity: "High"),
+            Ev(SecurityEventTypes.ProcessStarted, 2, payload, integrity: "High") with { ParentProcessId = 100 },
         ];
         var builder = new CorrelationChainBuilder(TimeSpan.FromMinutes(15));
 
         var result = builder.Build(events, [], null, Now.AddMinutes(3));
 
         Assert.Contains(result.NewLinks, l => l.RelationType == "SameRemoteSession" && l.ToEventId == events[2].EventId);
+        Assert.DoesNotContain(builder.Build([events[0], events[2] with { ParentProcessId = null }], [], null, Now.AddMinutes(3)).NewLinks,
+            l => l.RelationType == "SameRemoteSession");
         Assert.Contains(result.NewLinks, l => l.RelationType == "ExecutedFile" && l.FromEventId == events[1].EventId);
         Assert.True(result.Features.MatchesRemotePayloadCriticalPath);
         Assert.True(result.Features.HasElevation && result.Features.HasTempOrDownloadsOrigin);
