@@ -330,7 +330,7 @@ public sealed class AlertIndicatorsJsonConverter : JsonConverter<IReadOnlyList<A
                     ?? ReadString(el, "text")
                     ?? "";
 
-        if (string.IsNullOrWhiteSpace(value) && !string.IsNullOrWhiteSpace(type))
+        if (string.IsNullOrWhiteSpace(value) || string.IsNullOrWhiteSpace(type))
         {
             foreach (var prop in el.EnumerateObject())
             {

@@ -89,6 +89,7 @@ public sealed class StoryAndUpdatesTests : IDisposable
     [InlineData("""{"phrase":["call now"],"host":"bad.example","ghost":["x"]}""")]
     [InlineData("""["phrase:call now","host:bad.example","ghost:x"]""")]
     [InlineData("""{"entries":[{"type":"phrase","value":"call now"},{"kind":"host","host":"bad.example"},{"type":"phrase"}]}""")]
+    [InlineData("""[{"type":"phrase","value":"call now"},{"host":"bad.example"},{"type":"phrase"}]""")]
     public void Bundle_accepts_every_indicator_layout_and_drops_unknown_entries(string indicators)
     {
         var bundle = IntelligenceBundleSerializer.Deserialize("{\"bundleVersion\":7,\"alertIndicators\":" + indicators + "}");
