@@ -61,9 +61,9 @@ public sealed class IntelligenceSignedEnvelope
             // A missing or non-Int32 version stays 0, which the newer-version check rejects
             // whenever the current version is 0 or more.
             var version = 0;
-            if (root.TryGetProperty("bundleVersion", out var versionElement) && versionElement.TryGetInt32(out var v))
+            if (root.TryGetProperty("bundleVersion", out var versionElement) && versionElement.ValueKind == JsonValueKind.Number && versionElement.TryGetInt32(out var v))
                 version = v;
-            else if (root.TryGetProperty("bundle_version", out versionElement) && versionElement.TryGetInt32(out v))
+            else if (root.TryGetProperty("bundle_version", out versionElement) && versionElement.ValueKind == JsonValueKind.Number && versionElement.TryGetInt32(out v))
                 version = v;
 
             // The camelCase name wins; the alternate name is read only when the first is blank.
