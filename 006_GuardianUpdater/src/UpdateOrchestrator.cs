@@ -311,7 +311,7 @@ public sealed class UpdateOrchestrator
             {
                 try
                 {
-                    await _actions.RestoreBackupAsync(snap.BackupPath!, _installDirectory, cancellationToken)
+                    await _actions.RestoreBackupAsync(snap.BackupPath!, _installDirectory, CancellationToken.None)
                         .ConfigureAwait(false);
                     TryPersistStep(() =>
                     {
@@ -344,7 +344,7 @@ public sealed class UpdateOrchestrator
         {
             try
             {
-                await _actions.StartProtectedProcessesAsync(cancellationToken).ConfigureAwait(false);
+                await _actions.StartProtectedProcessesAsync(CancellationToken.None).ConfigureAwait(false);
             }
             catch
             {
