@@ -196,9 +196,13 @@ public sealed class UpdateStateMachine
             Transition(UpdatePhase.Installing, "protected_processes_stopped");
             if (!string.IsNullOrWhiteSpace(backupPath))
             {
-                // A blank backup path keeps any earlier BackupPath; it is never cleared here,
-                // which matters because MarkFailed uses it to decide whether to force a rollback.
+                // A blank backup path clears any earlier BackupPath, which matters because
+                // MarkFailed uses it to decide whether to force a rollback.
                 BackupPath = backupPath;
+            }
+            else
+            {
+                BackupPath = null;
             }
         }
     }
