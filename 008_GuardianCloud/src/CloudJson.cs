@@ -41,8 +41,7 @@ public static class CloudJson
         // that write completes, so a failed write leaves the previous target file in place.
         var tmp = path + ".tmp";
         await File.WriteAllTextAsync(tmp, Serialize(value), cancellationToken).ConfigureAwait(false);
-        File.Copy(tmp, path, overwrite: true);
-        File.Delete(tmp);
+        File.Move(tmp, path, overwrite: true);
     }
 
     public static async Task<T?> TryReadAsync<T>(string path, CancellationToken cancellationToken)
