@@ -327,7 +327,7 @@ public sealed class AgentLifecycleHostedService(
 
             if (!needsLaunch)
             {
-                if (running)
+                if (running && hasFresh)
                 {
                     // A healthy running Agent clears all launch and missing state, so a later loss
                     // is treated as new.
