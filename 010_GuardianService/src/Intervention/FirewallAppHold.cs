@@ -64,9 +64,13 @@ internal static class FirewallAppHold
             return false;
 
         LastHeldPathsForTest = distinctPaths;
-        // A second hold on the same key overwrites the recorded rule names without removing the
-        // earlier rules.
+        // A second hold on the same key replaces the recorded rule names and removes earlier
+        // rules that no key still holds.
+        var previous = RulesByKey.TryGetValue(key, out var prior) ? prior : Array.Empty<string>();
         RulesByKey[key] = added.ToArray();
+        foreach (var oldName in previous)
+            if (!IsRuleInUse(oldName))
+                TryRemoveRule(oldName);
         return true;
     }
 
@@ -79,8 +83,12 @@ internal static class FirewallAppHold
         if (!RulesByKey.TryRemove(key, out var ruleNames))
             return;
         foreach (var ruleName in ruleNames)
-            TryRemoveRule(ruleName);
+            if (!IsRuleInUse(ruleName))
+                TryRemoveRule(ruleName);
     }
+
+    private static bool IsRuleInUse(string ruleName) =>
+        RulesByKey.Values.Any(names => names.Contains(ruleName, StringComparer.OrdinalIgnoreCase));
 
     public static void ReleaseAll()
     {
