@@ -295,6 +295,20 @@ public sealed class IpcClientEnrollmentStore
         {
             Directory.CreateDirectory(_rootDirectory);
             Directory.CreateDirectory(Path.Combine(_rootDirectory, "clients"));
+            if (ProgramDataAcl.CanLoad(_path))
+            {
+                try
+                {
+                    var json = File.ReadAllText(_path);
+                    _doc = JsonSerializer.Deserialize<IpcEnrollmentDocument>(json, IpcSerializer.Options) ?? new IpcEnrollmentDocument();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Failed reading IPC enrollment file; regenerating");
+                    _doc = new IpcEnrollmentDocument();
+                }
+            }
+
             if (string.IsNullOrWhiteSpace(_doc.SharedSecret))
             {
                 _doc.SharedSecret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
