@@ -870,13 +870,14 @@ public sealed class ProcessSecurityEventEmitter
         var liveIds = liveProcessIds as HashSet<int> ?? liveProcessIds.ToHashSet();
 
         // Enumerating Keys on a ConcurrentDictionary takes a snapshot, so removing entries inside
-        // the loop is allowed. _persistedProcessIds is not pruned here.
+        // the loop is allowed. _persistedProcessIds is pruned together with _processEventIds.
         foreach (var processId in _processEventIds.Keys)
         {
             if (!liveIds.Contains(processId))
             {
                 _processEventIds.TryRemove(processId, out _);
                 _processEnrichmentEmitted.TryRemove(processId, out _);
+                _persistedProcessIds.TryRemove(processId, out _);
             }
         }
 
