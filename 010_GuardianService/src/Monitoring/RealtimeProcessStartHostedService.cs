@@ -34,9 +34,12 @@ public sealed class RealtimeProcessStartHostedService : BackgroundService, IProc
     /// <summary>Queues ETW observations so minimal emits run without blocking the ETW callback.</summary>
     private readonly Channel<EtwStartObservation> _etwEmitChannel = Channel.CreateUnbounded<EtwStartObservation>(new UnboundedChannelOptions
     {
-        SingleReader = true,
+        SingleReader = false,
         SingleWriter = false
     });
+
+    /// <summary>Serializes minimal emits between the pump and the poll loop.</summary>
+    private readonly SemaphoreSlim _etwEmitGate = new(1, 1);
 
     public RealtimeProcessStartHostedService(
         ILogger<RealtimeProcessStartHostedService> logger,
@@ -212,9 +215,9 @@ public sealed class RealtimeProcessStartHostedService : BackgroundService, IProc
     {
         try
         {
-            await foreach (var observation in _etwEmitChannel.Reader.ReadAllAsync(stoppingToken))
+            while (await _etwEmitChannel.Reader.WaitToReadAsync(stoppingToken))
             {
-                await EmitMinimalFromEtwAsync(observation, stoppingToken);
+                await DrainEtwMinimalEmitsCoreAsync(stoppingToken);
             }
         }
         catch (OperationCanceledException)
@@ -228,9 +231,17 @@ public sealed class RealtimeProcessStartHostedService : BackgroundService, IProc
     /// </summary>
     private async Task DrainEtwMinimalEmitsCoreAsync(CancellationToken cancellationToken)
     {
-        while (_etwEmitChannel.Reader.TryRead(out var observation))
+        await _etwEmitGate.WaitAsync(cancellationToken);
+        try
         {
-            await EmitMinimalFromEtwAsync(observation, cancellationToken);
+            while (_etwEmitChannel.Reader.TryRead(out var observation))
+            {
+                await EmitMinimalFromEtwAsync(observation, cancellationToken);
+            }
+        }
+        finally
+        {
+            _etwEmitGate.Release();
         }
     }
 
