@@ -20,7 +20,7 @@ internal static class WtsNative
         out IntPtr ppSessionInfo,
         out int pCount);
 
-    [DllImport("wtsapi32.dll", SetLastError = true)]
+    [DllImport("wtsapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool WTSQuerySessionInformation(
         IntPtr hServer,
         int sessionId,
@@ -184,10 +184,10 @@ internal static class WtsNative
             var family = Marshal.ReadInt16(buffer);
             if (family == 2)
             {
-                var addr = Marshal.ReadByte(buffer, 4);
-                var addr1 = Marshal.ReadByte(buffer, 5);
-                var addr2 = Marshal.ReadByte(buffer, 6);
-                var addr3 = Marshal.ReadByte(buffer, 7);
+                var addr = Marshal.ReadByte(buffer, 6);
+                var addr1 = Marshal.ReadByte(buffer, 7);
+                var addr2 = Marshal.ReadByte(buffer, 8);
+                var addr3 = Marshal.ReadByte(buffer, 9);
                 return $"{addr}.{addr1}.{addr2}.{addr3}";
             }
         }
