@@ -161,7 +161,7 @@ try
     {
         var fileClient = new FileIntelligenceClient(sp.GetRequiredService<CloudStorageRoot>());
         var generatedLogger = sp.GetRequiredService<ILoggerFactory>().CreateLogger("Guardian.Intelligence");
-        Guardian.Core.Abstractions.IIntelligenceClient? fallback = null;
+        Guardian.Core.Abstractions.IIntelligenceClient? fallback = fileClient;
         bool firstFetchUnauthOnce = false;
         // The device token is fetched through the delegate on each use. The account service is
         // resolved only then, not when this client is created.
