@@ -345,6 +345,28 @@ public static class QuasarexLifecycleNotify
                     continue;
                 }
 
+                // A directory holding the running commit host is emptied rather than removed, so
+                // the commit host inside it is kept.
+                if (commitHost.StartsWith(full + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                {
+                    foreach (var child in Directory.EnumerateFileSystemEntries(full))
+                    {
+                        var childFull = Path.GetFullPath(child);
+                        if (childFull.Equals(commitHost, StringComparison.OrdinalIgnoreCase) ||
+                            GuardianDataCleanup.IsUninstallCommitHost(childFull))
+                        {
+                            continue;
+                        }
+
+                        if (Directory.Exists(childFull))
+                            Directory.Delete(childFull, recursive: true);
+                        else
+                            File.Delete(childFull);
+                    }
+
+                    continue;
+                }
+
                 if (Directory.Exists(full))
                     Directory.Delete(full, recursive: true);
                 else
