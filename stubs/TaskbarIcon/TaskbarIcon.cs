@@ -1,5 +1,5 @@
 // Stand-in for H.NotifyIcon.WinUI's TaskbarIcon control, an outside package the registry does not serve;
-// built into Guardian.Agent.App (007_Guardian) on H.NotifyIcon's Win32 tray icon.
+// built into Guardian.Agent.App (Guardian.Agent) on H.NotifyIcon's Win32 tray icon.
 using System.Runtime.InteropServices;
 using System.Windows.Input;
 using H.NotifyIcon.Core;

@@ -63,8 +63,8 @@ public class TrayTests
         var bin = new DirectoryInfo(AppContext.BaseDirectory).Parent!;
         var repo = bin.Parent!.Parent!.Parent!.Parent!.FullName;
         var root = Directory.CreateTempSubdirectory("guardian-tray-").FullName;
-        Copy(Path.Combine(repo, "001_GuardianTray", "bin", bin.Name, "net48"), Path.Combine(root, "tray"));
-        Copy(Path.Combine(repo, "004_Api", "bin", bin.Name, "net10.0"), Path.Combine(root, "backend"));
+        Copy(Path.Combine(repo, "Guardian.Tray", "bin", bin.Name, "net48"), Path.Combine(root, "tray"));
+        Copy(Path.Combine(repo, "Guardian.Api", "bin", bin.Name, "net10.0"), Path.Combine(root, "backend"));
         File.Move(Path.Combine(root, "backend", "Guardian.Api"), Path.Combine(root, "backend", "Guardian.Api.exe"));
         // No GUARDIAN_DATA_DIR: the tray's default folder under HOME is handed to the API it starts.
         var data = Path.Combine(root, "home", ".local", "share", "AIGuardian");
