@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace Guardian.Infrastructure;
 
 /// <summary>
-/// The tray's own read-only view of guardian.db. The full store (002) is net10.0 and cannot load
+/// The tray's own read-only view of guardian.db. The full store (Guardian.Infrastructure) is net10.0 and cannot load
 /// under Mono, so the net48 tray reads the same kv table here; it always opens read-only and never
 /// creates the file.
 /// </summary>

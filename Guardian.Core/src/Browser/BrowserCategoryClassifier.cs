@@ -6,7 +6,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace Guardian.Core.Browser;
 
 /// <summary>
-/// Domain/title browser category classifier — PRD §10.2 reference.
+/// Domain/title browser category classifier.
 /// </summary>
 public sealed class BrowserCategoryClassifier
 {

@@ -3,7 +3,7 @@ using Guardian.Core.Models;
 namespace Guardian.Core.Browser;
 
 /// <summary>
-/// Outcome of browser domain/title classification (PRD §8.1, §10.2).
+/// Outcome of browser domain/title classification.
 /// </summary>
 public sealed record BrowserClassificationResult(
     BrowserCategory Category,

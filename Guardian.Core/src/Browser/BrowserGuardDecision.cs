@@ -3,7 +3,7 @@ using Guardian.Core.Models;
 namespace Guardian.Core.Browser;
 
 /// <summary>
-/// NativeHost policy decision for a tab (PRD §16.3).
+/// NativeHost policy decision for a tab.
 /// </summary>
 public sealed record BrowserGuardDecision(
     BrowserCategory Category,

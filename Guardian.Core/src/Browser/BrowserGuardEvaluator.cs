@@ -4,7 +4,7 @@ using Guardian.Core.Models;
 namespace Guardian.Core.Browser;
 
 /// <summary>
-/// Applies shared intelligence matching (scareware hosts, phones, phrases) on top of category classification (PRD §16.3).
+/// Applies shared intelligence matching (scareware hosts, phones, phrases) on top of category classification.
 /// </summary>
 public sealed class BrowserGuardEvaluator
 {

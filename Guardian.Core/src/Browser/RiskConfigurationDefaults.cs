@@ -1,7 +1,7 @@
 namespace Guardian.Core.Browser;
 
 /// <summary>
-/// Defaults when a bundle omits risk block (PRD §17.6).
+/// Defaults when a bundle omits risk block.
 /// </summary>
 internal static class RiskConfigurationDefaults
 {

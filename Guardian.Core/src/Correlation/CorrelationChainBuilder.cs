@@ -3,7 +3,7 @@ using Guardian.Core.Events;
 namespace Guardian.Core.Correlation;
 
 /// <summary>
-/// Pure P5 behavioral chain derivation. Given events + existing links,
+/// Pure behavioral chain derivation. Given events + existing links,
 /// emits new EventLinks and derived features. No I/O.
 ///
 /// Remote links use strict same Windows session / same user context, then
@@ -103,7 +103,7 @@ public sealed class CorrelationChainBuilder
     }
 
     /// <summary>
-    /// P5.1: Link consecutive events of the same user within the same Windows session.
+    /// Link consecutive events of the same user within the same Windows session.
     /// </summary>
     private static void EmitSameWindowsSessionLinks(
         IReadOnlyList<SecurityEvent> events,

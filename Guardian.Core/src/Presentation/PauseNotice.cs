@@ -2,7 +2,7 @@ namespace Guardian.Core.Presentation;
 
 /// <summary>
 /// The notice shown in the bottom-right corner when Guardian ends a remote-control
-/// session (F-027.023–028), and its copy.
+/// session, and its copy.
 ///
 /// # Coupling
 /// The reason codes are kept in step with the analyzer and the cloud's own mapping.
@@ -55,7 +55,7 @@ public static class PauseNoticeCopy
     /// <summary>
     /// What the notice says, with the account holder named when Guardian has a
     /// name for it. <c>null</c> for any reason with no notice. Never a reason
-    /// code — what the holder reads is sentences [F-019.004].
+    /// code — what the holder reads is sentences.
     /// </summary>
     /// <param name="accountPhone">
     /// The number to tell the holder to call — the holder's own phone, NOT the device

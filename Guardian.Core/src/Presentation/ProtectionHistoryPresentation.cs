@@ -3,7 +3,7 @@ using Guardian.Core.Models;
 namespace Guardian.Core.Presentation;
 
 /// <summary>
-/// Pure presentation facts for the end-user local protection-history view [F-016.011].
+/// Pure presentation facts for the end-user local protection-history view.
 /// Kept dependency-light so the UI empty and fault branch is explicit rather
 /// than inferred from an empty collection.
 /// </summary>
@@ -12,11 +12,11 @@ public static class ProtectionHistoryPresentation
     /// <summary>Shown when the history loaded and holds no events.</summary>
     public const string EmptyStateMessage = "No protection events yet.";
 
-    /// <summary>Shown when the helper did not produce a payload [F-027.039].</summary>
+    /// <summary>Shown when the helper did not produce a payload.</summary>
     public const string UnavailableStateMessage = "Could not load protection history";
 
     /// <summary>
-    /// Maps an IPC result onto whether the history is available [F-027.039, E-UI]:
+    /// Maps an IPC result onto whether the history is available:
     /// only a successful call that also delivered a payload counts.
     /// </summary>
     public static ProtectionHistoryAvailability FromIpcResult(bool ipcSucceeded, bool receivedPayload)

@@ -1,6 +1,6 @@
 namespace Guardian.Core.Presentation;
 
-/// <summary>How far back Dev, QA, and SOC evidence lists show [F-044.014].</summary>
+/// <summary>How far back Dev, QA, and SOC evidence lists show.</summary>
 /// <remarks>
 /// # Screen only, not a store
 /// Nothing here changes what is written to disk; it only decides which records a

@@ -21,8 +21,7 @@ public static class TermsOfService
 
     /// <returns>
     /// The trimmed version, or <c>null</c> when there is none. Callers should treat
-    /// an empty string and "no value" identically, in both directions [F-044.046,
-    /// U-015.BLANK-TERMS-VERSION].
+    /// an empty string and "no value" identically, in both directions.
     /// </returns>
     public static string Normalize(string version)
     {
@@ -55,7 +54,7 @@ public static class TermsOfService
             return false;
         }
 
-        // Equal versions is the completely normal case [F-044.033]: nothing changed, so
+        // Equal versions is the completely normal case: nothing changed, so
         // there is nothing to announce.
         if (string.Equals(server, agreed, StringComparison.Ordinal))
         {
@@ -75,8 +74,7 @@ public static class TermsOfService
     /// "What changed" is a statement about the terms themselves, and those are not
     /// available here. The version is the only thing in hand, and it is enough to say
     /// something true: <c>2025-01-01</c> becomes "1 January 2025". The version
-    /// string itself is an internal value and is not part of what the holder reads
-    /// [F-019.004].
+    /// string itself is an internal value and is not part of what the holder reads.
     /// </summary>
     public static string NoticeSentence(string version)
     {
@@ -101,7 +99,7 @@ public static class TermsOfService
     /// Falls back to the terms page when the service's own URL is unsafe or absent.
     /// A protection system with a button that opens something arbitrary is a button
     /// an attacker can aim, and "arbitrary" here includes every URL scheme the Windows
-    /// shell will dispatch [F-044.050].
+    /// shell will dispatch.
     /// </summary>
     public static string LinkUrl(string serverUrl)
     {
@@ -115,10 +113,9 @@ public static class TermsOfService
     ///
     /// # Why the URL is CHECKED rather than forwarded
     /// The value comes over the wire from <c>/device/status</c>, and it could in
-    /// principle name anywhere at all [F-044.050]. The check excludes every
+    /// principle name anywhere at all. The check excludes every
     /// URL NOT on Quasarex's host, including the lookalikes <c>quasarex.com.attacker.example</c>
-    /// and <c>quasarex.community/terms</c>, which name Quasarex in the wrong place
-    /// [F-019.003, F-019.019].
+    /// and <c>quasarex.community/terms</c>, which name Quasarex in the wrong place.
     /// </summary>
     public static bool IsQuasarexHttps(string url)
     {
@@ -148,7 +145,7 @@ public static class TermsOfService
 
     /// <summary>
     /// Reads the date at the start of a version, in the form <c>yyyy-MM-dd</c>,
-    /// optionally followed by a <c>T</c> or a space [F-044.046].
+    /// optionally followed by a <c>T</c> or a space.
     /// </summary>
     public static bool TryVersionDate(string version, out DateOnly date)
     {

@@ -5,7 +5,7 @@ namespace Guardian.Core.Trust;
 /// <summary>
 /// Trust-grant matching for active remote sessions.
 ///
-/// Phase 2: an active tool-level grant no longer suppresses interruption for
+/// An active tool-level grant does not suppress interruption for
 /// unknown remote sessions. A session is fully trusted only when a
 /// <see cref="TrustGrantKind.TrustedSupportSession"/> grant exists with enough
 /// bound identity (not merely a Fluent GUID ToolId, path + wildcard signer).
