@@ -3,14 +3,18 @@ using Guardian.Core.Models;
 namespace Guardian.Core.Browser;
 
 /// <summary>
-/// NativeHost policy decision for a tab.
+/// Guard outcome for one network host or explicit URL evaluation.
+///
+/// <para><see cref="MatchMethod"/> records how the hostname was classified, so the decision can
+/// explain why the scareware or finance flags were set. <c>default-general</c> is the default
+/// for hosts that no more specific classification matched.</para>
 /// </summary>
 public sealed record BrowserGuardDecision(
     BrowserCategory Category,
-    string? DomainHost,
-    bool ScarewareMatch,
-    bool FinancialMatch,
-    bool EvidenceCapture,
+    string DomainHost,
+    bool IsScareware,
+    bool IsFinancial,
+    bool ShouldSoftBlock,
     double Confidence,
-    string MatchMethod,
-    bool IsFullscreen);
+    string MatchMethod = "default-general",
+    bool IsFullscreen = false);

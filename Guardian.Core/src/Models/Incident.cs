@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Guardian.Core.Utlis;
+using Guardian.Core.Utils;
 
 namespace Guardian.Core.Models;
 

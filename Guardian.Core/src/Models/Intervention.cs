@@ -1,5 +1,5 @@
 using System;
-using Guardian.Core.Utlis;
+using Guardian.Core.Utils;
 
 namespace Guardian.Core.Models;
 

@@ -1,2 +1,2 @@
 // Imported by Models/Incident.cs, Intervention.cs and ProtectionState.cs; it holds no type.
-namespace Guardian.Core.Utlis { }
+namespace Guardian.Core.Utils { }
