@@ -54,16 +54,16 @@ public static class SiteReportGate
     /// <summary>Named lookup over an urlencoded form body; the first
     /// occurrence of a name wins.</summary>
     public static Dictionary<string, string> ParseForm(string body) {
-        var outp = new Dictionary<string, string>(StringComparer.Ordinal);
+        var form = new Dictionary<string, string>(StringComparer.Ordinal);
         // Empty pairs from "a=1&&b=2" are dropped; a name with no '=' maps to an empty value.
         foreach (var pair in body.Split('&', StringSplitOptions.RemoveEmptyEntries)) {
             int eq = pair.IndexOf('=');
             string k = Decode(eq < 0 ? pair : pair[..eq]),
                    v = eq < 0 ? "" : Decode(pair[(eq + 1)..]);
             // TryAdd keeps the first value, so "note=a&note=b" gives "a".
-            outp.TryAdd(k, v);
+            form.TryAdd(k, v);
         }
-        return outp;
+        return form;
     }
 
     private static string Decode(string s) {

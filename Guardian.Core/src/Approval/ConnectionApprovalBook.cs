@@ -380,7 +380,7 @@ public sealed class ConnectionApprovalBook
         lock (_gate)
             return new ConnectionApprovalState
             {
-                SchemaVersion = 2,
+                SchemaVersion = ConnectionApprovalState.CurrentSchemaVersion,
                 Mode = _mode,
                 PinFallback = false,
                 Forever = _forever.Select(pair => new ConnectionApprovalGrant(pair.Key, pair.Value)).ToList(),
@@ -617,7 +617,7 @@ public sealed class ConnectionApprovalBook
         // For example, counts 1 to 4 return Timeout and 5 returns Blocked.
         int failures = _failures.GetValueOrDefault(address) + 1;
         _failures[address] = failures;
-        if (failures < 5)
+        if (failures < ConnectionApprovalPolicy.FailuresBeforeBlock)
             return (failures, false);
         _blocked[address] = now;
         _forever.Remove(address);

@@ -17,15 +17,15 @@ public sealed record IpcEnvelope(
         // New envelopes always carry version 1.2; IsCompatibleMajor ignores the minor, so any 1.x
         // envelope is accepted.
         return new IpcEnvelope(
-            1,
-            2,
+            IpcProtocol.Major,
+            IpcProtocol.Minor,
             type,
             Guid.NewGuid(),
             DateTimeOffset.UtcNow,
             payloadElement);
     }
 
-    public bool IsCompatibleMajor() => ProtocolMajor == 1;
+    public bool IsCompatibleMajor() => ProtocolMajor == IpcProtocol.Major;
 
     /// <summary>
     /// Without options, decoding uses the same shared settings as Create.

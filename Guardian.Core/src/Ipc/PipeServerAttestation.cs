@@ -110,8 +110,8 @@ public static class PipeServerAttestation
         }
 
         if (string.IsNullOrWhiteSpace(serverUserSid)
-            && TryGetNamedPipeServerSessionId(stream, out var sid)
-            && sid == 0)
+            && TryGetNamedPipeServerSessionId(stream, out var serverSessionId)
+            && serverSessionId == 0)
         {
             return true;
         }
@@ -237,8 +237,7 @@ public static class PipeServerAttestation
                 }
 
                 var sidPtr = Marshal.ReadIntPtr(buffer);
-                var sid = new SecurityIdentifier(sidPtr);
-                return sid.Value;
+                return new SecurityIdentifier(sidPtr).Value;
             }
             finally
             {

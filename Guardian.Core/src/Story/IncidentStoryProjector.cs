@@ -77,11 +77,11 @@ public static class IncidentStoryProjector
             // The intervention beat must point at a real evidence event. If no row has a
             // materialized event, the outcome is still reported but gets no beat.
             var primaryEventId = SelectPrimaryEvidenceEventId(evidenceRows, eventsById);
-            if (primaryEventId is { } intervetionEventId)
+            if (primaryEventId is { } interventionEventId)
             {
                 // Stamped with the decision time, not the evidence time, so the beat sorts where
                 // the decision was made.
-                beats.Add(new StoryBeat(interventionKind, decision.DecidedAt, intervetionEventId));
+                beats.Add(new StoryBeat(interventionKind, decision.DecidedAt, interventionEventId));
             }
         }
 
