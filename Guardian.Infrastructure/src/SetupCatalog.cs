@@ -57,8 +57,8 @@ public static class SetupCatalog
         Add("powershell_events", "Windows PowerShell 실행 이벤트", "Operational 로그 4103·4104의 실행 메타데이터와 스크립트 해시·길이를 읽습니다. 스크립트 본문은 저장하거나 전송하지 않습니다.", "Microsoft-Windows-PowerShell/Operational");
         // S-1-5-32-573 is the well-known SID of the Event Log Readers group, so this checks
         // whether the current user already belongs to it.
-        var adminReady = OperatingSystem.IsWindows() && new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(new SecurityIdentifier("S-1-5-32-573"));
-        AddOperation(capabilities, "eventlog-reader-group", "security_process", "이 사용자의 이벤트 로그 읽기 권한 추가", "현재 Windows 사용자를 Event Log Readers 로컬 그룹에 추가합니다. 다른 사용자나 로그 접근 ACL은 변경하지 않습니다.", adminReady, adminReady ? "available" : "requires_setup", "권한 반영에 로그아웃·재로그인이 필요할 수 있습니다. Security 채널은 조직 정책에 따라 계속 제한될 수 있습니다.");
+        var isEventLogReader = OperatingSystem.IsWindows() && new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(new SecurityIdentifier("S-1-5-32-573"));
+        AddOperation(capabilities, "eventlog-reader-group", "security_process", "이 사용자의 이벤트 로그 읽기 권한 추가", "현재 Windows 사용자를 Event Log Readers 로컬 그룹에 추가합니다. 다른 사용자나 로그 접근 ACL은 변경하지 않습니다.", isEventLogReader, isEventLogReader ? "available" : "requires_setup", "권한 반영에 로그아웃·재로그인이 필요할 수 있습니다. Security 채널은 조직 정책에 따라 계속 제한될 수 있습니다.");
         var defenderCh = ProbeChannel("Microsoft-Windows-Windows Defender/Operational");
         AddOperation(capabilities, "enable-defender-channel", "defender_events", "Defender 이벤트 채널 켜기", "기존 Defender Operational 채널을 활성화합니다. 과거에 기록되지 않은 이벤트를 복구하지는 않습니다.", defenderCh.Enabled, defenderCh.Status);
         var powerShellCh = ProbeChannel("Microsoft-Windows-PowerShell/Operational");

@@ -228,8 +228,7 @@ public sealed class WindowsCollector
                     sensor.Description += " 저장한 로그 레코드가 변경되거나 소실되었습니다. 보존 범위를 다시 읽습니다.";
                 }
             }
-            var oldest = DateTimeOffset.UtcNow;
-            oldest = oldest.AddHours(-db.GetSettings().RetentionHours);
+            var oldest = DateTimeOffset.UtcNow.AddHours(-db.GetSettings().RetentionHours);
             var floor = oldest.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
             var selection = SelectionForSensor(id);
             // With a cursor, reading resumes strictly after the last record; without one, it
@@ -335,18 +334,18 @@ public sealed class WindowsCollector
         if (!long.TryParse(recordId, out _)) throw new InvalidDataException("Event record identity is missing.");
         if (!DateTimeOffset.TryParse(system.Elements().FirstOrDefault(x => x.Name.LocalName == "TimeCreated")?.Attribute("SystemTime")?.Value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var eventTime)) throw new InvalidDataException("Event timestamp is missing.");
         eventTime = eventTime.ToUniversalTime();
-        bool Utc(DateTimeOffset x) => x <= eventTime;
+        bool IsAtOrBeforeEventTime(DateTimeOffset x) => x <= eventTime;
         // Duplicate Data names keep only their first value, and unnamed Data elements are grouped
         // under "value". Field lookups ignore case.
         var fields = document.Descendants().Where(x => x.Name.LocalName == "Data")
             .GroupBy(x => x.Attribute("Name")?.Value ?? "value")
             .ToDictionary(x => x.Key, x => x.First().Value, StringComparer.OrdinalIgnoreCase);
         // Sysmon's UtcTime replaces the record time as the event time when it parses. The boot
-        // choice below still compares against the record time, because Utc captured the value
-        // before this line.
+        // choice below compares against that time too, since IsAtOrBeforeEventTime reads
+        // eventTime when it is called.
         if (DateTimeOffset.TryParse(DataValue("UtcTime"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var sourceTime)) eventTime = sourceTime.ToUniversalTime();
         // Keep the process identity bounded to the newest boot at or before this event.
-        var bootTime = boots.Where(Utc).OrderDescending().FirstOrDefault();
+        var bootTime = boots.Where(IsAtOrBeforeEventTime).OrderDescending().FirstOrDefault();
         var bootId = bootTime == default ? "boot-history-unknown" : "boot-" + bootTime.ToUnixTimeSeconds();
         var sysmon = channel == Sysmon;
         var procGuid = DataValue("ProcessGuid");
@@ -359,7 +358,7 @@ public sealed class WindowsCollector
             // Other event IDs on these channels yield null, and the record is skipped without an
             // error.
             if (!isSecurity && eventId is not (4103 or 4104) || isSecurity && eventId is not (4688 or 4689)) return null; // Audit collector does not scan unrelated rule groups.
-            var security = isSecurity ? eventId == 4688 ? DataValue("NewProcessName") : DataValue("ProcessName") : "Windows PowerShell";
+            var image = isSecurity ? eventId == 4688 ? DataValue("NewProcessName") : DataValue("ProcessName") : "Windows PowerShell";
             var auditPid = isSecurity ? (eventId == 4688 ? DataValue("NewProcessId") : DataValue("ProcessId")) : system.Elements().FirstOrDefault(x => x.Name.LocalName == "Execution")?.Attribute("ProcessID")?.Value ?? "";
             var hexPid = auditPid.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
             // Security audit PIDs can be hex with a 0x prefix, for example "0x1a4" is 420. A PID
@@ -370,10 +369,10 @@ public sealed class WindowsCollector
             // Only the script length and its SHA-256 hash are kept, never the script body. An
             // empty script has no hash entry.
             if (!isSecurity) { var script = DataValue("ScriptBlockText"); auditData["scriptBlockId"] = DataValue("ScriptBlockId"); auditData["scriptLength"] = script.Length.ToString(System.Globalization.CultureInfo.InvariantCulture); if (script.Length > 0) auditData["scriptSha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(script))).ToLowerInvariant(); auditData["contentCollection"] = "Script and pipeline body deliberately not stored"; }
-            return new GuardianEvent { EventId = id, DeviceId = deviceId, BootId = bootId, Source = isSecurity ? "windows-security" : "windows-powershell", SourceVersion = Field("Version"), EventTime = eventTime, ProcessId = pid, ProcessInstanceId = bootId + (eventId == 4688 ? ":security-start:" : ":unattributed:") + id, Image = security, Kind = isSecurity ? eventId == 4688 ? "process_start" : "process_stop" : "script_execution", Summary = isSecurity ? $"Windows 보안 감사 {eventId}: {Path.GetFileName(security)} (PID {pid}, 부모 실행 관계 미확인)" : $"PowerShell 이벤트 {eventId}: 실행 메타데이터 관찰 (본문 미보관)", Data = auditData };
+            return new GuardianEvent { EventId = id, DeviceId = deviceId, BootId = bootId, Source = isSecurity ? "windows-security" : "windows-powershell", SourceVersion = Field("Version"), EventTime = eventTime, ProcessId = pid, ProcessInstanceId = bootId + (eventId == 4688 ? ":security-start:" : ":unattributed:") + id, Image = image, Kind = isSecurity ? eventId == 4688 ? "process_start" : "process_stop" : "script_execution", Summary = isSecurity ? $"Windows 보안 감사 {eventId}: {Path.GetFileName(image)} (PID {pid}, 부모 실행 관계 미확인)" : $"PowerShell 이벤트 {eventId}: 실행 메타데이터 관찰 (본문 미보관)", Data = auditData };
         }
         var process = sysmon ? DataValue("Image") : DataValue("Process Name");
-        int.TryParse(sysmon ? DataValue("ProcessId") : DataValue("Process ID"), out var pid2);
+        int.TryParse(sysmon ? DataValue("ProcessId") : DataValue("Process ID"), out var processId);
         // Instance identity is scoped to the boot, so a reused process GUID or PID from an earlier
         // boot stays separate. An empty or missing GUID falls back to a per-event unattributed ID.
         var instance = Guid.TryParse(procGuid, out var g) && g != Guid.Empty ? bootId + ":" + g.ToString("B") : bootId + ":unattributed:" + id;
@@ -412,8 +411,8 @@ public sealed class WindowsCollector
         string summary;
         switch (kind)
         {
-            case "process_start": summary = $"{Path.GetFileName(process)} 프로세스 실행 (PID {pid2})"; break;
-            case "process_stop": summary = $"{Path.GetFileName(process)} 프로세스 종료 (PID {pid2})"; break;
+            case "process_start": summary = $"{Path.GetFileName(process)} 프로세스 실행 (PID {processId})"; break;
+            case "process_stop": summary = $"{Path.GetFileName(process)} 프로세스 종료 (PID {processId})"; break;
             case "network_connect": summary = $"{Path.GetFileName(process)} → {DataValue("DestinationIp")}:{DataValue("DestinationPort")} 연결"; break;
             case "dns_query": summary = Path.GetFileName(process) + " DNS 질의: " + DataValue("QueryName"); break;
             case "file_create": summary = Path.GetFileName(process) + " 파일 생성: " + DataValue("TargetFilename"); break;
@@ -421,7 +420,7 @@ public sealed class WindowsCollector
             case "antivirus_detection": summary = $"Defender 이벤트 {eventId}: {DataValue("Threat Name")} ({data["actionStatus"]})"; break;
             default: summary = $"Defender 보안 설정 이벤트 {eventId}: {DataValue("New Value")}"; break;
         }
-        return new GuardianEvent { EventId = id, Source = sysmon ? "sysmon" : "defender", SourceVersion = Field("Version"), EventTime = eventTime, IngestTime = DateTimeOffset.UtcNow, DeviceId = deviceId, BootId = bootId, ProcessInstanceId = instance, ParentProcessInstanceId = Guid.TryParse(DataValue("ParentProcessGuid"), out var p) && p != Guid.Empty ? bootId + ":" + p.ToString("B") : null, ProcessId = pid2, Image = process, Kind = kind, Summary = EvidenceRedactor.Redact(summary), Data = data };
+        return new GuardianEvent { EventId = id, Source = sysmon ? "sysmon" : "defender", SourceVersion = Field("Version"), EventTime = eventTime, IngestTime = DateTimeOffset.UtcNow, DeviceId = deviceId, BootId = bootId, ProcessInstanceId = instance, ParentProcessInstanceId = Guid.TryParse(DataValue("ParentProcessGuid"), out var p) && p != Guid.Empty ? bootId + ":" + p.ToString("B") : null, ProcessId = processId, Image = process, Kind = kind, Summary = EvidenceRedactor.Redact(summary), Data = data };
 
         string Field(string name) => system.Elements().FirstOrDefault(x => x.Name.LocalName == name)?.Value ?? "";
         string DataValue(string key) => fields.GetValueOrDefault(key) ?? "";

@@ -6,7 +6,7 @@ internal static class DesktopUriPolicy
     /// Accepts only the API's launch URL on this port, http://127.0.0.1:{port}/#token=..., with a
     /// non-empty token: no user info, query or other path, and the fragment callers slice at 7.
     /// </summary>
-    internal static bool TryLaunchUri(string? value, int port, out Uri uri)
+    internal static bool TryParseLaunchUri(string? value, int port, out Uri uri)
     {
         var prefix = $"http://127.0.0.1:{port}/#token=";
         uri = null!;

@@ -49,7 +49,7 @@ internal sealed class DesktopWindow : Form
     public Task LoadServiceAsync(Uri launchUri)
     {
         // Only the API's launch URL on this port is offered; nothing opens until the user clicks.
-        if (!DesktopUriPolicy.TryLaunchUri(launchUri.AbsoluteUri, _port, out var uri))
+        if (!DesktopUriPolicy.TryParseLaunchUri(launchUri.AbsoluteUri, _port, out var uri))
             ShowProblem("보호 서비스 주소가 올바르지 않습니다. 다시 시도하세요.", fatal: false);
         else
         {

@@ -69,7 +69,7 @@ internal sealed class GuardianContext : ApplicationContext
 
     private static Uri? ReadLaunchUri()
     {
-        try { using var store = new GuardianStore(Program.DataDirectory, readOnly: true); return DesktopUriPolicy.TryLaunchUri(store.GetValue("service:launch-url"), Program.Port, out var uri) ? uri : null; }
+        try { using var store = new GuardianStore(Program.DataDirectory, readOnly: true); return DesktopUriPolicy.TryParseLaunchUri(store.GetValue("service:launch-url"), Program.Port, out var uri) ? uri : null; }
         catch { return null; }
     }
 

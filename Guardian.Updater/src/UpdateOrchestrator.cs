@@ -78,7 +78,7 @@ public sealed class UpdateOrchestrator
 
         // Set only once the package has been applied. The outer catch then rolls back without
         // restoring files from the backup.
-        bool restorePlatform = false;
+        bool packageApplied = false;
         bool discardBackup = false;
         bool discardStaging = false;
 
@@ -114,10 +114,10 @@ public sealed class UpdateOrchestrator
 
             // Full verification, including Authenticode when required, happens before anything is
             // stopped. A bad package therefore never takes protection down.
-            PackageVerifyResult quick = PackageVerifier.Verify(availableManifest, packageStream, _requireAuthenticode);
-            if (!quick.Success)
+            PackageVerifyResult fullVerification = PackageVerifier.Verify(availableManifest, packageStream, _requireAuthenticode);
+            if (!fullVerification.Success)
             {
-                _machine.MarkFailed(quick.Error ?? "verify_failed");
+                _machine.MarkFailed(fullVerification.Error ?? "verify_failed");
                 RememberFailure(availableManifest.Version);
                 Persist();
                 discardStaging = true;
@@ -160,7 +160,7 @@ public sealed class UpdateOrchestrator
             {
                 await _actions.ApplyPackageAsync(packagePath, _installDirectory, cancellationToken)
                     .ConfigureAwait(false);
-                restorePlatform = true;
+                packageApplied = true;
             }
             catch (Exception ex)
             {
@@ -231,7 +231,7 @@ public sealed class UpdateOrchestrator
                 or UpdatePhase.StartingProtectedProcesses or UpdatePhase.RollingBack
                 || !string.IsNullOrWhiteSpace(_machine.Snapshot().BackupPath))
             {
-                discardBackup = await RollbackAsync(ex.Message, restoreFiles: !restorePlatform, cancellationToken)
+                discardBackup = await RollbackAsync(ex.Message, restoreFiles: !packageApplied, cancellationToken)
                     .ConfigureAwait(false);
                 discardStaging = true;
             }

@@ -22,7 +22,7 @@ public class TrayTests
     [InlineData(null, false)]
     public void LaunchUriIsOnlyTheApiUrlOnThePortWithAToken(string? value, bool accepted)
     {
-        Assert.Equal(accepted, DesktopUriPolicy.TryLaunchUri(value, 5188, out var uri));
+        Assert.Equal(accepted, DesktopUriPolicy.TryParseLaunchUri(value, 5188, out var uri));
         if (accepted) Assert.Equal("abc", uri.Fragment[7..]);
     }
 

@@ -182,8 +182,7 @@ public sealed class AppSession
         // Each call has its own try, so one failing request does not block the others.
         try
         {
-            var lic = await ipc.GetLicenseStatusAsync();
-            LastLicense = lic;
+            LastLicense = await ipc.GetLicenseStatusAsync();
             if (LastLicense is not null)
             {
                 // A missing plan name or a non-positive limit keeps the previous value. The phase
@@ -197,10 +196,9 @@ public sealed class AppSession
 
         try
         {
-            var fam = await ipc.GetFamilyDevicesAsync();
             // A family snapshot overwrites plan, limit and phase set from the licence, so family
             // values win when both answer.
-            LastFamily = fam;
+            LastFamily = await ipc.GetFamilyDevicesAsync();
             if (LastFamily is not null)
                 ApplyFamilySnapshot(LastFamily);
         }

@@ -45,7 +45,7 @@ public sealed class DiagnosticsService(
         var brokerConfigured = broker.IsConfigured;
         // Response actions need Assisted mode with the safety switch off; the Windows and
         // broker-backed paths both build on this.
-        var windowsPreconditions = settings.Mode == "Assisted" && !settings.SafetySwitch;
+        var responsePreconditions = settings.Mode == "Assisted" && !settings.SafetySwitch;
         // The reason checks run in order: platform, then mode, then safety switch, so only the
         // first unmet condition is reported.
         var windowsReason = !OperatingSystem.IsWindows() ? "Windows에서만 지원합니다."
@@ -108,14 +108,14 @@ public sealed class DiagnosticsService(
                 safetySwitch = settings.SafetySwitch,
                 brokerConfigured = brokerConfigured,
                 windows = new {
-                    enabled = windowsPreconditions && OperatingSystem.IsWindows(),
+                    enabled = responsePreconditions && OperatingSystem.IsWindows(),
                     reason = windowsReason,
                     requiresApproval = true,
                     processGuard = "single_process_instance"
                 },
                 linuxMac = new {
-                    enabled = windowsPreconditions && brokerConfigured,
-                    reason = !windowsPreconditions ? "Assisted 모드와 안전 스위치 해제가 필요합니다." : !brokerConfigured ? "관리자 권한 브로커가 연결되지 않았습니다." : "각 사건에서 실행 파일 경로를 검증하고 별도 승인해야 합니다.",
+                    enabled = responsePreconditions && brokerConfigured,
+                    reason = !responsePreconditions ? "Assisted 모드와 안전 스위치 해제가 필요합니다." : !brokerConfigured ? "관리자 권한 브로커가 연결되지 않았습니다." : "각 사건에서 실행 파일 경로를 검증하고 별도 승인해야 합니다.",
                     processGuard = "executable_path"
                 }
             }
