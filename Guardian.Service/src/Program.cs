@@ -40,7 +40,7 @@ if (!OwnInstallTrust.IsApprovedServiceProcess(Environment.ProcessPath, WindowsSe
     Environment.Exit(1);
 }
 
-// The result is kept and reported at 86, because no logger exists yet at this point.
+// The result is kept and reported below, because no logger exists yet at this point.
 var directoriesOk = Guardian.Service.GuardianPaths.EnsureDirectories();
 
 // Each switch below is a one-shot command that exits without building the host. Only the first
@@ -90,7 +90,7 @@ Log.Logger = new LoggerConfiguration()
         outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
     .CreateLogger();
 
-// This is the deferred report of the EnsureDirectories result from 45.
+// This is the deferred report of the EnsureDirectories result from above.
 if (!directoriesOk)
 {
     Log.Warning("ProgramData permission hardening did not fully apply. See guardian-diagnostics.log.");
@@ -139,8 +139,8 @@ try
     builder.Services.AddSingleton(sp => new CorrelationChainBuilder(
         correlationWindow: sp.GetRequiredService<IntelligenceBundle>().Risk.SignalCorrelationWindow));
     builder.Services.AddSingleton<SqliteStore>();
-    // Forwarding registrations like this one, and at 136, 185–189, 220, 221 and 237–239, resolve
-    // to the concrete singleton. Every interface and the hosted service therefore share one
+    // Forwarding registrations like this one, and the others in this file, resolve to the
+    // concrete singleton. Every interface and the hosted service therefore share one
     // instance instead of each getting its own.
     builder.Services.AddSingleton<ISecurityEventStore>(sp => sp.GetRequiredService<SqliteStore>());
     builder.Services.AddSingleton(cloudRoot);
@@ -160,18 +160,16 @@ try
     builder.Services.AddSingleton<Guardian.Core.Abstractions.IIntelligenceClient>(sp =>
     {
         var fileClient = new FileIntelligenceClient(sp.GetRequiredService<CloudStorageRoot>());
-        var generatedLogger = sp.GetRequiredService<ILoggerFactory>().CreateLogger("Guardian.Intelligence");
-        Guardian.Core.Abstractions.IIntelligenceClient? fallback = fileClient;
-        bool firstFetchUnauthOnce = false;
+        var intelligenceLogger = sp.GetRequiredService<ILoggerFactory>().CreateLogger("Guardian.Intelligence");
         // The device token is fetched through the delegate on each use. The account service is
         // resolved only then, not when this client is created.
         return new QuasarexIntelligenceClient(
             sp.GetRequiredService<QuasarexDeviceApi>(),
             () => sp.GetRequiredService<QuasarexAccountService>().TryGetDeviceToken(),
-            fallback,
-            onWarning: msg => generatedLogger.LogWarning("{Message}", msg),
-            onInfo: msg => generatedLogger.LogInformation("{Message}", msg),
-            throwIfFirstFetchUnauth: firstFetchUnauthOnce);
+            fileClient,
+            onWarning: msg => intelligenceLogger.LogWarning("{Message}", msg),
+            onInfo: msg => intelligenceLogger.LogInformation("{Message}", msg),
+            throwIfFirstFetchUnauth: false);
     });
 
     builder.Services.AddSingleton<IDeviceCloudClient>(sp => new FileDeviceCloudClient(
@@ -220,7 +218,7 @@ try
     builder.Services.AddSingleton<Guardian.Service.Updates.IUpdateTrigger, Guardian.Service.Updates.ProcessUpdateTrigger>();
     builder.Services.AddSingleton<Guardian.Service.Quasarex.QuasarexUpdateCoordinator>();
     // ProtectionCoordinator takes QuasarexAccountService directly. In turn, QuasarexAccountService
-    // receives only a factory for the coordinator (at 210). Injecting each into the other directly
+    // receives only a factory for the coordinator. Injecting each into the other directly
     // would make a circular dependency that the container rejects.
     builder.Services.AddSingleton(sp => new ProtectionCoordinator(
         sp.GetRequiredService<ILogger<ProtectionCoordinator>>(),

@@ -124,8 +124,7 @@ public sealed partial class ProtectionCoordinator
         // as a first attempt, including the alert below.
         if (existingIncident != null && existingIncident.Level >= assessment.Level)
         {
-            IncidentStatus existingStatus = existingIncident.Status;
-            bool retryable = existingStatus is IncidentStatus.Open
+            bool retryable = existingIncident.Status is IncidentStatus.Open
                 or IncidentStatus.InterventionFailed
                 or IncidentStatus.AwaitingRecovery
                 or IncidentStatus.InterventionPartial;

@@ -540,12 +540,11 @@ public sealed partial class ProtectionCoordinator
             sticky = _stickyAlert;
         }
 
-        var bag = queued.ToList();
         // The sticky alert is added unless an alert with the same IncidentId is already present.
         // It is never removed here.
-        if (sticky is not null && bag.All(a => a.IncidentId != sticky.IncidentId))
-            bag.Add(EnrichRequestId(sticky));
-        return bag;
+        if (sticky is not null && queued.All(a => a.IncidentId != sticky.IncidentId))
+            queued.Add(EnrichRequestId(sticky));
+        return queued;
     }
 
     public IReadOnlyList<RiskAlertPayload> DrainPendingAlerts() =>
@@ -611,9 +610,9 @@ public sealed partial class ProtectionCoordinator
                 return;
             }
 
-            foreach (var aid in _agentSessions)
+            foreach (var agentSessionId in _agentSessions)
             {
-                QueueFor(aid).Enqueue(alert);
+                QueueFor(agentSessionId).Enqueue(alert);
             }
         }
     }
@@ -622,12 +621,12 @@ public sealed partial class ProtectionCoordinator
     {
         // Each unassigned alert goes to the caller and to every other known session. With agents 2
         // and 3 and caller 5, each of 5, 2 and 3 gets a copy.
-        if (!_alertsBySession.TryGetValue(0, out var bundle) || bundle.Count == 0)
+        if (!_alertsBySession.TryGetValue(0, out var unassigned) || unassigned.Count == 0)
             return;
         // The bucket is copied and cleared before enqueuing. Session 0 is never an agent session,
         // so the alerts are not requeued into it.
-        var alerts = bundle.ToArray();
-        bundle.Clear();
+        var alerts = unassigned.ToArray();
+        unassigned.Clear();
         foreach (var alert in alerts)
         {
             QueueFor(sessionId).Enqueue(alert);

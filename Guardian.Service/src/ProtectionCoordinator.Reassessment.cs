@@ -302,15 +302,14 @@ public sealed partial class ProtectionCoordinator
                 expiresAt));
         }
 
-        // Passed as evidenceChanged: true only when some session was trusted and none raised an
-        // untrusted alert.
-        var evidenceChanged = trustedSessionSeen && !alertRaised;
+        // True only when some session was trusted and none raised an untrusted alert.
+        var trustedHelperConfirmed = trustedSessionSeen && !alertRaised;
         var correlationResult = await RunCorrelationAsync(context.grants, context.now, cancellationToken);
         var riskAssessment = _riskEngine.Assess(
             riskSignals,
             remoteSessionState,
             browserCategory,
-            evidenceChanged,
+            trustedHelperConfirmed,
             correlationResult.Features,
             context.now,
             context.gateByIndex.Count > 0 && !alertRaised);
@@ -354,7 +353,7 @@ public sealed partial class ProtectionCoordinator
                 ToolIdForSessionKey(context.evidence, sessionKey, context.toolId),
                 remoteSessionState,
                 browserCategory,
-                evidenceChanged,
+                trustedHelperConfirmed,
                 correlationResult.Features.RelatedEventIds,
                 "p5-chain-v1",
                 cancellationToken,

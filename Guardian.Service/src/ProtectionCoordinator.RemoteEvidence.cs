@@ -398,10 +398,10 @@ public sealed partial class ProtectionCoordinator
                 string? deviceFp = null;
                 if (evt.Metadata != null)
                 {
-                    if (evt.Metadata.TryGetValue("partnerId", out var pid) && !string.IsNullOrWhiteSpace(pid))
-                        partnerId = pid;
-                    if (evt.Metadata.TryGetValue("deviceFingerprint", out var fp) && !string.IsNullOrWhiteSpace(fp))
-                        deviceFp = fp;
+                    if (evt.Metadata.TryGetValue("partnerId", out var partner) && !string.IsNullOrWhiteSpace(partner))
+                        partnerId = partner;
+                    if (evt.Metadata.TryGetValue("deviceFingerprint", out var fingerprint) && !string.IsNullOrWhiteSpace(fingerprint))
+                        deviceFp = fingerprint;
                 }
 
                 // No observation key is passed here, unlike the session-level evaluations.
@@ -418,9 +418,9 @@ public sealed partial class ProtectionCoordinator
             // case.
             var identityLevel = IdentityLevel.Unknown;
             if (evt.Metadata != null
-                && evt.Metadata.TryGetValue("identityLevel", out var idLvl)
-                && Enum.TryParse<IdentityLevel>(idLvl, true, out var parsedId))
-                identityLevel = parsedId;
+                && evt.Metadata.TryGetValue("identityLevel", out var identityLevelText)
+                && Enum.TryParse<IdentityLevel>(identityLevelText, true, out var parsedLevel))
+                identityLevel = parsedLevel;
 
             map[evt.EventId] = new EventEnrichment(
                 evt.EventId, grantKind, identityLevel, recentlyIntroduced, toolId);
@@ -441,7 +441,7 @@ public sealed partial class ProtectionCoordinator
         }
 
         return evidence
-            .Select(e => (int?)e.WindowsSessionId)
+            .Select(e => e.WindowsSessionId)
             .FirstOrDefault(id => id is > 0);
     }
 

@@ -299,8 +299,8 @@ public sealed partial class ProtectionCoordinator
             }
             // Candidates without a Windows session id are skipped. The first successful disconnect
             // ends the loop, so at most one WinStation is cut per call.
-            if (candidate.Evidence.WindowsSessionId is { } sid
-                && WtsNative.TryDisconnectSession(sid))
+            if (candidate.Evidence.WindowsSessionId is { } windowsSessionId
+                && WtsNative.TryDisconnectSession(windowsSessionId))
             {
                 return true;
             }
@@ -455,10 +455,9 @@ public sealed partial class ProtectionCoordinator
         var agentAlive = processMonitorAlive && agentHeartbeatAlive;
 
         // Without a browser signal yet, the agent heartbeat stands in.
-        var httpbinReachable = lastBrowserSignalAt is null
+        var browserProtectionConnected = lastBrowserSignalAt is null
             ? agentHeartbeatAlive
             : now - lastBrowserSignalAt.Value <= DefaultBrowserSignalTtl + TimeSpan.FromMinutes(5);
-        var connectionHealthy = httpbinReachable;
 
         var (listeningConnections, establishedConnections) = GetCachedTcpPulse();
 
@@ -491,8 +490,8 @@ public sealed partial class ProtectionCoordinator
             outcome,
             agentAlive,
             processMonitorAlive,
-            httpbinReachable,
-            connectionHealthy,
+            browserProtectionConnected,
+            browserProtectionConnected,
             listeningConnections,
             establishedConnections,
             leaseMessage,

@@ -356,7 +356,7 @@ public sealed partial class ProtectionCoordinator
             var sessions = await _store.GetAllAgentSessionsAsync(cancellationToken);
             // With no stored sessions the heartbeat time stays unset rather than using a default
             // value.
-            DateTimeOffset? lastHeartbeat = sessions.Count != 0 ? sessions.Max(s => s.Item3) : null;
+            DateTimeOffset? lastHeartbeat = sessions.Count != 0 ? sessions.Max(s => s.lastSeenAt) : null;
             if (lastHeartbeat.HasValue)
             {
                 lock (_gate)

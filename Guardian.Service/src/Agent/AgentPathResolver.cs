@@ -97,8 +97,7 @@ public static class AgentPathResolver
             // path is accepted.
             if (OperatingSystem.IsWindows())
             {
-                var primary = AuthenticodeVerifier.VerifyFile(full);
-                if (!primary.Success)
+                if (!AuthenticodeVerifier.VerifyFile(full).Success)
                 {
                     error = "authenticode_attestation_failed";
                     return false;

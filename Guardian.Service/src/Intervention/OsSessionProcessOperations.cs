@@ -54,8 +54,7 @@ public sealed class OsSessionProcessOperations : ISessionProcessOperations
     {
         try
         {
-            var local = process.StartTime;
-            return new DateTimeOffset(local.ToUniversalTime());
+            return new DateTimeOffset(process.StartTime.ToUniversalTime());
         }
         catch
         {

@@ -154,24 +154,23 @@ public abstract class RemoteSessionControllerBase : IRemoteSessionController
         }
 
         boundPids = bound.Select(t => t.ProcessId).ToHashSet();
-        var live = _processes.ListProcesses();
-        return live
+        return _processes.ListProcesses()
             .Where(p => bound.Any(t => GenericProcessController.MatchesInstance(t, p)))
             .ToList();
     }
 
     public virtual Task PreventImmediateRestartAsync(Guid incidentId, CancellationToken cancellationToken)
     {
-        IReadOnlyList<SessionProcessInfo> identities;
-        lock (_snapshotGate) identities = _interruptSnapshot;
-        var locks = RestartLockStore.IdentitiesFromProcesses(identities);
-        if (locks.Count == 0)
+        IReadOnlyList<SessionProcessInfo> interrupted;
+        lock (_snapshotGate) interrupted = _interruptSnapshot;
+        var lockIdentities = RestartLockStore.IdentitiesFromProcesses(interrupted);
+        if (lockIdentities.Count == 0)
         {
             // No interrupt snapshot (e.g. instance-bound but matched nothing): fall back to a
             // best-effort identity from currently observed session processes so a lock is still armed.
-            locks = RestartLockStore.IdentitiesFromProcesses(FindSessionProcesses().Where(p => !_protectedServicePatterns.Contains(RestartLockStore.Normalize(p.ProcessName))));
+            lockIdentities = RestartLockStore.IdentitiesFromProcesses(FindSessionProcesses().Where(p => !_protectedServicePatterns.Contains(RestartLockStore.Normalize(p.ProcessName))));
         }
-        if (locks.Count == 0)
+        if (lockIdentities.Count == 0)
         {
             _logger.LogWarning("Skipping restart lock for {ToolId} incident={Incident}: no path/hash identity on interrupted processes", ToolId, incidentId);
             return Task.CompletedTask;
@@ -179,11 +178,11 @@ public abstract class RemoteSessionControllerBase : IRemoteSessionController
 
         // The expiry is fixed when the lock is armed, using the store's default duration.
         var expires = DateTimeOffset.UtcNow.Add(_locks.DefaultLockDuration);
-        _locks.SetLock(RestartLock.FromIdentities(incidentId, ToolId, locks, expires));
+        _locks.SetLock(RestartLock.FromIdentities(incidentId, ToolId, lockIdentities, expires));
         // Enforced at once so copies already respawned are terminated now, not only at the next
         // enforcement call.
         EnforceRestartLocks();
-        _logger.LogInformation("Restart lock armed for {ToolId} incident={Incident} identities={Count} until ~{Expiry}", ToolId, incidentId, locks.Count, expires);
+        _logger.LogInformation("Restart lock armed for {ToolId} incident={Incident} identities={Count} until ~{Expiry}", ToolId, incidentId, lockIdentities.Count, expires);
         return Task.CompletedTask;
     }
 
@@ -205,8 +204,7 @@ public abstract class RemoteSessionControllerBase : IRemoteSessionController
         if (active.Count == 0) return 0;
 
         var killed = 0;
-        var processes = _processes.ListProcesses();
-        foreach (var proc in processes)
+        foreach (var proc in _processes.ListProcesses())
         {
             foreach (var armed in active)
             {
@@ -226,9 +224,8 @@ public abstract class RemoteSessionControllerBase : IRemoteSessionController
 
     protected IReadOnlyList<SessionProcessInfo> FindSessionProcesses()
     {
-        var all = _processes.ListProcesses();
         // A process is a session process if its name matches any one pattern.
-        return all.Where(p => _sessionProcessPatterns.Any(pattern => RestartLockStore.NamesMatch(pattern, p.ProcessName))).ToList();
+        return _processes.ListProcesses().Where(p => _sessionProcessPatterns.Any(pattern => RestartLockStore.NamesMatch(pattern, p.ProcessName))).ToList();
     }
 
     protected static IReadOnlyList<string> SessionPatternsFromTool(RemoteToolDefinition? tool, params string[] fallback)

@@ -298,22 +298,22 @@ public sealed class NamedPipeServerHostedService : BackgroundService
         {
             case IpcMessageType.ClientAuthenticate:
             {
-                var auth_payload = envelope.DeserializePayload<ClientAuthenticatePayload>();
-                if (auth_payload is null)
+                var authPayload = envelope.DeserializePayload<ClientAuthenticatePayload>();
+                if (authPayload is null)
                 {
                     return IpcEnvelope.Create(IpcMessageType.Error, new { Ok = false, Error = "bad_payload" });
                 }
 
                 if (!_enrollment.TryAuthenticate(
-                        auth_payload.ClientId,
-                        auth_payload.Role,
-                        auth_payload.EnrollmentToken,
+                        authPayload.ClientId,
+                        authPayload.Role,
+                        authPayload.EnrollmentToken,
                         evidence.ImagePath,
                         out var authError))
                 {
                     _logger.LogWarning(
                         "ClientAuthenticate failed for {Client} from {Sid} pid={Pid} image={Image}: {Error}",
-                        auth_payload.ClientId,
+                        authPayload.ClientId,
                         pipeSid,
                         evidence.ProcessId,
                         evidence.ImagePath ?? "(none)",
@@ -325,16 +325,16 @@ public sealed class NamedPipeServerHostedService : BackgroundService
 
                 // The role stored for the enrolled client is what gets recorded. The role in the
                 // payload is used only while checking the token.
-                var authenticatedRole = _enrollment.ResolveRole(auth_payload.ClientId);
+                var authenticatedRole = _enrollment.ResolveRole(authPayload.ClientId);
                 if (!TryResolveAuthenticatedUserSid(
                         evidence.UserSid,
-                        auth_payload.UserSid,
+                        authPayload.UserSid,
                         out var boundSid,
                         out var sidError))
                 {
                     _logger.LogWarning(
                         "ClientAuthenticate user SID mismatch for {Client}: {Error}",
-                        auth_payload.ClientId,
+                        authPayload.ClientId,
                         sidError);
                     return IpcEnvelope.Create(
                         IpcMessageType.Error,
@@ -344,10 +344,10 @@ public sealed class NamedPipeServerHostedService : BackgroundService
                 // The connection is marked authenticated only after both the token check and the
                 // SID check pass. A SID mismatch therefore leaves the connection unauthenticated,
                 // even though the token was valid.
-                auth.MarkAuthenticated(auth_payload.ClientId, authenticatedRole, boundSid);
+                auth.MarkAuthenticated(authPayload.ClientId, authenticatedRole, boundSid);
                 return IpcEnvelope.Create(
                     IpcMessageType.Error,
-                    new { Ok = true, ClientId = auth_payload.ClientId, Role = authenticatedRole.ToString() });
+                    new { Ok = true, ClientId = authPayload.ClientId, Role = authenticatedRole.ToString() });
             }
 
             case IpcMessageType.AgentHello:
@@ -431,8 +431,8 @@ public sealed class NamedPipeServerHostedService : BackgroundService
                     return IpcEnvelope.Create(IpcMessageType.Error, new { Ok = false, Error = "unauthorized_client" });
                 }
 
-                var hb_hello = envelope.DeserializePayload<AgentHelloPayload>();
-                await TryRecordAuthenticatedAgentHeartbeatAsync(auth, evidence, hb_hello, cancellationToken).ConfigureAwait(false);
+                var heartbeatHello = envelope.DeserializePayload<AgentHelloPayload>();
+                await TryRecordAuthenticatedAgentHeartbeatAsync(auth, evidence, heartbeatHello, cancellationToken).ConfigureAwait(false);
                 return IpcEnvelope.Create(IpcMessageType.Error, new { Ok = true });
             }
 
@@ -446,14 +446,14 @@ public sealed class NamedPipeServerHostedService : BackgroundService
                 // Only Agent connections with an observed session id drain alerts, and only for
                 // that session. Every other caller gets an empty list, so nothing is removed from
                 // the queue on its behalf.
-                if (auth.Role != IpcClientRole.Agent || evidence.SessionId is not { } desktopPollSessionId)
+                if (auth.Role != IpcClientRole.Agent || evidence.SessionId is not { } agentSessionId)
                 {
                     return IpcEnvelope.Create(IpcMessageType.RiskAlert, Array.Empty<RiskAlertPayload>());
                 }
 
                 // Draining removes the alerts, so each pending alert is delivered to a single
                 // poll.
-                var alerts = _coordinator.DrainPendingAlerts(desktopPollSessionId);
+                var alerts = _coordinator.DrainPendingAlerts(agentSessionId);
                 return IpcEnvelope.Create(IpcMessageType.RiskAlert, alerts);
             }
 
@@ -729,8 +729,7 @@ public sealed class NamedPipeServerHostedService : BackgroundService
 
             case IpcMessageType.GetGuardian:
             {
-                var profile = _coordinator.GetGuardianProfile();
-                return IpcEnvelope.Create(IpcMessageType.GetGuardian, profile);
+                return IpcEnvelope.Create(IpcMessageType.GetGuardian, _coordinator.GetGuardianProfile());
             }
 
             case IpcMessageType.TestEscalation:

@@ -37,8 +37,7 @@ internal sealed class EtwProcessStartBuffer
     /// </summary>
     public void Observe(int processId, DateTimeOffset occurredAt, Guid? minimalEventId = null)
     {
-        var now = DateTimeOffset.UtcNow;
-        _pending[processId] = new PendingEtwEnrichment(occurredAt, minimalEventId, now);
+        _pending[processId] = new PendingEtwEnrichment(occurredAt, minimalEventId, DateTimeOffset.UtcNow);
     }
 
     /// <summary>

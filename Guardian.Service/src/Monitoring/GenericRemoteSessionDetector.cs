@@ -47,7 +47,7 @@ public sealed class GenericRemoteSessionDetector
                 EvidenceSummary: reason,
                 ProcessNames: null,
                 ExecutableIdentity: "unknown",
-                PartnerId: BuildRdpPartnerBinder(session),
+                PartnerId: BuildRdpPartnerId(session),
                 DeviceFingerprint: session.ClientAddress,
                 UserSid: session.UserSid,
                 ObservationKey: key,
@@ -239,7 +239,7 @@ public sealed class GenericRemoteSessionDetector
     /// A blank client address becomes "unknown". For example, session 3 with no address gives
     /// "protocol=RDP;session=3;client=unknown".
     /// </summary>
-    private static string BuildRdpPartnerBinder(WtsSessionInfo session)
+    private static string BuildRdpPartnerId(WtsSessionInfo session)
     {
         var client = string.IsNullOrWhiteSpace(session.ClientAddress) ? "unknown" : session.ClientAddress.Trim();
         return $"protocol=RDP;session={session.SessionId};client={client}";

@@ -107,8 +107,7 @@ internal static class NativeProcessInfo
                 if (!GetTokenInformation(token, TokenElevation, buffer, size, out _))
                     return null;
 
-                var value = Marshal.ReadInt32(buffer);
-                return value != 0;
+                return Marshal.ReadInt32(buffer) != 0;
             }
             finally
             {
@@ -283,8 +282,7 @@ internal static class NativeProcessInfo
 
             // bytesRead limits decoding to what was actually copied; for example 10 bytes give 5
             // UTF-16 characters.
-            var value = System.Text.Encoding.Unicode.GetString(buffer, 0, bytesRead).TrimEnd('\0');
-            return value;
+            return System.Text.Encoding.Unicode.GetString(buffer, 0, bytesRead).TrimEnd('\0');
         }
         catch
         {

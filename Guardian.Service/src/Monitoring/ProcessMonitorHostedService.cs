@@ -119,8 +119,7 @@ public sealed class ProcessMonitorHostedService : BackgroundService, IProcessMon
             _logger.LogWarning("Restart lock blocked {Count} respawned session process(es)", restarted);
         }
 
-        var processes = _snapshots.Capture(computeHashesForNewOrUnsigned: true);
-        await ReconcileProcessesAsync(processes, cancellationToken);
+        await ReconcileProcessesAsync(_snapshots.Capture(computeHashesForNewOrUnsigned: true), cancellationToken);
     }
 
     /// <summary>
@@ -197,16 +196,16 @@ public sealed class ProcessMonitorHostedService : BackgroundService, IProcessMon
             // A process counts as newly introduced when a known match of at least Approximate
             // identity shares its key and either its file or the process itself is recent;
             // otherwise only a recent file creation time qualifies.
-            var introducedByKnownMatch = observation.RepresentativeProcess is { } monitoredProcess &&
+            var recentlyIntroduced = observation.RepresentativeProcess is { } monitoredProcess &&
                 known.Any(k =>
                     string.Equals(k.ObservationKey, observation.ObservationKey, StringComparison.OrdinalIgnoreCase) &&
                     k.IdentityLevel >= IdentityLevel.Approximate &&
                     IsRecentlyIntroduced(monitoredProcess));
-            if (!introducedByKnownMatch)
+            if (!recentlyIntroduced)
             {
                 // Generic observations cannot use process start time, so a long-running generic
                 // process whose binary was just dropped still counts as introduced.
-                introducedByKnownMatch = observation.RepresentativeProcess?.FileCreationTime is { } fileCreated &&
+                recentlyIntroduced = observation.RepresentativeProcess?.FileCreationTime is { } fileCreated &&
                     observedAt - fileCreated <= RemoteToolMatcher.RecentlyIntroducedThreshold;
             }
 
@@ -214,7 +213,7 @@ public sealed class ProcessMonitorHostedService : BackgroundService, IProcessMon
                 previousState,
                 item,
                 observation.RepresentativeProcess,
-                introducedByKnownMatch,
+                recentlyIntroduced,
                 "process-reconcile",
                 cancellationToken,
                 observation.DetectionRule,

@@ -30,12 +30,12 @@ public sealed class ProcessSecurityEventEmitter
     /// <summary>Signature of the identity envelope attached to tool/session observations.</summary>
     public const string IdentityEnrichmentVersion = "p3-identity-v1";
 
-    /// <summary>Signature of session-state transition events (separate from producer p3 contract).</summary>
+    /// <summary>Signature of session-state transition events (separate from the identity contract).</summary>
     public const string SessionTransitionVersion = "pre-machine-session-transition-v1";
     /// <summary>
     /// Version of an enrichment Link produced when a later
     /// richer observation of the same ProcessId is rebuilt.
-    /// Independent from the producer p1 / p3 / transition contracts
+    /// Independent from the parent-link, identity and transition contracts
     /// because it carries a different semantic: “later this
     /// exact process was observed with a richer payload”.
     /// </summary>
@@ -443,9 +443,9 @@ public sealed class ProcessSecurityEventEmitter
             ["signatureState"] = process.SignatureState,
             ["enrichesEventId"] = originalEventId.ToString("D")
         };
-        if (process.IsElevated is { } elevated2)
+        if (process.IsElevated is { } enrichedElevated)
         {
-            enrichedMetadata["elevated"] = elevated2 ? "true" : "false";
+            enrichedMetadata["elevated"] = enrichedElevated ? "true" : "false";
         }
         if (!string.IsNullOrWhiteSpace(process.CompanyName))
         {

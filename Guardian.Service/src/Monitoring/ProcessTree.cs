@@ -29,9 +29,9 @@ internal static class ProcessTree
 
         // If a PID appears more than once, the first entry is used.
         var byPid = processes.GroupBy(static p => p.ProcessId).ToDictionary(static g => g.Key, static g => g.First());
-        foreach (var sid in seeds)
+        foreach (var sessionPid in seeds)
         {
-            if (!byPid.TryGetValue(sid, out var sp))
+            if (!byPid.TryGetValue(sessionPid, out var sp))
             {
                 continue;
             }

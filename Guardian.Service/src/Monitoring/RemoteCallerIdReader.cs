@@ -259,10 +259,10 @@ public static partial class RemoteCallerIdReader
                     raw, "yyyy-MM-dd HH:mm:ss",
                     System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.None,
-                    out var anyLocal)) return false;
+                    out var localTime)) return false;
 
             utc = new DateTimeOffset(
-                DateTime.SpecifyKind(anyLocal, DateTimeKind.Local)).ToUniversalTime();
+                DateTime.SpecifyKind(localTime, DateTimeKind.Local)).ToUniversalTime();
             return true;
         }
 
@@ -275,10 +275,10 @@ public static partial class RemoteCallerIdReader
                     compact, "dd-MM-yyyy HH:mm:ss",
                     System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.None,
-                    out var anyLocal)) return false;
+                    out var localTime)) return false;
 
             utc = new DateTimeOffset(
-                DateTime.SpecifyKind(anyLocal, DateTimeKind.Local)).ToUniversalTime();
+                DateTime.SpecifyKind(localTime, DateTimeKind.Local)).ToUniversalTime();
             return true;
         }
     }

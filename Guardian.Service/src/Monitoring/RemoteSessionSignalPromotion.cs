@@ -62,7 +62,7 @@ public static class RemoteSessionSignalPromotion
 
         // Unlike the binary-only check, a recent process start also counts. An old executable
         // launched just now is recent here. A null time never counts as recent.
-        if (process.CreationTime is { } ct && now - ct <= RemoteToolMatcher.RecentlyIntroducedThreshold)
+        if (process.CreationTime is { } started && now - started <= RemoteToolMatcher.RecentlyIntroducedThreshold)
         {
             return true;
         }
@@ -72,7 +72,7 @@ public static class RemoteSessionSignalPromotion
 
     public static bool IsRecentlyIntroducedBinary(ObservedProcess process, DateTimeOffset now)
     {
-        if (process.FileCreationTime is { } fc && now - fc <= RemoteToolMatcher.RecentlyIntroducedThreshold)
+        if (process.FileCreationTime is { } fileCreated && now - fileCreated <= RemoteToolMatcher.RecentlyIntroducedThreshold)
         {
             return true;
         }
@@ -162,8 +162,7 @@ public static class RemoteSessionSignalPromotion
 
     public static bool IsBenignDeveloperPath(string path)
     {
-        var install = TrustedInstallPath.ForThisPc();
-        return install.IsDeveloperInstall(path);
+        return TrustedInstallPath.ForThisPc().IsDeveloperInstall(path);
     }
 
     private static bool HasOrdinaryInstallPath(string? path)

@@ -49,7 +49,7 @@ internal static class WtsNative
             {
                 var current = Marshal.PtrToStructure<WTS_SESSION_INFO>(IntPtr.Add(buffer, i * size));
                 // A missing or short protocol value is reported as 0.
-                var protoType = QueryInt(current.SessionId, WTSClientProtocolType) ?? 0;
+                var protocolType = QueryInt(current.SessionId, WTSClientProtocolType) ?? 0;
                 var userName = QueryString(current.SessionId, WTSUserName);
                 var domain = QueryString(current.SessionId, WTSDomainName);
                 var clientAddress = QueryClientAddress(current.SessionId);
@@ -60,7 +60,7 @@ internal static class WtsNative
                     userName,
                     domain,
                     MapState(current.State),
-                    protoType,
+                    protocolType,
                     clientAddress,
                     userSid));
             }

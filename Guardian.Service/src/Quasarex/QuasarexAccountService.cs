@@ -1294,7 +1294,7 @@ public sealed class QuasarexAccountService : IQuasarexApprovalBroker, IHostedSer
 				return;
 			// At most 50 rows are sent per flush. Rows are acknowledged only on an Ok reply, so
 			// failures leave them for the next flush.
-			var batch = _outbox.PeekBatch(50);
+			var batch = _outbox.PeekBatch(QuasarexEventOutbox.MaxFlushBatch);
 			if (batch.Count == 0)
 				return;
 			// Rows without a time are stamped at send time using the skewed clock.

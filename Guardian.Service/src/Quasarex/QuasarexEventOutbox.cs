@@ -104,8 +104,7 @@ public sealed class QuasarexEventOutbox : IDisposable
         if (batch is null || batch.Count == 0)
             return;
 
-        var ids = batch.Select(i => i.Id).ToHashSet();
-        RemoveByIds(ids);
+        RemoveByIds(batch.Select(i => i.Id).ToHashSet());
     }
 
     /// <summary>Removes outbox entries by id.</summary>
@@ -142,8 +141,7 @@ public sealed class QuasarexEventOutbox : IDisposable
 
     private IReadOnlyList<QuasarexOutboxItem> PeekBatchUnlocked(int max)
     {
-        var n = Math.Clamp(max, 1, MaxFlushBatch);
-        return _pending.Take(n).ToList();
+        return _pending.Take(Math.Clamp(max, 1, MaxFlushBatch)).ToList();
     }
 
     private void TrimUnlocked()
