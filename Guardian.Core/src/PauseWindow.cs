@@ -101,15 +101,15 @@ public sealed class RemovalRequestInfo
                     || o.ValueKind != System.Text.Json.JsonValueKind.Object) return null;
 
             var outcome   = ApprovedRequest.Str(o, "outcome");
-            var deviceResult = ApprovedRequest.Str(o, "device_result");
+            var dr        = ApprovedRequest.Str(o, "device_result");
             // A missing or unparsable expires_at counts as not expired. A deadline equal to now
             // counts as expired.
-            bool expired = System.DateTimeOffset.TryParse(ApprovedRequest.Str(o, "expires_at"), out var expiresAt) && expiresAt <= now;
+            bool expired = System.DateTimeOffset.TryParse(ApprovedRequest.Str(o, "expires_at"), out var dl) && dl <= now;
 
             // The device's own result wins over the remote outcome.
-            string state = deviceResult == "rejected" ? "rejected"
-                         : deviceResult == "applied"  ? "applied"
-                         : deviceResult == "failed"   ? "failed"
+            string state = dr == "rejected" ? "rejected"
+                         : dr == "applied"  ? "applied"
+                         : dr == "failed"   ? "failed"
                          : outcome == "approved" ? (expired ? "expired" : "approved")
                          : outcome != null       ? "refused"
                          : expired               ? "expired" : "pending";

@@ -19,7 +19,7 @@ public sealed record QuasarexCheckIn(
     [property: JsonPropertyName("next_checkin_seconds")] int NextCheckInSeconds,
     [property: JsonPropertyName("server_time")] DateTimeOffset? ServerTime,
     [property: JsonPropertyName("lease")] QuasarexLease Lease,
-    // Server-authoritative state. `lease_status`
+    // v1.3.2: server-authoritative state. `lease_status`
     // mirrors `lease.status` at the top level so an agent that
     // hasn't unpacked the nested object yet still produces the
     // right answer. `protected_until` / `lease_message` make
@@ -28,15 +28,15 @@ public sealed record QuasarexCheckIn(
     [property: JsonPropertyName("lease_status")] string LeaseStatus = null,
     [property: JsonPropertyName("protected_until")] DateTimeOffset? ProtectedUntil = null,
     [property: JsonPropertyName("lease_message")] string LeaseMessage = null,
-    // When lease_status == "paused", this carries the
+    // v1.4.1: when lease_status == "paused", this carries the
     // operator-actionable explanation (paused_since, human
     // message). Null on every other status — the agent must not
     // assume a sub-object exists for non-paused check-ins.
     [property: JsonPropertyName("protection_paused")] QuasarexProtectionPaused ProtectionPaused = null,
-    // Legal terms offered on this heartbeat.
+    // v2.5 Rust F4.1: legal terms offered on this heartbeat.
     [property: JsonPropertyName("terms")] QuasarexTerms Terms = null);
 
-/// The server stamps paused_since on the
+/// v1.4.1: the server stamps paused_since on the
 /// account whenever the persisted status is "grace" or "expired",
 /// and clears it the moment status returns to "protected". The
 /// client mirrors this shape into authority.json's
