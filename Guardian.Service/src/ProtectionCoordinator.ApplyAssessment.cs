@@ -48,7 +48,7 @@ public sealed partial class ProtectionCoordinator
                 {
                     lock (_gate)
                     {
-                        _incidentsBySession.Remove(resolvedKey);
+                        _incidentsBySession.Remove(existingIncident.SessionKey);
                     }
                 }
                 else
@@ -71,7 +71,7 @@ public sealed partial class ProtectionCoordinator
                         storedIncident.IncidentId, resolvedKey, assessment.Level);
                     lock (_gate)
                     {
-                        _incidentsBySession.Remove(resolvedKey);
+                        _incidentsBySession.Remove(existingIncident.SessionKey);
                     }
                 }
             }
@@ -274,6 +274,8 @@ public sealed partial class ProtectionCoordinator
 
         lock (_gate)
         {
+            // An incident found under the tool-level key now lives under this session's key.
+            if (existingIncident != null) _incidentsBySession.Remove(existingIncident.SessionKey);
             if (incidentStatus == IncidentStatus.Resolved)
             {
                 _incidentsBySession.Remove(resolvedKey);

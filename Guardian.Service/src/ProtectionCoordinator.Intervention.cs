@@ -308,15 +308,11 @@ public sealed partial class ProtectionCoordinator
             return false;
         }
         var unlock = await _store.GetRecoveryUnlockAsync(payload.IncidentId, cancellationToken).ConfigureAwait(false);
-        // A granted unlock is checked case-insensitively. It is required only for
-        // InterventionSucceeded, so an AwaitingRecovery incident proceeds without one.
+        // A granted unlock is checked case-insensitively, and is required from either status.
         if (unlock is null || !string.Equals(unlock.Status, "granted", StringComparison.OrdinalIgnoreCase))
         {
-            if (incident.Status == IncidentStatus.InterventionSucceeded)
-            {
-                _logger.LogWarning("RestoreSession refused: incident={Incident} missing granted recovery unlock", payload.IncidentId);
-                return false;
-            }
+            _logger.LogWarning("RestoreSession refused: incident={Incident} missing granted recovery unlock", payload.IncidentId);
+            return false;
         }
 
         var controller = _controllers.Resolve(payload.RemoteToolId);

@@ -96,6 +96,31 @@ public sealed class ProtectionCoordinatorTests : IDisposable
     }
 
     [Fact]
+    public async Task A_tool_level_incident_clears_when_the_tool_calms_under_a_session_key()
+    {
+        RemoteSessionObservation Vnc(RemoteSessionState state, string key) =>
+            new(key, new RemoteSessionEvidence("vnc", state, 0.9, DateTimeOffset.UtcNow, "vnc"), "KNOWN_TOOL_SESSION", InterventionCapability.None, []);
+        await _coordinator.OnRemoteObservationsUpdatedAsync([Vnc(RemoteSessionState.RemoteControlActive, "")], default);
+        var incident = Assert.Single(await _store.ListRecentIncidentsAsync(10), i => i.Status == IncidentStatus.Open);
+        Assert.Equal(ProtectionDisplayState.AttentionNeeded, _coordinator.CurrentState.Display);
+
+        await _coordinator.OnRemoteObservationsUpdatedAsync([Vnc(RemoteSessionState.Installed, "vnc-1")], default);
+
+        Assert.Equal(ProtectionDisplayState.Protected, _coordinator.CurrentState.Display);
+        Assert.Equal(IncidentStatus.Resolved, (await _store.GetIncidentAsync(incident.IncidentId))!.Status);
+    }
+
+    [Fact]
+    public async Task A_stopped_session_is_not_restored_without_a_granted_recovery_unlock()
+    {
+        var incident = new Incident(Guid.NewGuid(), DateTimeOffset.UtcNow, RiskLevel.Critical, IncidentStatus.AwaitingRecovery, "stopped",
+            "Stopped", "anydesk", RemoteSessionState.Active, null, false, InterventionOutcome.Succeeded);
+        await _store.SaveIncidentAsync(incident);
+
+        Assert.False(await _coordinator.RestoreSessionAsync(new RestoreSessionPayload(incident.IncidentId, "anydesk"), default));
+    }
+
+    [Fact]
     public async Task Untrusted_session_on_a_banking_page_is_interrupted_recorded_alerted_and_asked_about()
     {
         var incidentId = await RunUntrustedSessionOnBankingPageAsync();
