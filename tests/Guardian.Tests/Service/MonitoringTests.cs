@@ -167,7 +167,7 @@ public sealed class MonitoringTests : IDisposable
         var meta = new Dictionary<string, string>();
         var old = new PersistenceObservation(PersistenceMechanism.RegistryRun, "run|old", null, @"C:\App\app.exe", null, null, null, meta);
         var task = new PersistenceObservation(PersistenceMechanism.ScheduledTask, "task|\\Updater", null, @"C:\Users\a\AppData\Local\Temp\u.exe", null, null, null, meta);
-        var service = new PersistenceObservation(PersistenceMechanism.WindowsService, "service|svc", null, @"C:\Svc\svc.exe", null, null, null, meta);
+        var service = new PersistenceObservation(PersistenceMechanism.WindowsService, "service|svc", null, @"C:\Svc\svc.exe", null, null, null, null);
         var monitor = new PersistenceMonitorHostedService(NullLogger<PersistenceMonitorHostedService>.Instance,
             new Persistence([old], [old, task, service]),
             new PersistenceSecurityEventEmitter(store, NullLogger<PersistenceSecurityEventEmitter>.Instance), watch);

@@ -73,7 +73,7 @@ public sealed class PersistenceSecurityEventEmitter
             ExecutablePath: observation.ExecutablePath,
             CommandLine: observation.CommandLine,
             SensorCorrelationKey: observation.DedupKey,
-            Metadata: new Dictionary<string, string>(observation.Metadata, StringComparer.OrdinalIgnoreCase)
+            Metadata: new Dictionary<string, string>(observation.Metadata ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase)
             {
                 ["dedupKey"] = observation.DedupKey,
                 ["mechanism"] = observation.Mechanism.ToString()
