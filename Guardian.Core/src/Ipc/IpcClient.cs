@@ -54,7 +54,7 @@ public sealed record BlockedAddressPayload(string Address, int Failures, DateTim
 public static class IpcClient
 {
     /// <summary>
-    /// Sends the GetBackupList command with the tool id and app data root. The raw response is
+    /// Sends the InstallBackup command with the tool id and app data root. The raw response is
     /// handed back so the caller can inspect Ok, Message and PayloadJson.
     /// </summary>
     public static async Task<GuardianIpcResponse?> TrySendInstallBackupAsync(
@@ -77,7 +77,7 @@ public static class IpcClient
             await stream.ConnectAsync((int)TimeSpan.FromSeconds(2).TotalMilliseconds, cancellationToken);
             var request = new GuardianIpcMessage
             {
-                Command = GuardianIpcCommands.GetBackupList,
+                Command = GuardianIpcCommands.InstallBackup,
                 PayloadJson = payload
             };
 
